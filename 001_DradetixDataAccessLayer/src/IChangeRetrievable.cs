@@ -1,0 +1,10 @@
+namespace Dradetix.DataAccessLayer
+{
+	public interface IChangeRetrievable
+	{
+		ListChangedResults GetChanges();
+		void	AcceptChanges ();
+		void	AcceptChanges (IChangeLogable	row);		
+		
+	}
+}

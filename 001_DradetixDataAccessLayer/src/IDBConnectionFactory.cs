@@ -1,0 +1,14 @@
+using System.Data;
+
+namespace Dradetix.DataAccessLayer
+{
+	/// <summary>
+	/// Summary description for IDBConnectionFactory.
+	/// </summary>
+	public interface IDBConnectionFactory
+	{
+		IDbConnection CreateConnection();
+		IDataAdapter CreateAdapter(IDbCommand command);
+	}
+
+}

@@ -1,0 +1,8 @@
+namespace Dradetix.DataAccessLayer
+{
+	public interface IDatabaseStreamCollectionObject
+	{
+		void CreateCollectionItemInstance (TypeFactoryEventArgs args);
+		void AddDeserializedCollectionItem(object item);
+	}
+}

@@ -1,0 +1,7 @@
+namespace Dradetix.DataAccessLayer
+{
+	public interface IDatabaseStreamFactory
+	{
+		DatabaseStream CreateDatabaseStream ();
+	}
+}

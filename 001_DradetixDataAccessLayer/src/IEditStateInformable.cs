@@ -1,0 +1,11 @@
+using System.ComponentModel;
+
+namespace Dradetix.DataAccessLayer
+{
+	public delegate void EditStateChangedHandler (object sender, ObjectEditState state);
+
+	public interface IEditStateInformable : IEditableObject
+	{
+		event EditStateChangedHandler	EditStateChanged;
+	}
+}

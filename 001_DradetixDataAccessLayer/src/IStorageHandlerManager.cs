@@ -1,0 +1,8 @@
+namespace Dradetix.DataAccessLayer
+{
+    public interface IStorageHandlerManager
+    {
+        void RegisterHandler (ICustomStorageHandler handler);
+        void UnregisterHandler (ICustomStorageHandler handler);
+    }
+}

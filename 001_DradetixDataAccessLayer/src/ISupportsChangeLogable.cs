@@ -1,0 +1,7 @@
+namespace Dradetix.DataAccessLayer
+{
+	public interface ISupportsChangeLogable
+	{
+		IChangeLogable ProxyObject {get;}
+	}
+}

@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Jint;
+using Jint.Native;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+
+
+namespace BelroMex.General
+{
+    public static class CodeGen
+    {
+        public static CodeGenResult Compile(this string code)
+        {
+            string assemblyName = $"Ass_{ Guid.NewGuid()}";
+
+            var syntaxTreees = new[]
+            {
+                CSharpSyntaxTree.ParseText(code)
+            };
+
+            var references = new List<PortableExecutableReference>();
+            foreach (var ass in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                try
+                {
+                    references.Add(MetadataReference.CreateFromStream(ass.GetFiles().FirstOrDefault()));
+                }
+                catch { }
+            }
+
+            references.Add(MetadataReference.CreateFromFile(typeof(object).Assembly.Location));
+
+            var compilation = CSharpCompilation.Create(
+            assemblyName,
+            syntaxTrees: syntaxTreees,
+            references: references.ToArray(),
+            options: new CSharpCompilationOptions(
+                OutputKind.DynamicallyLinkedLibrary,
+                optimizationLevel: OptimizationLevel.Debug
+            )
+            );
+
+            using var dll = new MemoryStream();
+            using var pdb = new MemoryStream();
+            var eResults = compilation.Emit(dll, pdb);
+
+            var result = new CodeGenResult(eResults, dll);
+
+
+            return result;
+        }
+
+        private static IEnumerable<string> ByLine(string text)
+        {
+            var buf = new StringBuilder();
+            for (var i = 0; i < text.Length - 1; i++)
+            {
+                if (text[i] == '\n')
+                {
+                    yield return buf.ToString();
+                    buf.Clear();
+                    if (text[i + 1] == '\r')
+                        i++;
+                }
+                else
+                    buf.Append(text[i]);
+
+            }
+
+            if (!text[text.Length - 1].In(new char[] { '\r', '\n' }))
+                buf.Append(text[text.Length - 1]);
+
+            yield return buf.ToString();
+        }
+
+
+        public static T? Eval<T>(this string expression)
+        {
+            var usings = "";
+            var body = "";
+            foreach (var line in ByLine(expression))
+            {
+                if (line.Trim().StartsWith("using") && line.Trim().EndsWith(";"))
+                    usings = usings + line + "\r\n";
+                else
+                    body = body + line + "\r\n";
+
+            }
+            var sw = new StringWriter();
+            sw.WriteLine("using System;");
+            sw.WriteLine(usings);
+            sw.WriteLine("public class ABC {");
+            sw.WriteLine("public static " + typeof(T).FullName + " Eval() { return " + body + "; } ");
+            sw.WriteLine("}");
+
+            var cr = Compile(sw.ToString());
+
+            if (cr.IsSuccess)
+            {
+                var ret = (T?)cr.GeneratedAssembly.GetType("ABC").GetMethod("Eval").Invoke(null, null);
+                return ret;
+            }
+            else
+                throw new Exception(cr.ErrorMessage);
+
+        }
+
+        private class Streamer
+        {
+            public void WriteBytes(string fileName, byte[] buffer)
+            {
+                File.WriteAllBytes(fileName, buffer);
+            }
+            public byte[] ReadBytes(string fileName)
+            {
+                return File.ReadAllBytes(fileName);
+            }
+
+        }
+        private class SimpleConsole
+        {
+            TextWriter mOutput;
+            private StringWriter mBuffer = new StringWriter();
+            public SimpleConsole(TextWriter output)
+            {
+                this.mOutput = output;
+            }
+            public TextWriter Output { get => mOutput; }
+            public string GetConsoleStatements()
+            {
+                return mBuffer.ToString();
+            }
+            public void log(object content)
+            {
+                mBuffer.WriteLine(content);
+                mOutput.WriteLine(content);
+            }
+
+        }
+        public static T? EvalJS<T>(this string expression, TextWriter output = null)
+        {
+            string log = null;
+            return expression.EvalJS<T>(out log, output ?? TextWriter.Null);
+        }
+        public static T? EvalJS<T>(this string expression, out string log, TextWriter output = null)
+        {
+            var engine = new Engine();
+            if (output == null)
+                output = Console.Out;
+
+            var so = new SimpleConsole(output);
+            engine.SetValue("console", so);
+            engine.SetValue("Streamer", new Streamer());
+
+
+
+            var ret = (T?)engine.Evaluate(expression).ToObject();
+            log = so.GetConsoleStatements();
+            return ret;
+
+        }
+    }
+
+    public class CodeGenResult
+    {
+        public CodeGenResult(Microsoft.CodeAnalysis.Emit.EmitResult er, MemoryStream dll)
+        {
+            IsSuccess = er.Success;
+            ErrorDetails = er.Diagnostics.ToArray();
+
+            var err = new StringWriter();
+            foreach (var entry in er.Diagnostics)
+            {
+                err.WriteLine(entry.ToString());
+            }
+            ErrorMessage = err.ToString();
+
+            if (IsSuccess)
+                GeneratedAssembly = Assembly.Load(dll.ToArray());
+        }
+
+        public bool IsSuccess { get; private set; }
+        public string ErrorMessage { get; private set; }
+        public Microsoft.CodeAnalysis.Diagnostic[] ErrorDetails { get; private set; }
+        public Assembly? GeneratedAssembly { get; private set; } = null;
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace BelroMex.Json
+{
+    public class JsonlStreamReader
+    {
+        private IEnumerable<char[]> ReadBuffer(TextReader sr, int size = 1024 * 10)
+        {
+            var buffer = new char[size];
+            while (true)
+            {
+                int len = sr.Read(buffer, 0, buffer.Length);
+                if (len < size)
+                {
+                    var temp = new char[len];
+                    Array.Copy(buffer, temp, len);
+                    yield return temp;
+                    yield break;
+                }
+                else yield return buffer;
+            }
+        }
+        public IEnumerable<JsonObject> JsonlRead(string fileName)
+        {
+            using (StreamReader sr = new StreamReader(fileName))
+            {
+                foreach (var ret in this.JsonlRead(sr))
+                    yield return ret;
+            }
+        }
+        public IEnumerable<JsonObject> JsonlRead(TextReader stream)
+        {
+            var cnt = 0;
+            var isQuoteMode = false;
+            var sb = new StringBuilder();
+            foreach (var buffer in this.ReadBuffer(stream,1024 * 10))
+            {
+                for (var idx = 0; idx < buffer.Length; idx++)
+                {
+                    var ch = buffer[idx];
+                    if(ch=='\\' )
+                    {
+                        if (cnt > 0)
+                        {
+                            sb.Append(ch);
+                            if (idx + 1 < buffer.Length)
+                                sb.Append(buffer[idx + 1]);
+                        }
+                        idx++;
+                    }
+                    else if (ch == '"')
+                    {
+                        isQuoteMode = !isQuoteMode;
+                        sb.Append(ch);
+                    }
+                    else if (ch == '{' && isQuoteMode == false)
+                    {
+                        cnt++;
+                        sb.Append(ch);
+                    }
+                    else if (ch == '}' && isQuoteMode == false)
+                    {
+                        cnt--;
+                        sb.Append(ch);
+                        if (cnt == 0)
+                        {
+                            var txt = sb.ToString();
+                            var ret = JsonNode.Parse(txt) as JsonObject ?? new JsonObject();
+                            yield return ret;
+
+                            sb.Clear();
+                        }
+                    }
+                    else if (cnt > 0)
+                        sb.Append(ch);
+                }
+            }
+        }
+        public static readonly JsonlStreamReader Default = new JsonlStreamReader();
+    }
+}

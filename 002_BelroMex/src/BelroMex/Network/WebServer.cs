@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace BelroMex.Network
+{
+    public class WebServer
+    {
+        private HttpListener? mListener;
+        private Thread? mThreadRequestHandler;
+        private Dictionary<string, Action<HttpRequestArgs>> mPageHandlers;
+        public WebServer(int port) : this("127.0.0.1", port) { }
+        public string DefaultResponseContentType { get; set; } = "text/html";
+        public ProcessRequest? Handler { get; set; } = null;
+        public bool IsRunning { get; private set; } = true;
+        public WebServer(string host, int port)
+        {
+            this.mPageHandlers = new Dictionary<string, Action<HttpRequestArgs>>();
+            this.Port = port;
+            this.mThreadRequestHandler = new Thread(ExecuteListen);
+            this.mListener = new HttpListener();
+            this.Address = string.Format("http://{0}:{1}/", host, port);
+            this.mListener.Prefixes.Add(this.Address);
+            this.mListener.Start();
+            (mThreadRequestHandler as Thread)!.IsBackground = true;
+            (mThreadRequestHandler as Thread)!.Start();
+        }
+        private void ExecuteListen(object? obj)
+        {
+            while (this.IsRunning)
+            {
+                try
+                {
+                    this.ExecuteListenEx();
+                }
+                catch (ThreadAbortException)
+                {
+                    this.mListener!.Stop();
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Http Listener Error: {0}", ex);
+                }
+            }
+        }
+        public void RegisterPageHandler(string path, Action<HttpRequestArgs> callback)
+        {
+            lock (this.mPageHandlers)
+                this.mPageHandlers[path.ToLower()] = callback;
+        }
+        public void UnregisterPageHandler(string path)
+        {
+            lock (this.mPageHandlers)
+                this.mPageHandlers.Remove(path.ToLower());
+        }
+        public Action<HttpRequestArgs>? GetRegisteredPage(HttpListenerContext ctx)
+        {
+            var path = ctx.Request.Url!.AbsolutePath.ToLower();
+            Action<HttpRequestArgs>? handler = null;
+            lock (this.mPageHandlers)
+                this.mPageHandlers.TryGetValue(path, out handler);
+
+            return handler;
+        }
+        private void ExecuteListenEx()
+        {
+            var ctx = this.mListener!.GetContext();
+            var args = new HttpRequestArgs(ctx, this.GetRegisteredPage(ctx));
+
+            if (this.Handler != null || args.RegisteredHandler != null)
+            {
+                args.ResponseContentType = this.DefaultResponseContentType;
+
+                Task.Run(() => DoProcessRequest(args));
+            }
+        }
+        private void DoProcessRequest(HttpRequestArgs args)
+        {
+            args.ResponseContentType = this.DefaultResponseContentType;
+            args.RegisteredHandler?.Invoke(args);
+            this.Handler?.Invoke(args);
+
+            args.Context.Response.StatusCode = args.Status;
+            args.Context.Response.StatusDescription = args.StatusDescription;
+            args.Context.Response.ContentType = args.ResponseContentType;
+            args.Context.Response.OutputStream.Close();
+        }
+        public void Shutdown()
+        {
+            this.mListener!.Stop();
+            this.IsRunning = false;
+            this.mThreadRequestHandler!.Join();
+        }
+        public string? Address { get; private set; }
+        public int Port { get; private set; }
+    }
+    public class HttpRequestArgs
+    {
+        public Action<HttpRequestArgs>? RegisteredHandler { get; private set; } = null;
+
+        public HttpRequestArgs(HttpListenerContext context, Action<HttpRequestArgs>? handler)
+        {
+            this.Context = context;
+            this.Request = context.Request;
+            this.Path = context.Request.Url!.AbsolutePath.ToLower();
+            if (context.Request.QueryString != null)
+                QueryParamNames = context.Request.QueryString.AllKeys;
+            this.RegisteredHandler = handler;
+        }
+        public string ResponseContentType { get; set; } = "";
+        public string[] QueryParamNames { get; private set; } = new string[] { };
+        public HttpListenerContext Context { get; private set; }
+        public HttpListenerRequest Request { get; private set; }
+        public int Status { get; set; } = 200;
+        public string StatusDescription { get; set; } = "OK";
+
+        private byte[]? mAllContent = null;
+        public byte[]? GetAllContent()
+        {
+            if (this.mAllContent == null)
+            {
+                var contentLength = (int)Request.ContentLength64;
+                this.mAllContent = new byte[contentLength];
+                var pos = 0;
+                while (pos < contentLength)
+                {
+                    var read = this.Request.InputStream.Read(this.mAllContent, pos, contentLength - pos);
+                    if (read <= 0)
+                        break;
+                    pos += read;
+                }
+            }
+
+            return this.mAllContent;
+        }
+        public string GetAllContentText()
+        {
+            return System.Text.Encoding.UTF8.GetString(GetAllContent() ?? new byte[] { });
+        }
+        public void Write(string text)
+        {
+            var buffer = System.Text.Encoding.UTF8.GetBytes(text);
+            Write(buffer);
+        }
+        public void WriteLine(string text)
+        {
+            Write(text + "\r\n");
+        }
+        public void Write(byte[] buffer)
+        {
+            this.Context.Response.OutputStream.Write(buffer, 0, buffer.Length);
+        }
+        public string Path { get; private set; }
+        public string? GetQueryValue(string name)
+        {
+            return Context.Request.QueryString[name];
+        }
+    }
+}

@@ -1,0 +1,111 @@
+using Python.Runtime;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using WPFExtensionLibrary.Properties;
+
+namespace WPFExtensionLibrary.General
+{
+  public class ExcelExport
+  {
+    class ExportEntry
+    {
+      public ExportEntry(Func<object, object> getValue, string header, string format)
+      {
+        this.GetValue = getValue;
+        this.Header = header;
+        this.Format = format;
+      }
+      public Func<object, object> GetValue { get; private set; }
+      public string Header { get; private set; }
+      public string Format { get; private set; }
+    }
+
+    List<ExportEntry> mEntries = new List<ExportEntry>();
+
+    static dynamic mScript = null;
+    static Py.GILState mGilState = null;
+
+    public static byte[] ToExcel<T>(IEnumerable<T> source)
+    {
+      var the = new ExcelExport();
+      the.Add(typeof(T));
+      return the.ToExcel((System.Collections.IEnumerable)source);
+    }
+
+    public void Add<T>(Func<T, object> f, string header, string format = "") where T : class
+    {
+      mEntries.Add(new ExportEntry((o) => f((T)o), header, format));
+    }
+
+    public byte[] ToExcel(System.Collections.IEnumerable data)
+    {
+      var writer = new System.IO.StringWriter();
+
+      var formats = new List<string>();
+      var headers = new List<string>();
+
+      foreach (var i in mEntries)
+      {
+        headers.Add(i.Header);
+        formats.Add(i.Format);
+      }
+      writer.WriteLine(String.Join(",", headers));
+
+      object[] values = new object[mEntries.Count];
+      foreach (var i in data)
+      {
+        for (int j = 0; j < mEntries.Count; j++)
+          values[j] = mEntries[j].GetValue(i);
+        writer.WriteLine(String.Join(",", values));
+      }
+      return ToExcel(writer.ToString(), formats.ToArray()); ;
+    }
+
+    void StartEnvironment()
+    {
+      if (mScript == null)
+      {
+        PythonUtilities.InitializePythonEnvironment();
+        mGilState = Py.GIL();
+        var scope = Py.CreateScope();
+
+        mScript = scope.Exec(
+          Encoding.ASCII.GetString(Resources.ExcelGenerator));
+      }
+    }
+
+    public static void ShutDown()
+    {
+      if (mScript != null && mGilState != null)
+      {
+        mScript = null;
+        mGilState.Dispose();
+        PythonEngine.Shutdown();
+      }
+    }
+
+    byte[] ToExcel(string csv, string[] formats)
+    {
+      StartEnvironment();
+      return mScript.create_excel(csv, formats);
+    }
+
+    public void Add(Type sourceType)
+    {
+      PropertyInfo[] pis = sourceType.GetProperties();
+      for (int j = 0; j < pis.Length; j++)
+      {
+        PropertyInfo pi = pis[j];
+        var att = pi.GetCustomAttribute<ExcelAttribute>();
+        if (att != null)
+        {
+          Add<object>((o) => pi.GetValue(o), att.Header, att.Format);
+        }
+      }
+    }
+  }
+}

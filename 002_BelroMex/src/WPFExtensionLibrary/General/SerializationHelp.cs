@@ -1,0 +1,27 @@
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+
+namespace WPFExtensionLibrary.General
+{
+  public static class SerializationHelp
+  {
+    public static byte[] Serialize(this object src)
+    {
+      using (var memoryStream = new MemoryStream())
+      {
+        var l_Formatter = new BinaryFormatter();
+        l_Formatter.Serialize(memoryStream, src);
+        var arr = memoryStream.ToArray();
+        return arr;
+      }
+    }
+    public static T Deserialize<T>(this byte[] src) where T : class
+    {
+      using (var ms = new MemoryStream(src))
+      {
+        BinaryFormatter binForm = new BinaryFormatter();
+        return binForm.Deserialize(ms) as T;
+      }
+    }
+  }
+}
