@@ -2402,7 +2402,7 @@ namespace Dradetix.DataAccessLayer
         public DataRow InsertObject(DataTable table, object data, Type dataType)
         {
             foreach (ICustomStorageHandler handler in mStorageHandlerManager.GetHandlersForType(dataType))
-                handler.BeforeAction(StorageActionTypes.Insert, data);
+                handler.BeforeAction(DataStoreOperationType.Insert, data);
 
             TypeMap map = GetCache(dataType).Map;
             DataRow row = table.NewRow();
@@ -2419,7 +2419,7 @@ namespace Dradetix.DataAccessLayer
         public DataRow DeleteObject(DataTable table, object data, Type dataType)
         {
             foreach (ICustomStorageHandler handler in mStorageHandlerManager.GetHandlersForType(dataType))
-                handler.BeforeAction(StorageActionTypes.Delete, data);
+                handler.BeforeAction(DataStoreOperationType.Delete, data);
 
             TypeMap map = GetCache(dataType).Map;
             DataRow row = table.NewRow();
@@ -2438,7 +2438,7 @@ namespace Dradetix.DataAccessLayer
         public DataRow UpdateObject(DataTable table, object originalData, object newData, Type dataType)
         {
             foreach (ICustomStorageHandler handler in mStorageHandlerManager.GetHandlersForType(dataType))
-                handler.BeforeAction(StorageActionTypes.Update, newData);
+                handler.BeforeAction(DataStoreOperationType.Update, newData);
 
             TypeMap map = GetCache(dataType).Map;
             DataRow row = table.NewRow();

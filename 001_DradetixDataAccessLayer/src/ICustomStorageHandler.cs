@@ -5,7 +5,7 @@ namespace Dradetix.DataAccessLayer
     public interface ICustomStorageHandler
     {
         Type EntityType { get; }
-        bool BeforeAction (StorageActionTypes action, object entity);
-        void AfterAction (StorageActionTypes action, object entity);
+        bool BeforeAction (DataStoreOperationType action, object entity);
+        void AfterAction (DataStoreOperationType action, object entity);
     }
 }

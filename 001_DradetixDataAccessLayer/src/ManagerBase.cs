@@ -299,6 +299,8 @@ namespace Dradetix.DataAccessLayer
     }
     #endregion
 
+    public delegate void RowActionEventHandler(object sender, RowActionEventArgs e);
+
     public class RowActionEventArgs : EventArgs
     {
         private object mRow;

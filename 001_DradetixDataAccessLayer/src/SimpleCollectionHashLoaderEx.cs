@@ -2,6 +2,8 @@ using System.Collections.Generic;
 
 namespace Dradetix.DataAccessLayer
 {
+	public delegate TKey SimpleCollectionHashKeyResolver<TKey, TAddValue>( TAddValue value );
+
 	public class SimpleCollectionHashLoaderEx<TKey, TAddValue> : SimpleCollectionHashLoader<TKey, TAddValue, List<TAddValue>>, ITypeLoader<TKey, TAddValue>
 	{
 		private SimpleCollectionHashKeyResolver<TKey, TAddValue> mResolver;

@@ -4,6 +4,8 @@ namespace Dradetix.DataAccessLayer
     using System.ComponentModel;
     using System.Collections;
 
+    public delegate void SortViewEventHandler(object sender, SortViewEventArgs e);
+
     [Serializable]
     public class SortViewEventArgs : EventArgs
     {

@@ -3,6 +3,8 @@ using System.Data;
 
 namespace Dradetix.DataAccessLayer
 {
+	public delegate void TypeFactoryEventHandler( object sender, TypeFactoryEventArgs e );
+
 	public class TypeFactoryEventArgs: System.EventArgs
 	{
 		private Type mType;

@@ -1,0 +1,8 @@
+namespace Dradetix.DataAccessLayer
+{
+	public interface IKeyedObject
+	{
+		int KeyGetHashCode();
+		bool KeyEquals( object other );
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections;
+
+namespace Dradetix.DataAccessLayer
+{
+	public interface ITypePersistanceDefinitionCollection : IEnumerable
+	{
+		bool IsDefined( Type persistedType );
+		ITypePersistanceDefinition this[ Type persistedType ] { get; }
+	}
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Dradetix.DataAccessLayer
+{
+	public interface IValidater
+	{
+		Type ValidatorType { get; }
+		void Validate( IValidatable target, object entity );
+	}
+}

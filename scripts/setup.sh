@@ -1,0 +1,21 @@
+#!/usr/bin/env bash
+# Installs and starts what the jobs need on a Debian machine (run as root). Safe to run twice.
+set -e
+PKGS="mariadb-server"
+missing=""
+for p in $PKGS; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
+if [ -n "$missing" ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
+fi
+# MariaDB without systemd
+if ! mariadb-admin ping >/dev/null 2>&1; then
+  mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
+  (mariadbd-safe --user=mysql >/dev/null 2>&1 &)
+  for i in $(seq 1 60); do mariadb-admin ping >/dev/null 2>&1 && break; sleep 1; done
+fi
+mariadb -e "CREATE DATABASE IF NOT EXISTS backend_test;
+CREATE USER IF NOT EXISTS 'backend'@'localhost' IDENTIFIED BY 'backend';
+CREATE USER IF NOT EXISTS 'backend'@'127.0.0.1' IDENTIFIED BY 'backend';
+GRANT ALL ON backend_test.* TO 'backend'@'localhost';
+GRANT ALL ON backend_test.* TO 'backend'@'127.0.0.1';"
