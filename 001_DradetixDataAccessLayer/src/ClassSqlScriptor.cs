@@ -68,9 +68,9 @@ namespace Dradetix.DataAccessLayer
 						writer.Write(declaration);
 						first = false;
 					}
-				}
 
-				writer.WriteLine(");");
+					writer.WriteLine(");");
+				}
 			}
 
 			return writer.ToString();

@@ -201,6 +201,7 @@ namespace Dradetix.DataAccessLayer
 		public bool Read()
 		{
 			this.mCount++;
+			mRow = (mCount < mRows.Count) ? mRows[mCount] : null;
 			return (mCount < mRows.Count);
 		}
 

@@ -138,8 +138,8 @@ namespace Dradetix.DataAccessLayer
                     continue;
 
                 object val = map[i].FieldInfo.GetValue(data);
-                if (map[i].DatabaseInfo.IsNullValueDefined && val.Equals(Convert.ChangeType(map[i].DatabaseInfo.NullValue,
-                    map[i].FieldInfo.FieldType)))
+                if (map[i].DatabaseInfo.IsNullValueDefined && (val == null || val.Equals(Convert.ChangeType(map[i].DatabaseInfo.NullValue,
+                    map[i].FieldInfo.FieldType))))
                     val = DBNull.Value;
 
                 row[map[i].DatabaseInfo.FieldName] = val;
@@ -805,7 +805,7 @@ namespace Dradetix.DataAccessLayer
 
             if (transaction != null)
             {
-                IDbConnection connection = mConnectionFactory.CreateConnection();
+                IDbConnection connection = transaction.Connection;
                 IDbCommand cmd = connection.CreateCommand();
                 if (mCommandShellFactory != null)
                     cmd = mCommandShellFactory.CreateShell(cmd);
@@ -819,13 +819,13 @@ namespace Dradetix.DataAccessLayer
             {
                 using (IDbConnection connection = mConnectionFactory.CreateConnection())
                 {
+                    if ((connection.State & ConnectionState.Open) == 0)
+                        connection.Open();
+
                     using (IDbTransaction trans = connection.BeginTransaction())
                     {
                         using (IDbCommand cmd = CreateCommand2(connection))
                         {
-                            if ((connection.State & ConnectionState.Open) == 0)
-                                connection.Open();
-
                             cmd.Transaction = trans;
 
                             for (int i = 0; i < prepared.Count; i++)
@@ -930,7 +930,7 @@ namespace Dradetix.DataAccessLayer
 
             if (transaction != null)
             {
-                IDbConnection connection = mConnectionFactory.CreateConnection();
+                IDbConnection connection = transaction.Connection;
                 IDbCommand cmd = connection.CreateCommand();
                 if (mCommandShellFactory != null)
                     cmd = mCommandShellFactory.CreateShell(cmd);
@@ -956,7 +956,7 @@ namespace Dradetix.DataAccessLayer
             {
                 if (connection is SqlConnection)
                 {
-                    using (IDbCommand command = mCommandShellFactory.CreateShell(connection.CreateCommand()))
+                    using (IDbCommand command = CreateCommand2(connection))
                     {
                         command.CommandText = proc;
                         command.CommandType = CommandType.StoredProcedure;
@@ -1019,7 +1019,7 @@ namespace Dradetix.DataAccessLayer
                 }
 
                 string tableName = map.UseChildTableName ? this.FindNextTableName(typeIndex, types) : map.TableNames[0];
-                IPostProcessingInfo commandInfo = PostInsertCommands[type];
+                IPostProcessingInfo commandInfo = PostInsertCommands[type] ?? PostInsertCommands[tableName];
 
                 if (commandInfo != null)
                     ppcs.Add(new PostProcessingCommand(commandInfo, data));
@@ -1075,7 +1075,7 @@ namespace Dradetix.DataAccessLayer
 
             if (transaction != null)
             {
-                IDbConnection connection = mConnectionFactory.CreateConnection();
+                IDbConnection connection = transaction.Connection;
                 IDbCommand cmd = connection.CreateCommand();
                 if (mCommandShellFactory != null)
                     cmd = mCommandShellFactory.CreateShell(cmd);
@@ -1088,13 +1088,13 @@ namespace Dradetix.DataAccessLayer
             {
                 using (IDbConnection connection = mConnectionFactory.CreateConnection())
                 {
+                    if ((connection.State & ConnectionState.Open) == 0)
+                        connection.Open();
+
                     using (IDbTransaction trans = connection.BeginTransaction())
                     {
                         using (IDbCommand cmd = CreateCommand2(connection))
                         {
-                            if ((connection.State & ConnectionState.Open) == 0)
-                                connection.Open();
-
                             cmd.Transaction = trans;
 
                             for (int i = 0; i < prepared.Count; i++)
@@ -1297,7 +1297,7 @@ namespace Dradetix.DataAccessLayer
 
             if (transaction != null)
             {
-                IDbConnection connection = mConnectionFactory.CreateConnection();
+                IDbConnection connection = transaction.Connection;
                 IDbCommand cmd = null;
                 try
                 {
@@ -1380,7 +1380,7 @@ namespace Dradetix.DataAccessLayer
 
             if (transaction != null)
             {
-                IDbConnection connection = mConnectionFactory.CreateConnection();
+                IDbConnection connection = transaction.Connection;
                 IDbCommand cmd = connection.CreateCommand();
                 if (mCommandShellFactory != null)
                     cmd = mCommandShellFactory.CreateShell(cmd);
@@ -1393,13 +1393,13 @@ namespace Dradetix.DataAccessLayer
             {
                 using (IDbConnection connection = mConnectionFactory.CreateConnection())
                 {
+                    if ((connection.State & ConnectionState.Open) == 0)
+                        connection.Open();
+
                     using (IDbTransaction trans = connection.BeginTransaction())
                     {
                         using (IDbCommand cmd = CreateCommand2(connection))
                         {
-                            if ((connection.State & ConnectionState.Open) == 0)
-                                connection.Open();
-
                             cmd.Transaction = trans;
 
                             for (int i = 0; i < prepared.Count; i++)
@@ -1453,6 +1453,8 @@ namespace Dradetix.DataAccessLayer
             {
                 using (IDbCommand cmd = CreateCommand2(connection))
                 {
+                    if ((connection.State & ConnectionState.Open) == 0)
+                        connection.Open();
                     ExecuteByParameterValues(sql, connection, cmd, forceType, data);
                 }
             }
@@ -1745,7 +1747,7 @@ namespace Dradetix.DataAccessLayer
                 cmd.CommandText = sql.ToString();
                 for (int i = 0; i < map.Count; i++)
                 {
-                    if (map[i].DatabaseInfo.ReadOnly)
+                    if (map[i].DatabaseInfo.ReadOnly && !map[i].IsKeyField)
                         continue;
 
                     IDataParameter param;
@@ -2698,6 +2700,7 @@ namespace Dradetix.DataAccessLayer
                 Hashtable types = (Hashtable)mLookup[handler.EntityType];
                 if (types != null)
                     types.Remove(handler);
+                mQuickLookup[handler.EntityType] = null;
             }
 
             private ICustomStorageHandler[] FindHandlersForType(Type entityType)
@@ -2806,6 +2809,7 @@ namespace Dradetix.DataAccessLayer
                 private string mTableName;
                 private string mProcName;
                 private List<FieldInfo> mParameters;
+                private List<string> mColumnNames = new List<string>();
 
                 private PostProcessingInfo(string procName)
                 {
@@ -2835,6 +2839,12 @@ namespace Dradetix.DataAccessLayer
                 public string GetFieldParams(object target)
                 {
                     StringBuilder sb = new StringBuilder();
+                    // registered by table name: the columns are found on the first stored object's type
+                    if (mType == null)
+                    {
+                        mType = target.GetType();
+                        mColumnNames.ForEach(AddParameter);
+                    }
                     for (int i = 0; i < mParameters.Count; i++)
                     {
                         if (i != 0)
@@ -2859,6 +2869,11 @@ namespace Dradetix.DataAccessLayer
 
                 public void AddParameter(string columnName)
                 {
+                    if (mType == null)
+                    {
+                        mColumnNames.Add(columnName);
+                        return;
+                    }
                     foreach (FieldInfo field in mType.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
                     {
                         FieldMapAttribute attribute = Attribute.GetCustomAttribute(field, typeof(FieldMapAttribute)) as FieldMapAttribute;

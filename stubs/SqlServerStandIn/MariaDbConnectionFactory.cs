@@ -2,6 +2,7 @@
 // Connections come back closed; once opened they run with sql_mode MSSQL so that [name] quoting works.
 // The few T-SQL forms the DAL's SQL uses that MariaDB lacks are rewritten here, as a server would accept them.
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Text.RegularExpressions;
 using Dradetix.DataAccessLayer;
@@ -46,7 +47,58 @@ namespace SqlServerStandIn
             sql = Regex.Replace(sql, @"set\s+ansi_warnings\s+off\s*;\s*", "", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"(?<!;)\s+select\s+@@identity", "; select @@identity", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"^(\s*delete\s+)(?!from\b)", "$1from ", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"if\s+object_id\s*\(\s*'([^']+)'\s*\)\s+is\s+not\s+null\s+drop\s+table\s+\1\s*;", "drop table if exists $1;", RegexOptions.IgnoreCase);
             return sql;
+        }
+
+        static readonly Regex ProcCall = new Regex(@"^\s*(?:exec(?:ute)?\s+)?(?!(?:select|insert|update|delete|set|call|create|drop|alter|with|begin|show|use|if|truncate|replace|declare)\b)([\w.]+)(?:\s+(.*?))?\s*;?\s*$",
+            RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        static readonly Regex ProcArgument = new Regex(@"\G\s*(?:@(\w+)\s*=\s*)?('(?:[^']|'')*'|[^,']+?)\s*(?:,|$)", RegexOptions.Singleline);
+
+        /// <summary>
+        /// T-SQL calls a procedure as "exec name @p = value, ..." or, first in a batch, "name value, ...";
+        /// MariaDB takes "call name(value, ...)" in the procedure's own parameter order, read from information_schema.
+        /// Text that does not name a procedure of the connection's database passes as it is.
+        /// </summary>
+        public static string RewriteProcCall(string sql, MySqlConnection connection, MySqlTransaction transaction)
+        {
+            Match call = sql == null ? Match.Empty : ProcCall.Match(sql);
+            if (!call.Success || connection == null || connection.State != ConnectionState.Open)
+                return sql;
+            string[] name = call.Groups[1].Value.Split('.');
+            List<string> parameters = new List<string>();
+            using (MySqlCommand cmd = new MySqlCommand("select p.parameter_name from information_schema.routines r left join information_schema.parameters p " +
+                "on p.specific_schema = r.routine_schema and p.specific_name = r.routine_name and p.ordinal_position > 0 " +
+                "where r.routine_type = 'PROCEDURE' and r.routine_schema = coalesce(@schema, database()) and r.routine_name = @name order by p.ordinal_position", connection, transaction))
+            {
+                cmd.Parameters.AddWithValue("@schema", name.Length > 1 ? name[0] : null);
+                cmd.Parameters.AddWithValue("@name", name[name.Length - 1]);
+                using (MySqlDataReader reader = cmd.ExecuteReader())
+                {
+                    bool found = false;
+                    while (reader.Read())
+                    {
+                        found = true;
+                        if (!reader.IsDBNull(0))
+                            parameters.Add(reader.GetString(0));
+                    }
+                    if (!found)
+                        return sql;
+                }
+            }
+            List<string> positional = new List<string>();
+            Dictionary<string, string> named = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (Match argument in ProcArgument.Matches(call.Groups[2].Value))
+            {
+                if (argument.Groups[1].Success)
+                    named[argument.Groups[1].Value] = argument.Groups[2].Value;
+                else
+                    positional.Add(argument.Groups[2].Value);
+            }
+            foreach (string parameter in parameters)
+                if (named.TryGetValue(parameter, out string value))
+                    positional.Add(value);
+            return "call " + call.Groups[1].Value + "(" + string.Join(", ", positional) + ")";
         }
     }
 
@@ -99,7 +151,7 @@ namespace SqlServerStandIn
 
         internal MySqlCommand Prepared()
         {
-            mInner.CommandText = MariaDbConnectionFactory.Rewrite(mInner.CommandText);
+            mInner.CommandText = MariaDbConnectionFactory.RewriteProcCall(MariaDbConnectionFactory.Rewrite(mInner.CommandText), mInner.Connection, mInner.Transaction);
             return mInner;
         }
 
