@@ -27,6 +27,7 @@ namespace Dradetix.DataAccessLayer
 			r3.mNewItems = CombineArray(r1.mNewItems, r2.mNewItems);
 			r3.mDeletedItems = CombineArray(r1.mDeletedItems, r2.mDeletedItems);
 			r3.mModifiedItems = CombineArray(r1.mModifiedItems, r2.mModifiedItems);
+			r3.mUnmodifiedItem = CombineArray(r1.mUnmodifiedItem, r2.mUnmodifiedItem);
 			return r3;
 		}
 

@@ -238,6 +238,7 @@ namespace Dradetix.DataAccessLayer
                 mSource = value;
                 mView = new ObjectDataView();
                 mView.DataSource = (IBindingList)mSource;
+                SetList(mView);
             }
         }
 

@@ -26,7 +26,7 @@ namespace Dradetix.DataAccessLayer
 
 			public NameValueCollection ()
 			{
-				mDictionary = new Hashtable (CaseInsensitiveHashCodeProvider.Default, null);
+				mDictionary = new Hashtable (CaseInsensitiveHashCodeProvider.Default, CaseInsensitiveComparer.Default);
 			}
 
 			public INameValue this [int index]

@@ -110,7 +110,8 @@ namespace Dradetix.DataAccessLayer
 					newList.AddRange(item.Items);
 					newList.AddRange(existingitem.Items);
 					this.Remove (item.Name);
-					this.Add(item.Name, item.Type, new object[] {newList.ToArray(item.Type)});
+					if (newList[0] is ListChangedResults) this.Add(item.Name, item.Type, (ListChangedResults)existingitem.Items[0] + (ListChangedResults)item.Items[0]);
+					else this.Add(item.Name, item.Type, newList.ToArray());
 				}
 			}
 		}

@@ -68,7 +68,7 @@ namespace Dradetix.DataAccessLayer
         {
             string fullName = item.FullName;
             if (mReviewedObjects.ContainsKey(fullName)) return;
-            
+            mReviewedObjects.Add(fullName, null);
             UnravelType(item, prefix, predecessors, null);
         }
 
@@ -454,6 +454,7 @@ namespace Dradetix.DataAccessLayer
                  
                 mObjectToRow.Remove(InnerList[Count - 1]);
                 ListChanged(this, new ListChangedEventArgs(ListChangedType.ItemDeleted, Count - 1));
+                InnerList.RemoveAt(Count - 1);
             }
 
             mAddPending = true;

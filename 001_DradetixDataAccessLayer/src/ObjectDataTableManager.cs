@@ -158,6 +158,10 @@ namespace Dradetix.DataAccessLayer
 				for (int i= mTables.Count-1; i >= 0; i--)
 				{
 					ObjectDataTable dt= (ObjectDataTable) ((WeakReference) mTables[i]).Target;
+					if (dt == null)
+						mTables.RemoveAt(i);
+					else
+						dt.Remove(item);
 				}
 			}
 			finally

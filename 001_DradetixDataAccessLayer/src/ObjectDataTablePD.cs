@@ -49,6 +49,12 @@ namespace Dradetix.DataAccessLayer
 
         public override void SetValue(object component, object newValue)
         {
+            if (mPredecessors != null)
+            {
+                for (int i = 0; i < mPredecessors.Length; i++)
+                    component = mPredecessors[i].GetValue(component);
+            }
+
             if (mCustomProperty == null)
                 mDefaultDescriptor.SetValue(component, newValue);
             else

@@ -283,6 +283,7 @@ namespace Dradetix.DataAccessLayer
 						if (i >= 0 && i < InnerList.Count)
 							InnerList.RemoveAt(i);
 						mItems.Remove(obj);
+						ReduceLookupByOne(i);
 						DoListChange(new ListChangedEventArgs(ListChangedType.ItemDeleted, i));
 					}
 					else if (! mItems.Contains(obj) && (mFilter == null || mFilter.Compare(obj)))
@@ -391,7 +392,7 @@ namespace Dradetix.DataAccessLayer
 					mRemoveHandler(this, rae);
 				int idx= IndexOf(rae.Row);
 				if (idx != -1)
-					(this as IList).RemoveAt(idx);
+					mSource.Remove(InnerList[idx]);
 				iei.EditStateChanged -= new EditStateChangedHandler(OnObjectStateChange);
 				DoListChange(new ListChangedEventArgs(ListChangedType.Reset, 0));
 			}
