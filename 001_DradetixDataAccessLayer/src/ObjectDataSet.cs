@@ -110,8 +110,10 @@ namespace Dradetix.DataAccessLayer
 					newList.AddRange(item.Items);
 					newList.AddRange(existingitem.Items);
 					this.Remove (item.Name);
-					if (newList[0] is ListChangedResults) this.Add(item.Name, item.Type, (ListChangedResults)existingitem.Items[0] + (ListChangedResults)item.Items[0]);
-					else this.Add(item.Name, item.Type, newList.ToArray());
+					if (newList[0] is ListChangedResults)
+						this.Add(item.Name, item.Type, (ListChangedResults)existingitem.Items[0] + (ListChangedResults)item.Items[0]);
+					else
+						this.Add(item.Name, item.Type, newList.ToArray());
 				}
 			}
 		}
