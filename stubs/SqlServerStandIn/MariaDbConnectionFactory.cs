@@ -1,6 +1,7 @@
 // Stand-in for SQL Server: an IDBConnectionFactory of the DAL over MariaDB (MySqlConnector).
 // Connections come back closed; once opened they run with sql_mode MSSQL so that [name] quoting works.
 // The few T-SQL forms the DAL's SQL uses that MariaDB lacks are rewritten here, as a server would accept them.
+// Procedure calls ("exec name @p = value", or a bare "name value, ...") run as "call name(...)" in the procedure's parameter order.
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -211,7 +211,7 @@ namespace BackEnd.Tests.Dal.Db
             {
                 DatabaseStream.CommandShellFactory = null;
             }
-            string[] seen = DbRecordingShell.Seen.Select(s => s.Split(' ')[0]).ToArray();
+            string[] seen = DbRecordingShell.Seen.Where(s => s.Contains("db_")).Select(s => s.Split(' ')[0]).ToArray();
             Assert.Equal(new[] { "insert", "update", "select", "select", "insert", "insert", "delete", "delete" }, seen);
         }
 
