@@ -2,6 +2,8 @@
 # Installs and starts what the jobs need on a Debian machine (run as root). Safe to run twice.
 set -e
 PKGS="mariadb-server"
+# 002_BelroMex: embedded Python (Debian's libpython) with openpyxl for the Excel export
+PKGS="$PKGS python3 libpython3.11 python3-openpyxl"
 missing=""
 for p in $PKGS; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then

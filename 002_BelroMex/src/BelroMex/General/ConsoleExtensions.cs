@@ -10,6 +10,7 @@ namespace BelroMex.General
 
         public static void CreateConsole()
         {
+            AllocConsole();
         }
     }
 }

@@ -30,7 +30,7 @@ namespace BelroMex.Network
         public static DataTable GetCSV(this WebClient src, string url, bool includesHeader = true)
         {
             var text = src.DownloadString(url);
-            var xls = new CSVImporter();
+            var xls = new CSVImporter(includesHeader);
             using var sr = new StringReader(text);
 
             return xls.ConvertToDataTable(sr);
@@ -52,7 +52,7 @@ namespace BelroMex.Network
                 {
                     var str = "";
                     var msg = ex.Message + "\r\n";
-                    if (ex.Response!.ContentLength > 0)
+                    if (ex.Response?.ContentLength > 0)
                     {
                         var buffer = new byte[ex.Response.ContentLength];
                         ex.Response.GetResponseStream().Read(buffer, 0, buffer.Length);
@@ -93,7 +93,7 @@ namespace BelroMex.Network
                 }
             }
         }
-        public static ResponseJson RequestJson(this WebClient src, string url, JsonObject? payload)
+        public static ResponseJson RequestJson(this WebClient src, string url, JsonObject? payload = null)
         {
             return RequestJson(src, url, payload, 0, 0);
         }
@@ -124,14 +124,14 @@ namespace BelroMex.Network
                     }
                     else
                     {
-                        if (ex.Response!.ContentLength > 0)
+                        if (ex.Response?.ContentLength > 0)
                         {
                             var buffer = new byte[ex.Response.ContentLength];
                             ex.Response.GetResponseStream().Read(buffer, 0, buffer.Length);
                             str = Encoding.UTF8.GetString(buffer);
                             Console.WriteLine("*** RequestJson Error (add'l info): {0}", str);
                         }
-                        return new ResponseJson((int)ex.Status, ex.Status.ToString(), str, ex.Response.Headers, ex);
+                        return new ResponseJson(ex.GetHttpStatus(), ex.Status.ToString(), str, ex.Response?.Headers ?? EMPTY_HEADERS, ex);
                     }
                 } 
             }

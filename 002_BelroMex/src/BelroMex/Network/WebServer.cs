@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 
 namespace BelroMex.Network
 {
+    public delegate void ProcessRequest(HttpRequestArgs args);
     public class WebServer
     {
         private HttpListener? mListener;
@@ -83,9 +84,7 @@ namespace BelroMex.Network
             args.RegisteredHandler?.Invoke(args);
             this.Handler?.Invoke(args);
 
-            args.Context.Response.StatusCode = args.Status;
-            args.Context.Response.StatusDescription = args.StatusDescription;
-            args.Context.Response.ContentType = args.ResponseContentType;
+            args.SendHeaders();
             args.Context.Response.OutputStream.Close();
         }
         public void Shutdown()
@@ -151,7 +150,19 @@ namespace BelroMex.Network
         }
         public void Write(byte[] buffer)
         {
+            SendHeaders();
             this.Context.Response.OutputStream.Write(buffer, 0, buffer.Length);
+        }
+        private bool mHeadersSent = false;
+        // status and content type must reach the response before the first byte of the body
+        internal void SendHeaders()
+        {
+            if (this.mHeadersSent)
+                return;
+            this.mHeadersSent = true;
+            this.Context.Response.StatusCode = this.Status;
+            this.Context.Response.StatusDescription = this.StatusDescription;
+            this.Context.Response.ContentType = this.ResponseContentType;
         }
         public string Path { get; private set; }
         public string? GetQueryValue(string name)
