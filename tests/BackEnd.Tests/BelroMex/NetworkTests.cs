@@ -1,0 +1,156 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using BelroMex.Network;
+using Microsoft.AspNetCore.Http;
+using WPFExtensionLibrary.General;
+using Xunit;
+
+namespace BackEnd.Tests.BelroMex
+{
+    public class NetworkTests
+    {
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        [Fact]
+        public async Task KestrelHandlerReadsJsonAndWritesTheAnswer()
+        {
+            await using var app = await LocalHost.Start(async ctx =>
+            {
+                if (ctx.Request.Path == "/payload")
+                {
+                    var list = await ctx.GetJsonRequestPayload<JsonArray>();
+                    await ctx.Response.Body.WriteAsync("count " + list.Count);
+                }
+                else
+                {
+                    var body = await ctx.GetBodyAsJson();
+                    await ctx.Response.Body.WriteAsync("hello " + body["name"] + " ü");
+                }
+            });
+            using var http = new HttpClient();
+
+            var a = await http.PostAsync(app.Url("/payload"), new StringContent("[1,2,3]"));
+            var b = await http.PostAsync(app.Url("/body"), new StringContent("{\"name\":\"Ann\"}"));
+
+            Assert.Equal("count 3", await a.Content.ReadAsStringAsync());
+            Assert.Equal("hello Ann ü", Encoding.UTF8.GetString(await b.Content.ReadAsByteArrayAsync()));
+        }
+
+        static async Task<Microsoft.AspNetCore.Builder.WebApplication> Service()
+        {
+            var calls = new Dictionary<string, int>();
+            return await LocalHost.Start(async ctx =>
+            {
+                var path = ctx.Request.Path.Value;
+                lock (calls)
+                    calls[path] = calls.GetValueOrDefault(path) + 1;
+                if (path.StartsWith("/busy") && calls[path] == 1)
+                {
+                    ctx.Response.StatusCode = 429;
+                    await ctx.Response.WriteAsync("slow down");
+                }
+                else if (path == "/missing")
+                {
+                    ctx.Response.StatusCode = 404;
+                    ctx.Response.ContentLength = 25;
+                    await ctx.Response.WriteAsync("{\"error\":\"no such thing\"}");
+                }
+                else if (path == "/csv")
+                    await ctx.Response.WriteAsync("name,qty\r\n\"Smith, J\",2\r\n\"say \"\"hi\"\"\",3\r\n");
+                else if (path.StartsWith("/busy/lines"))
+                    await ctx.Response.WriteAsync("first\nsecond\n" + (await ctx.GetJsonRequestPayload<JsonObject>())["q"]);
+                else
+                {
+                    var body = await new System.IO.StreamReader(ctx.Request.Body).ReadToEndAsync();
+                    await ctx.Response.WriteAsync("{\"method\":\"" + ctx.Request.Method + "\",\"body\":" + (body == "" ? "null" : body) + "}");
+                }
+            });
+        }
+
+        [Fact]
+        public async Task RequestJsonGetsPostsRetriesAndReportsErrors()
+        {
+            await using var app = await Service();
+            using var client = new WebClient();
+
+            var get = client.RequestJson(app.Url("/json"));
+            var post = client.RequestJson(app.Url("/json"), new JsonObject { ["q"] = 1 });
+            var missing = client.RequestJson(app.Url("/missing"));
+            var busy = client.RequestJson(app.Url("/busy"), null, 2, 10);
+            var refused = client.RequestJson("http://127.0.0.1:" + FreePort() + "/");
+
+            Assert.Equal("GET", (string)get.JPayload["method"]);
+            Assert.Equal(200, get.StatusCode);
+            Assert.Equal("POST", (string)post.JPayload["method"]);
+            Assert.Equal(1, (int)post.JPayload["body"]["q"]);
+            Assert.Equal(404, missing.StatusCode);
+            Assert.Equal("no such thing", (string)missing.JPayload["error"]);
+            Assert.NotNull(missing.Error);
+            Assert.Equal(200, busy.StatusCode);
+            Assert.Equal(0, refused.StatusCode);
+            Assert.NotNull(refused.Error);
+        }
+
+        [Fact]
+        public async Task ChunkedDataAndCsv()
+        {
+            await using var app = await Service();
+            using var client = new WebClientEx();
+
+            var lines = client.ReadChunkedData(app.Url("/busy/lines"), new JsonObject { ["q"] = 1 }, 2, 10).ToArray();
+            var withHeader = client.GetCSV(app.Url("/csv"));
+            var noHeader = client.GetCSV(app.Url("/csv"), false);
+            var refused = Assert.Throws<System.Exception>(() => client.ReadChunkedData("http://127.0.0.1:" + FreePort() + "/", new JsonObject(), 0).ToArray());
+
+            Assert.Equal(new[] { "first", "second", "1" }, lines);
+            Assert.Equal(new[] { "name", "qty" }, withHeader.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(2, withHeader.Rows.Count);
+            Assert.Equal("Smith, J", withHeader.Rows[0]["name"]);
+            Assert.Equal("say \"hi\"", withHeader.Rows[1][0]);
+            Assert.Equal(3, noHeader.Rows.Count);
+            Assert.Equal("qty", noHeader.Rows[0][1]);
+            Assert.IsType<WebException>(refused.InnerException);
+        }
+
+        [Fact]
+        public async Task WebServerRunsPageAndCatchAllHandlers()
+        {
+            var server = new WebServer(FreePort());
+            server.RegisterPageHandler("/Hello", a => a.Write("hi " + a.GetQueryValue("who")));
+            server.Handler = a =>
+            {
+                if (a.RegisteredHandler != null)
+                    return;
+                a.Status = 404;
+                a.StatusDescription = "Not Found";
+                a.ResponseContentType = "text/plain";
+                a.Write("no page " + a.Path + " " + a.GetAllContentText());
+            };
+            using var http = new HttpClient();
+
+            var page = await http.GetAsync(server.Address + "hello?who=Bo");
+            var other = await http.PostAsync(server.Address + "Other", new StringContent("data"));
+            server.Shutdown();
+
+            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+            Assert.Equal("text/html", page.Content.Headers.ContentType.MediaType);
+            Assert.Equal("hi Bo", await page.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.NotFound, other.StatusCode);
+            Assert.Equal("text/plain", other.Content.Headers.ContentType.MediaType);
+            Assert.Equal("no page /other data", await other.Content.ReadAsStringAsync());
+        }
+    }
+}
