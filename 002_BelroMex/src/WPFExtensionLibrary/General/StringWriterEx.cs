@@ -16,7 +16,7 @@ namespace WPFExtensionLibrary.General
     }
     public override void WriteLine(string value)
     {
-      base.WriteLine(value);
+      base.Write(value + NewLine);
       mCache = null;
       OnChanged?.Invoke(value);
     }
