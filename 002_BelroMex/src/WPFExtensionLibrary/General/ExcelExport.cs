@@ -27,7 +27,6 @@ namespace WPFExtensionLibrary.General
     List<ExportEntry> mEntries = new List<ExportEntry>();
 
     static dynamic mScript = null;
-    static Py.GILState mGilState = null;
 
     public static byte[] ToExcel<T>(IEnumerable<T> source)
     {
@@ -69,8 +68,6 @@ namespace WPFExtensionLibrary.General
     {
       if (mScript == null)
       {
-        PythonUtilities.InitializePythonEnvironment();
-        mGilState = Py.GIL();
         var scope = Py.CreateScope();
 
         mScript = scope.Exec(
@@ -80,18 +77,21 @@ namespace WPFExtensionLibrary.General
 
     public static void ShutDown()
     {
-      if (mScript != null && mGilState != null)
+      if (mScript != null)
       {
         mScript = null;
-        mGilState.Dispose();
         PythonEngine.Shutdown();
       }
     }
 
     byte[] ToExcel(string csv, string[] formats)
     {
-      StartEnvironment();
-      return mScript.create_excel(csv, formats);
+      PythonUtilities.InitializePythonEnvironment();
+      using (Py.GIL())
+      {
+        StartEnvironment();
+        return mScript.create_excel(csv, formats);
+      }
     }
 
     public void Add(Type sourceType)
