@@ -4,6 +4,8 @@ set -e
 PKGS="mariadb-server"
 # 002_BelroMex: embedded Python (Debian's libpython) with openpyxl for the Excel export
 PKGS="$PKGS python3 libpython3.11 python3-openpyxl"
+# 003_LLMAccess: System.Drawing on Linux
+PKGS="$PKGS libgdiplus"
 missing=""
 for p in $PKGS; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then

@@ -14,6 +14,7 @@ using LLMAccess.API;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text.Json.Nodes;
 using WPFExtensionLibrary.General;
@@ -158,7 +159,7 @@ namespace LLMAccess
             string last = "";
             // One client is reused for every page request.
             WebClient wc = CreateWebClient();
-            JsonObject fileList = (JsonObject)JsonNode.Parse(wc.DownloadString(MethodToUrl("/v1/files")));
+            JsonObject fileList = (JsonObject)JsonNode.Parse(wc.DownloadString(MethodToUrl("v1/files")));
             JsonArray? items = fileList["data"] as JsonArray;
             // Pages are requested lazily as the caller enumerates; the loop ends when a page has
             // no data array or an empty one, so after the last full page one more request is made
@@ -173,7 +174,7 @@ namespace LLMAccess
                 }
                 // Example: if the first page ends with the file id f9, the next request is
                 // /v1/files?after_id=f9.
-                fileList = (JsonObject)JsonNode.Parse(wc.DownloadString(MethodToUrl("/v1/files?after_id=" + last)));
+                fileList = (JsonObject)JsonNode.Parse(wc.DownloadString(MethodToUrl("v1/files?after_id=" + last)));
                 items = fileList["data"] as JsonArray;
             }
         }
@@ -189,7 +190,7 @@ namespace LLMAccess
             // request is made.
             WebClient wc = CreateWebClient();
             ((WebClientEx)wc).OverrideMethod = "DELETE";
-            string result = wc.DownloadString(MethodToUrl("/v1/files/" + id));
+            string result = wc.DownloadString(MethodToUrl("v1/files/" + id));
         }
 
         /// <summary>
@@ -315,7 +316,7 @@ namespace LLMAccess
 
         protected override string GetBaseAPIUrl()
         {
-            return "https://api.anthropic.com/";
+            return ServiceUrl("https://api.anthropic.com/");
         }
 
         protected override void ReplaceResponseText(LLMEntry entry, string id, string newText)
@@ -323,15 +324,14 @@ namespace LLMAccess
             // The base replacement runs first; then the matching entry is found and every text
             // block in its content array is overwritten with the new text prefixed by AI summary.
             base.ReplaceResponseText(entry, id, newText);
-            JsonObject? jo = entry.Content as JsonObject;
-            // Object content is used directly without checking id; array content is searched for a
-            // tool_result block with that tool_use_id, and content that is neither makes the cast
-            // throw.
-            if (jo == null) jo = FindJsonObject((JsonArray)entry.Content, id);
-            if (jo != null)
+            JsonObject? jo = FindToolResult(entry, id);
+            // A string content is replaced as a whole.
+            if (jo != null && jo["content"] is JsonValue)
+                jo["content"] = "AI summary: " + newText;
+            else if (jo != null)
             {
-                // Requires the found object's content to be an array; only text blocks are
-                // rewritten, and other block types keep their values.
+                // Only text blocks of an array content are rewritten, and other block types keep
+                // their values.
                 foreach (JsonObject c in (JsonArray)jo["content"])
                 {
                     if ((string?)c["type"] == "text")
@@ -366,14 +366,21 @@ namespace LLMAccess
 
         protected override bool IsResponseEntry(LLMEntry entry, string id)
         {
-            // Any entry whose content is a single JSON object counts as a response whatever the
-            // id; only array content is searched for a matching tool_result.
-            JsonObject? jo = entry.Content as JsonObject;
-            if (jo == null)
+            return FindToolResult(entry, id) != null;
+        }
+
+        private JsonObject? FindToolResult(LLMEntry entry, string id)
+        {
+            // The tool_result blocks sit in the content arrays of the messages an entry holds: one
+            // message for object content, a list of messages for intrastep (array) content.
+            JsonObject? rslt = null;
+            JsonNode?[] messages = entry.Content is JsonArray ja ? ja.ToArray() : new JsonNode?[] { entry.Content };
+            foreach (JsonNode? msg in messages)
             {
-                jo = FindJsonObject((JsonArray)entry.Content, id);
+                if (rslt == null && msg is JsonObject mo && mo["content"] is JsonArray blocks)
+                    rslt = FindJsonObject(blocks, id);
             }
-            return jo != null;
+            return rslt;
         }
 
         private void AttachDocs(JsonObject msg)
@@ -464,6 +471,7 @@ namespace LLMAccess
             // A new response manager is created for every send, so none of its state carries over
             // from earlier messages.
             ClaudeResponseMgr rm = new ClaudeResponseMgr(this, Logger);
+            rm.RateRequest = RequestRateDetails.Create(mi.Message);
             return rm.SendMessage(mi);
         }
 

@@ -29,6 +29,11 @@ namespace LLMAccess
 
 
       /// <summary>
+      /// Receives the rate-limit headers of each reply to the prompt being sent.
+      /// </summary>
+      internal ClaudeRateRequest? RateRequest { get; set; }
+
+      /// <summary>
       /// The cast requires the chat object's CreateWebClient to return a WebClientEx, since chunked
       /// reading and RequestJson are called on it.
       /// </summary>
@@ -65,6 +70,9 @@ namespace LLMAccess
          // The reply is rebuilt as an assistant message. On error its content is the error text
          // and OnInternalError is raised. Otherwise it is a deep copy of the reply's "content"
          // array, because a node that already has a parent cannot be added to another.
+         if (resp?.ResponseHeaders != null)
+            RateRequest?.Add(resp.ResponseHeaders);
+
          JsonObject respPayload = new JsonObject();
          respPayload.Add("role", "assistant");
 

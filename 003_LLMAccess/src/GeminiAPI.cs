@@ -356,9 +356,9 @@ namespace LLMAccess
       protected override string GetBaseAPIUrl()
       {
          if (StreamResponse)
-            return $"https://generativelanguage.googleapis.com/v1beta/models/{Model}:streamGenerateContent?alt=sse";
+            return ServiceUrl($"https://generativelanguage.googleapis.com/v1beta/models/{Model}:streamGenerateContent?alt=sse");
          else
-            return $"https://generativelanguage.googleapis.com/v1beta/models/{Model}:generateContent";
+            return ServiceUrl($"https://generativelanguage.googleapis.com/v1beta/models/{Model}:generateContent");
       }
 
    }

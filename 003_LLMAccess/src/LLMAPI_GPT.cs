@@ -9,8 +9,6 @@
  * Subclasses only change model, tier, reasoning levels, base URL or payload shape.
  */
 using BelroMex.Network;
-using BelroMex.Print;
-using BelroMex.Utilities;
 using Microsoft.Extensions.Logging;
 using System.Collections.Generic;
 using System.Net;
@@ -140,7 +138,7 @@ namespace LLMAccess {
 
 
         protected override string GetBaseAPIUrl() {
-            return "https://api.openai.com/";
+            return ServiceUrl("https://api.openai.com/");
         }
 
         /// <summary>
@@ -261,7 +259,7 @@ namespace LLMAccess {
         /// format.
         /// </summary>
         protected override string GetBaseAPIUrl() {
-            return "http://localhost:11434/";
+            return ServiceUrl("http://localhost:11434/");
         }
         public override string GetCompletionPath() {
             return "v1/chat/completions";

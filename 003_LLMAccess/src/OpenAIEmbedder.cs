@@ -39,7 +39,7 @@ namespace LLMAccess
          WebClientEx client= new WebClientEx();
          client.Headers.Add(mHeaders);
 
-         ResponseJson resp = client.RequestJson("https://api.openai.com/v1/embeddings", payload);
+         ResponseJson resp = client.RequestJson(API.ChatAPIBase.ServiceUrl("https://api.openai.com/v1/embeddings"), payload);
 
          // Only the first embedding in "data" is read; a reply without it throws, which stops the
          // whole Embed call.

@@ -6,8 +6,6 @@
  * Return. Tool failures reach the model as data rather than being thrown.
  */
 using BelroMex.Network;
-using BelroMex.Print;
-using LLMAccess.Attach;
 using System;
 using System.Text.Encodings.Web;
 using System.Text.Json;

@@ -117,7 +117,7 @@ namespace LLMAccess
         }
 
 
-        public int Count { get { return mToolLookup.Count; } }  
+        public int Count { get { return mToolLookup.Count + mExternalToolLookup.Count; } }  
         public ToolMethodInfo? GetTool( string name ) 
         {
             ToolMethodInfo? result = null; 

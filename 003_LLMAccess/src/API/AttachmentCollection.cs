@@ -39,18 +39,7 @@ namespace LLMAccess.API
 
         public Attachment AddByEncodedUrl(string url)
         {
-            if (!url.StartsWith("data:"))
-                throw new ArgumentException("Invalid format for url, must start with data:");
-
-            int id = Interlocked.Increment(ref mUnamedCount);
-            var parts = url.Substring(5).Split(";");
-            var imgParts = parts[1].Split(",");
-
-            var ext1 = System.IO.Path.GetExtension(parts[1]).Substring(1);
-            var ext2 = System.IO.Path.GetExtension(parts[0]).Substring(1);
-
-            string name = $"img{id}.{ext1}";
-            var attach = new Attachment($"{name}.{ext2}",Convert.FromBase64String(imgParts[1]));
+            var attach = Attachment.FromUrl(url);
             base.Add(attach);
             return attach;
         }

@@ -9,7 +9,6 @@ using System.Web;
 
 using Microsoft.Extensions.Logging;
 
-using BelroMex.Files.Functions;
 using BelroMex.Network;
 using WPFExtensionLibrary.General;
 using static System.Net.Mime.MediaTypeNames;
@@ -57,7 +56,24 @@ namespace LLMAccess.API
             return CreateNewInstance();
         }
 
-        public void SetAPIKey(string key) => APIKeyChanged(key);
+        private string? mAPIKey = null;
+
+        public void SetAPIKey(string key)
+        {
+            mAPIKey = key;
+            APIKeyChanged(key);
+        }
+
+        /// <summary>
+        /// With LLMACCESS_SERVICE_URL set, puts that base in place of the scheme and host of an
+        /// outside URL, so every service call can be pointed at another server.
+        /// </summary>
+        public static string ServiceUrl(string url)
+        {
+            string? service = Environment.GetEnvironmentVariable("LLMACCESS_SERVICE_URL");
+            if (string.IsNullOrEmpty(service)) return url;
+            return service.TrimEnd('/') + new Uri(url).PathAndQuery;
+        }
 
         protected virtual ChatAPIBase CreateNewInstance()
         {
@@ -66,6 +82,8 @@ namespace LLMAccess.API
             instance.MaxTokens = MaxTokens;
             instance.Model = Model;
             instance.Logger = Logger;
+            instance.Headers = new NameValueCollection(Headers);
+            if (mAPIKey != null) instance.SetAPIKey(mAPIKey);
             return instance;
         }
 

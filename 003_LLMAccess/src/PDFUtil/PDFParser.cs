@@ -59,7 +59,7 @@ namespace LLMAccess.PDFUtil
             {
                 numPages = doc.ComputeStatistics(Microsoft.Office.Interop.Word.WdStatistic.wdStatisticPages, false);
 
-                doc.SaveAs(dir + "\\\\extract", WdSaveFormat.wdFormatFilteredHTML, missing,
+                doc.SaveAs(Path.Combine(dir, "extract"), WdSaveFormat.wdFormatFilteredHTML, missing,
                     missing, missing, missing, missing, missing, missing, missing, missing, missing,
                     missing, missing, missing, missing);
 
@@ -78,11 +78,11 @@ namespace LLMAccess.PDFUtil
                 System.GC.WaitForPendingFinalizers();
             }
 
-            Html = File.ReadAllText(dir + "\\extract.htm");
+            Html = File.ReadAllText(Path.Combine(dir, "extract.htm"));
 
-            if (System.IO.Directory.Exists(dir + "\\extract_files"))
+            if (System.IO.Directory.Exists(Path.Combine(dir, "extract_files")))
             {
-                foreach (string file in System.IO.Directory.GetFiles(dir + "\\extract_files"))
+                foreach (string file in System.IO.Directory.GetFiles(Path.Combine(dir, "extract_files")))
                 {
                     MemoryStream ms = new MemoryStream(System.IO.File.ReadAllBytes(file));
                     System.Drawing.Image removed = System.Drawing.Image.FromStream(ms);

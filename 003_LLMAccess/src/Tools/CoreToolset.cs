@@ -279,7 +279,7 @@ namespace LLMAccess.Tools
         {
             string scriptpy = Encoding.UTF8.GetString(Properties.Resources.SeleniumWebReader_py);
 
-            PythonEnv pe = new PythonEnv(@"d:\testnetpy", new string[] { "selenium", "webdriver-manager"});
+            PythonEnv pe = new PythonEnv(Path.Combine(Path.GetTempPath(), "testnetpy"), new string[] { "selenium", "webdriver-manager"});
 
             JsonObject? ret = null;
 
@@ -324,7 +324,7 @@ namespace LLMAccess.Tools
                                       
             string aiStudioKey = "YOUR_GOOGLE_API_KEY";
 
-            string url = $"https://www.googleapis.com/customsearch/v1?key={aiStudioKey}&cx=YOUR_SEARCH_ENGINE_ID&q={WebUtility.UrlEncode(searchText)}&start={startAt}";
+            string url = LLMAccess.API.ChatAPIBase.ServiceUrl($"https://www.googleapis.com/customsearch/v1?key={aiStudioKey}&cx=YOUR_SEARCH_ENGINE_ID&q={WebUtility.UrlEncode(searchText)}&start={startAt}");
             WPFExtensionLibrary.General.WebClientEx client = new WPFExtensionLibrary.General.WebClientEx();
 
             WPFExtensionLibrary.General.ExecuteResult results = client.Execute(w => w.DownloadString(url));
@@ -416,7 +416,7 @@ namespace LLMAccess.Tools
 
 
 
-            JsonObject jInput = JsonNode.Parse(ReadUrl("https://polymarket.com/markets?_q=" + keyWords)) as JsonObject;
+            JsonObject jInput = JsonNode.Parse(ReadUrl(LLMAccess.API.ChatAPIBase.ServiceUrl("https://polymarket.com/markets?_q=" + keyWords))) as JsonObject;
             string pageContent = (string?)jInput["content"] ?? "";
             string links = jInput["links"]?.ToString() ?? "";
 
@@ -453,7 +453,7 @@ Please return the data as a json array of object that have a 'url' property and 
             WebClient wc = new WebClient();
             foreach (string s in ids)
             {
-                BelroMex.Network.ResponseJson jUrl = wc.RequestJson("https://services.bingapis.com/contentservices-finance.csautosuggest/api/v1/Query?market=en-US&count=10&query=" + s);
+                BelroMex.Network.ResponseJson jUrl = wc.RequestJson(LLMAccess.API.ChatAPIBase.ServiceUrl("https://services.bingapis.com/contentservices-finance.csautosuggest/api/v1/Query?market=en-US&count=10&query=" + s));
                 System.Text.Json.Nodes.JsonObject jData = (JsonNode.Parse((string)jUrl.JPayload["data"]["stocks"][0]) as JsonObject)!;
 
                 ids2.Add((string)jData["SecId"]);
@@ -462,7 +462,7 @@ Please return the data as a json array of object that have a 'url' property and 
             string id2combined = string.Join(',', ids2.ToArray());
 
 
-            BelroMex.Network.ResponseJson msnQuoteResponse =  wc.RequestJson("https://assets.msn.com/service/Finance/Quotes?apikey=YOUR_MSN_API_KEY&activityId=34d9a601-8bf0-419a-ad7a-2b1f23fc3501&ocid=finance-utils-peregrine&cm=en-us&it=app&wrapodata=false&ids=" + id2combined);
+            BelroMex.Network.ResponseJson msnQuoteResponse =  wc.RequestJson(LLMAccess.API.ChatAPIBase.ServiceUrl("https://assets.msn.com/service/Finance/Quotes?apikey=YOUR_MSN_API_KEY&activityId=34d9a601-8bf0-419a-ad7a-2b1f23fc3501&ocid=finance-utils-peregrine&cm=en-us&it=app&wrapodata=false&ids=" + id2combined));
             return msnQuoteResponse.Payload;
         }
     }
