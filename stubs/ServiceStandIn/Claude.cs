@@ -31,38 +31,19 @@ static class Claude
             var (turn, max) = accepted.Value;
             var (input, created, read) = CacheCount(req!, cached);
             int? budget = ThinkingBudget(req!);
-            int outputGuess = 0;
-            bool over;
-            lock (rate)
-            {
-                var now = DateTime.UtcNow;
-                var window = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
-                if (window != rate.Window) { rate.Window = window; rate.Requests = rate.Input = rate.Output = 0; }
-                rate.Requests++;
-                rate.Input += input + created + read;
-                over = rate.Requests > RequestLimit || rate.Input > InputLimit || rate.Output > OutputLimit;
-                string reset = window.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
-                foreach (var (name, limit, used) in new[] { ("requests", RequestLimit, rate.Requests), ("input-tokens", InputLimit, rate.Input), ("output-tokens", OutputLimit, rate.Output) })
-                {
-                    ctx.Response.Headers["anthropic-ratelimit-" + name + "-limit"] = limit.ToString();
-                    ctx.Response.Headers["anthropic-ratelimit-" + name + "-remaining"] = Math.Max(0, limit - used).ToString();
-                    ctx.Response.Headers["anthropic-ratelimit-" + name + "-reset"] = reset;
-                }
-            }
-            ctx.Response.Headers["request-id"] = NewId("req_");
-            if (over) { ctx.Response.Headers["retry-after"] = (60 - DateTime.UtcNow.Second).ToString(); await Error(ctx, 429, "rate_limit_error", "This request would exceed the rate limit for your organization."); return; }
+            if (!RateHeaders(ctx, rate, input + created + read))
+            { await Error(ctx, 429, "rate_limit_error", "This request would exceed the rate limit for your organization."); return; }
 
-            var answer = Decide(turn, budget == null ? max : max - budget.Value);
+            var answer = Decide(turn, max - (budget ?? 0));
             var content = new JsonArray();
             if (budget != null) content.Add(new JsonObject { ["type"] = "thinking", ["thinking"] = answer.Thinking, ["signature"] = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(answer.Thinking))) });
             if (answer.Text != null) content.Add(new JsonObject { ["type"] = "text", ["text"] = answer.Text });
             if (answer.Tool != null) content.Add(new JsonObject { ["type"] = "tool_use", ["id"] = NewId("toolu_"), ["name"] = answer.Tool, ["input"] = answer.Args!.DeepClone() });
-            outputGuess = Words(answer) + (budget == null ? 0 : Words(answer.Thinking));
-            lock (rate) rate.Output += outputGuess;
-            string stop = answer.Tool != null ? "tool_use" : answer.Truncated ? "max_tokens" : "end_turn";
-            var usage = new JsonObject { ["input_tokens"] = input, ["cache_creation_input_tokens"] = created, ["cache_read_input_tokens"] = read, ["output_tokens"] = outputGuess };
-            var message = new JsonObject { ["id"] = NewId("msg_"), ["type"] = "message", ["role"] = "assistant", ["model"] = Str(req!["model"]),
-                ["content"] = content, ["stop_reason"] = stop, ["stop_sequence"] = null, ["usage"] = usage };
+            int output = Words(answer) + (budget == null ? 0 : Words(answer.Thinking));
+            lock (rate) rate.Output += output;
+            var message = new JsonObject { ["id"] = NewId("msg_"), ["type"] = "message", ["role"] = "assistant", ["model"] = Str(req!["model"]), ["content"] = content,
+                ["stop_reason"] = answer.Tool != null ? "tool_use" : answer.Truncated ? "max_tokens" : "end_turn", ["stop_sequence"] = null,
+                ["usage"] = new JsonObject { ["input_tokens"] = input, ["cache_creation_input_tokens"] = created, ["cache_read_input_tokens"] = read, ["output_tokens"] = output } };
             if (req!["stream"]?.GetValue<bool>() == true) await SendEvents(ctx, message);
             else await Send(ctx, 200, message);
         });
@@ -114,6 +95,29 @@ static class Claude
         });
     }
 
+    /// <summary>Counts the request in this minute's use and writes the anthropic-ratelimit-* headers (limit, remaining,
+    /// reset for requests, input and output tokens); false when a limit is passed.</summary>
+    static bool RateHeaders(HttpContext ctx, Rate rate, int input)
+    {
+        lock (rate)
+        {
+            var now = DateTime.UtcNow;
+            var window = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc);
+            if (window != rate.Window) { rate.Window = window; rate.Requests = rate.Input = rate.Output = 0; }
+            rate.Requests++;
+            rate.Input += input;
+            string reset = window.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+            foreach (var (name, limit, used) in new[] { ("requests", RequestLimit, rate.Requests), ("input-tokens", InputLimit, rate.Input), ("output-tokens", OutputLimit, rate.Output) })
+            {
+                ctx.Response.Headers[$"anthropic-ratelimit-{name}-limit"] = limit.ToString();
+                ctx.Response.Headers[$"anthropic-ratelimit-{name}-remaining"] = Math.Max(0, limit - used).ToString();
+                ctx.Response.Headers[$"anthropic-ratelimit-{name}-reset"] = reset;
+            }
+            ctx.Response.Headers["request-id"] = NewId("req_");
+            return rate.Requests <= RequestLimit && rate.Input <= InputLimit && rate.Output <= OutputLimit;
+        }
+    }
+
     static Task Error(HttpContext ctx, int status, string type, string message) =>
         Send(ctx, status, new JsonObject { ["type"] = "error", ["error"] = new JsonObject { ["type"] = type, ["message"] = message } });
 
@@ -137,14 +141,15 @@ static class Claude
     {
         string? error = null;
         if (!ctx.Request.Headers.ContainsKey("x-api-key")) { await Error(ctx, 401, "authentication_error", "x-api-key header is required"); return null; }
-        int max = Int(req?["max_tokens"]) ?? 0, budget = ThinkingBudget(req ?? new JsonObject()) ?? 1024;
+        int max = Int(req?["max_tokens"]) ?? 0;
+        int? budget = req == null ? null : ThinkingBudget(req);
         var msgs = req?["messages"] as JsonArray;
         if (req == null) error = "The request body is not valid JSON.";
         else if (Str(req["model"]) == null) error = "model: Field required";
         else if (!counting && max < 1) error = "max_tokens: Input should be greater than or equal to 1";
         else if (msgs == null || msgs.Count == 0) error = "messages: at least one message is required";
         else if (budget < 1024) error = "thinking.enabled.budget_tokens: Input should be greater than or equal to 1024";
-        else if (!counting && req["thinking"] != null && budget >= max) error = "`max_tokens` must be greater than `thinking.budget_tokens`";
+        else if (!counting && budget >= max) error = "`max_tokens` must be greater than `thinking.budget_tokens`";
         for (int i = 0; error == null && i < msgs!.Count; i++)
         {
             if (Str(msgs[i]?["role"]) is not ("user" or "assistant")) error = $"messages.{i}.role: Input should be 'user' or 'assistant'";

@@ -27,7 +27,7 @@ static class Model
         if (t.Results.Count > 0)
             return Finish($"Thinking about what {string.Join(", ", t.Results.Select(r => r.Name).Distinct())} returned.",
                 string.Join("\n", t.Results.Select(r => $"{r.Name} returned: {r.Result}")), maxWords);
-        var m = Regex.Match(t.UserText, @"\bcall\s+([\w.-]+)\s+(?=\{)");
+        var m = Regex.Match(t.UserText, @"\b(?i:call)\s+([\w.-]+)\s+(?=\{)");
         if (m.Success && t.Tools.Contains(m.Groups[1].Value) && FirstJson(t.UserText[(m.Index + m.Length)..]) is JsonObject args)
             return new Answer($"Thinking about calling {m.Groups[1].Value} with {args.ToJsonString(Relaxed)}.", null, m.Groups[1].Value, args);
         return Finish($"Thinking about what the user said: {t.UserText}", "You said: " + t.UserText + t.Notes, maxWords);

@@ -17,9 +17,9 @@ public static class StandInServer
         builder.WebHost.UseUrls(url);
         var app = builder.Build();
         Claude.Map(app);
-        //OpenAI.Map(app);
-        //Gemini.Map(app);
-        //Web.Map(app);
+        OpenAI.Map(app);
+        Gemini.Map(app);
+        Web.Map(app);
         app.Start();
         return app;
     }
