@@ -2,6 +2,8 @@
 # Installs and starts what the jobs need on a Debian machine (run as root). Safe to run twice.
 set -e
 PKGS="mariadb-server"
+# ReadURL: Selenium with headless chromium
+PKGS="$PKGS python3-selenium chromium chromium-driver"
 missing=""
 for p in $PKGS; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then
