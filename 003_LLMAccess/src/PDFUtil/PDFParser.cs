@@ -59,7 +59,7 @@ namespace LLMAccess.PDFUtil
             {
                 numPages = doc.ComputeStatistics(Microsoft.Office.Interop.Word.WdStatistic.wdStatisticPages, false);
 
-                doc.SaveAs(dir + "\\\\extract", WdSaveFormat.wdFormatFilteredHTML, missing,
+                doc.SaveAs(System.IO.Path.Combine(dir, "extract"), WdSaveFormat.wdFormatFilteredHTML, missing,
                     missing, missing, missing, missing, missing, missing, missing, missing, missing,
                     missing, missing, missing, missing);
 
@@ -70,19 +70,22 @@ namespace LLMAccess.PDFUtil
                 doc.Close(WdSaveOptions.wdDoNotSaveChanges, missing, missing);
                 app.Quit(WdSaveOptions.wdDoNotSaveChanges, missing, missing);
 
-                Marshal.ReleaseComObject(doc);
-                Marshal.ReleaseComObject(app);
+                if (Marshal.IsComObject(app))
+                {
+                    Marshal.ReleaseComObject(doc);
+                    Marshal.ReleaseComObject(app);
+                }
                 doc = null;
                 app = null;
                 System.GC.Collect();
                 System.GC.WaitForPendingFinalizers();
             }
 
-            Html = File.ReadAllText(dir + "\\extract.htm");
+            Html = File.ReadAllText(System.IO.Path.Combine(dir, "extract.htm"));
 
-            if (System.IO.Directory.Exists(dir + "\\extract_files"))
+            if (System.IO.Directory.Exists(System.IO.Path.Combine(dir, "extract_files")))
             {
-                foreach (string file in System.IO.Directory.GetFiles(dir + "\\extract_files"))
+                foreach (string file in System.IO.Directory.GetFiles(System.IO.Path.Combine(dir, "extract_files")))
                 {
                     MemoryStream ms = new MemoryStream(System.IO.File.ReadAllBytes(file));
                     System.Drawing.Image removed = System.Drawing.Image.FromStream(ms);

@@ -96,12 +96,12 @@ namespace LLMAccess.Tools
             return ret.ToString();
         }
 
-        [LLMToolMethod("ExecJavaScript", "This tool allows you to execute any JavaScript fucntion you'd like in a sandboxed environment.  The return value may or may not be applicable based on the JavaScript you supply.  If you submit the string \"'hello ' + 'world'\", you'll get back a result of 'hello world'.  Note this environment adds the static class streamer.  streamer has 2 methods ReadBytes(fileName) and WriteBytes(fileName, byteArray)")]
+        [LLMToolMethod("ExecJavaScript", "This tool allows you to execute any JavaScript fucntion you'd like in a sandboxed environment.  The return value may or may not be applicable based on the JavaScript you supply.  If you submit the string \"'hello ' + 'world'\", you'll get back a result of 'hello world'.  Note this environment adds the static class Streamer.  Streamer has 2 methods ReadBytes(fileName) and WriteBytes(fileName, byteArray)")]
         public static string? ExecuteJavaScript ([LLMToolMethodParameter("This is the javascript you want to have execute")] string script)
         {
             string consoleOut = "";
 
-            string ret = CodeGen.EvalJS<string>(script, out consoleOut, mJScriptOutput);
+            string ret = CodeGen.EvalJS<object>(script, out consoleOut, mJScriptOutput)?.ToString();
             if (String.IsNullOrEmpty(consoleOut) == false)
             {
                 ret = ret + $"```JavaScript Console Output\r\n\r\n{consoleOut}\r\n```";
@@ -279,7 +279,7 @@ namespace LLMAccess.Tools
         {
             string scriptpy = Encoding.UTF8.GetString(Properties.Resources.SeleniumWebReader_py);
 
-            PythonEnv pe = new PythonEnv(@"d:\testnetpy", new string[] { "selenium", "webdriver-manager"});
+            PythonEnv pe = new PythonEnv(Path.Combine(Path.GetTempPath(), "testnetpy"), new string[] { "selenium", "webdriver-manager"});
 
             JsonObject? ret = null;
 
@@ -287,6 +287,8 @@ namespace LLMAccess.Tools
 
             Task.Run(() =>
                 {
+                    try
+                    {
                     pe.Execute(scriptpy, (dynamic d) =>
                     {
                         try
@@ -303,6 +305,13 @@ namespace LLMAccess.Tools
                         }
 
                     });
+                    }
+                    catch (Exception ex)
+                    {
+                        ret = new JsonObject();
+                        ret.Add("error", ex.ToString());
+                        mre.Set();
+                    }
 
                 }
             );
