@@ -2,6 +2,10 @@
 # Installs and starts what the jobs need on a Debian machine (run as root). Safe to run twice.
 set -e
 PKGS="mariadb-server"
+# 002_BelroMex: embedded Python (Debian's libpython) with openpyxl for the Excel export
+PKGS="$PKGS python3 libpython3.11 python3-openpyxl"
+# 003_LLMAccess: System.Drawing on Linux
+PKGS="$PKGS libgdiplus"
 # ReadURL: Selenium with headless chromium
 PKGS="$PKGS python3-selenium chromium chromium-driver"
 missing=""
