@@ -51,11 +51,14 @@ def __run_code(code, scope):
                 {
                     string module = prerequisite.Replace('-', '_').ToLower();
                     importlib.invalidate_caches();
-                    if (util.find_spec(module) == null)
+                    // a failed install (no package registry) is tried once per process, not on every call
+                    if (util.find_spec(module) == null && mTriedInstalls.Add(SitePackages + "|" + prerequisite))
                         Install(prerequisite);
                 }
             }
         }
+
+        private static readonly System.Collections.Generic.HashSet<string> mTriedInstalls = new System.Collections.Generic.HashSet<string>();
 
         public string EnvDir { get; private set; }
         public string SitePackages { get; private set; }
