@@ -27,7 +27,6 @@ namespace WPFExtensionLibrary.General
     List<ExportEntry> mEntries = new List<ExportEntry>();
 
     static dynamic mScript = null;
-    static Py.GILState mGilState = null;
 
     public static byte[] ToExcel<T>(IEnumerable<T> source)
     {
@@ -70,7 +69,7 @@ namespace WPFExtensionLibrary.General
       if (mScript == null)
       {
         PythonUtilities.InitializePythonEnvironment();
-        mGilState = Py.GIL();
+        using var gil = Py.GIL();
         var scope = Py.CreateScope();
 
         mScript = scope.Exec(
@@ -80,10 +79,9 @@ namespace WPFExtensionLibrary.General
 
     public static void ShutDown()
     {
-      if (mScript != null && mGilState != null)
+      if (mScript != null)
       {
         mScript = null;
-        mGilState.Dispose();
         PythonEngine.Shutdown();
       }
     }
@@ -91,7 +89,9 @@ namespace WPFExtensionLibrary.General
     byte[] ToExcel(string csv, string[] formats)
     {
       StartEnvironment();
-      return mScript.create_excel(csv, formats);
+      // the GIL only while Python runs: kept for good, it stopped Python on every other thread
+      using (Py.GIL())
+        return mScript.create_excel(csv, formats);
     }
 
     public void Add(Type sourceType)
