@@ -6,6 +6,8 @@ PKGS="mariadb-server"
 PKGS="$PKGS python3 libpython3.11 python3-openpyxl"
 # 003_LLMAccess: System.Drawing on Linux
 PKGS="$PKGS libgdiplus"
+# ReadURL: Selenium with headless chromium
+PKGS="$PKGS python3-selenium chromium chromium-driver"
 missing=""
 for p in $PKGS; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then

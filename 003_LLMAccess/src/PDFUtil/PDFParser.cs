@@ -70,8 +70,11 @@ namespace LLMAccess.PDFUtil
                 doc.Close(WdSaveOptions.wdDoNotSaveChanges, missing, missing);
                 app.Quit(WdSaveOptions.wdDoNotSaveChanges, missing, missing);
 
-                Marshal.ReleaseComObject(doc);
-                Marshal.ReleaseComObject(app);
+                if (Marshal.IsComObject(app))
+                {
+                    Marshal.ReleaseComObject(doc);
+                    Marshal.ReleaseComObject(app);
+                }
                 doc = null;
                 app = null;
                 System.GC.Collect();
