@@ -108,7 +108,7 @@ namespace LLMAccess {
             foreach (JsonObject tool in orignalTools)
                 newTools.Add(FromOrignalTool(tool));
 
-            ret.Add("tools", newTools);
+            if (Tools.Count > 0) ret.Add("tools", newTools);
             ret.Add("service_tier", UseFlexTier ? "flex" : "default");
 
             // DisableAllReasoning wins over EnableThinking and forces "none". Otherwise
@@ -209,7 +209,7 @@ namespace LLMAccess {
 
                     ret.Text = "Using function " + ret.FunctionName + " ";
                     for (int i = 0; i < ret.FunctionArgs.Count; i++) {
-                        ret.Text += ret.FunctionArgs[i].GetPropertyName() + "=" + ret.FunctionArgs[i].AsValue().ToString() + ",  ";
+                        ret.Text += ret.FunctionArgs[i].GetPropertyName() + "=" + ret.FunctionArgs[i].ToString() + ",  ";
                     }
                     // Drops the trailing ",  " separator: args a=1 and b=2 give "Using function f
                     // a=1,  b=2".

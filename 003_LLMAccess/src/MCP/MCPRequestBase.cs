@@ -29,7 +29,7 @@ namespace LLMAccess.MCP
             json.Add("jsonrpc",ProtocolVersion);
             json.Add("id", GetId());
             json.Add("method", Method);
-            json.Add("params", Parameters);
+            json.Add("params", Parameters == "" ? new JsonObject() : JsonNode.Parse(Parameters));
 
             AdjustPayload(json);
 
