@@ -273,13 +273,13 @@ namespace LLMAccess {
             if (messages is null) {
                 messages = new JsonArray();
             }
-            // Array-form content is flattened to the first element's ToString() text and any
+            // Array-form content is flattened to the text of its first element (the message text) and any
             // further elements are dropped; string content is left as it is.
             foreach (JsonObject content in messages) {
                 JsonArray? o = content?["content"] as JsonArray;
                 if (o is not null) {
                     content.Remove("content");
-                    content.Add("content", o[0].ToString());
+                    content.Add("content", o[0]["text"]!.ToString());
                 }
             }
 

@@ -93,6 +93,7 @@ namespace BackEnd.Tests.LLMAccess
             Assert.Equal(128000, (int)next["options"]["num_ctx"]);
             Assert.Equal("gpt-oss:20b", (string)next["model"]);
             Assert.True(next["messages"].AsArray().All(m => m["content"] is JsonValue));
+            Assert.Equal("local", (string)next["messages"][0]["content"]);
         }
     }
 }
