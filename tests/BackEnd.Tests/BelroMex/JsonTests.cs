@@ -58,6 +58,10 @@ namespace BackEnd.Tests.BelroMex
             Assert.Equal(Enumerable.Range(0, 400), read.Select(o => (int)o["i"]));
             Assert.Equal("{not} \"a\" brace xxx", (string)read[3]["s"]);
             Assert.Equal(2, (int)read[399]["o"]["n"][1]);
+
+            // an escaped quote whose backslash ends the first buffer
+            var edge = "{\"s\":\"" + new string('x', 10233) + "\\\"q\"}";
+            Assert.EndsWith("x\"q", (string)JsonlStreamReader.Default.JsonlRead(new StringReader(edge)).Single()["s"]);
         }
     }
 }

@@ -37,12 +37,20 @@ namespace BelroMex.Json
             var cnt = 0;
             var isQuoteMode = false;
             var sb = new StringBuilder();
+            var escaped = false;
             foreach (var buffer in this.ReadBuffer(stream,1024 * 10))
             {
                 for (var idx = 0; idx < buffer.Length; idx++)
                 {
                     var ch = buffer[idx];
-                    if(ch=='\\' )
+                    if (escaped)
+                    {
+                        // the escaped character of a backslash that ended the previous buffer
+                        escaped = false;
+                        if (cnt > 0)
+                            sb.Append(ch);
+                    }
+                    else if(ch=='\\' )
                     {
                         if (cnt > 0)
                         {
@@ -50,6 +58,7 @@ namespace BelroMex.Json
                             if (idx + 1 < buffer.Length)
                                 sb.Append(buffer[idx + 1]);
                         }
+                        escaped = idx + 1 >= buffer.Length;
                         idx++;
                     }
                     else if (ch == '"')
