@@ -47,7 +47,7 @@ namespace LLMAccess
     }
 
     /// <summary>
-    /// Raised before a tool runs; a handler can mark it handled.
+    /// Raised before a tool runs, with the tool and its arguments.
     /// </summary>
     public class ToolMethodInfoEvokeEvent
     {
@@ -59,7 +59,6 @@ namespace LLMAccess
 
         public ToolMethodInfo Tool { get; private set; }
         public JsonObject Arguments { get; private set; }
-        public bool Handled { get; set; } = false;
     }
 
     public class ToolMethodInfo
