@@ -972,6 +972,8 @@ namespace Dradetix.DataAccessLayer
                             sp.TypeName = param.TypeName;
                             command.Parameters.Add(sp);
                         }
+                        if ((connection.State & ConnectionState.Open) == 0)
+                            connection.Open();
                         command.ExecuteNonQuery();
                     }
                 }
@@ -2874,7 +2876,8 @@ namespace Dradetix.DataAccessLayer
                         mColumnNames.Add(columnName);
                         return;
                     }
-                    foreach (FieldInfo field in mType.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
+                    for (Type type = mType; type != null; type = type.BaseType)
+                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
                     {
                         FieldMapAttribute attribute = Attribute.GetCustomAttribute(field, typeof(FieldMapAttribute)) as FieldMapAttribute;
                         if (attribute != null)
@@ -2882,7 +2885,7 @@ namespace Dradetix.DataAccessLayer
                             if (attribute.FieldName == columnName)
                             {
                                 mParameters.Add(field);
-                                break;
+                                return;
                             }
                         }
                     }

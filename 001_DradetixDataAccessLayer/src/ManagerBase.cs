@@ -85,7 +85,8 @@ namespace Dradetix.DataAccessLayer
         /// </summary>
         protected ManagerBase()
         {
-
+            mAddHandler = new RowActionEventHandler(InternalAdd);
+            mRemoveHandler = new RowActionEventHandler(InternalRemove);
         }
 
         /// <summary>
@@ -235,9 +236,13 @@ namespace Dradetix.DataAccessLayer
             }
             set
             {
+                IFilterExpression expression = mView == null ? null : mView.Filter;
                 mSource = value;
                 mView = new ObjectDataView();
                 mView.DataSource = (IBindingList)mSource;
+                Expression = expression;
+                CanAdd = mCanAdd;
+                CanRemove = mCanRemove;
                 SetList(mView);
             }
         }

@@ -238,9 +238,9 @@ namespace Dradetix.DataAccessLayer
 		public void Add (string name, Type type, params object [] data)
 		{
 			ObjectDataItem item = new ObjectDataItem (name, type, data);
-			InnerList.Add (item);
 			mNameLookup.Add (name.ToLower(), item);
 			mTypeLookup.Add (type, item);
+			InnerList.Add (item);
 		}
 		
 		/// <summary>

@@ -453,7 +453,7 @@ namespace Dradetix.DataAccessLayer
                 // grids
                  
                 mObjectToRow.Remove(InnerList[Count - 1]);
-                ListChanged(this, new ListChangedEventArgs(ListChangedType.ItemDeleted, Count - 1));
+                if (ListChanged != null) ListChanged(this, new ListChangedEventArgs(ListChangedType.ItemDeleted, Count - 1));
                 InnerList.RemoveAt(Count - 1);
             }
 

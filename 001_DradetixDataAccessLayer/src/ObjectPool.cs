@@ -74,7 +74,7 @@ namespace Dradetix.DataAccessLayer
             Merge(deletedToReAdd, true);
 
             for (int i = 0; i < results.NewItems.Length; i++) Remove(results.NewItems[i]);
-            for (int i = 0; i < results.DeletedItems.Length; i++) Add(results.DeletedItems[i]);
+            for (int i = 0; i < results.DeletedItems.Length; i++) Add(((IChangeLogable)results.DeletedItems[i]).Clone());
         }
         public void RemoveDeletedChanges(IChangeLogable row)
         {

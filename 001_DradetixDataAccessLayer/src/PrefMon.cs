@@ -52,9 +52,9 @@ namespace Dradetix.DataAccessLayer
 			public IPerfCounter Stop()
 			{
 				long time = DateTime.Now.Ticks - mStartTicks;
-				mLast = time;
 				if( mStartTicks != 0 )
 				{
+					mLast = time;
 					mTotalTicks += time;
 					mCount++;
 					mStartTicks = 0;

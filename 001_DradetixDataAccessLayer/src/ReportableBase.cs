@@ -315,7 +315,7 @@ namespace Dradetix.DataAccessLayer
 				}
 			}
 
-			return names;
+			return Array.FindAll (names, name => name != null);
 		}
 
 		/// <summary>

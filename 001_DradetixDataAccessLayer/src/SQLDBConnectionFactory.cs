@@ -26,6 +26,7 @@ namespace Dradetix.DataAccessLayer
 		public IDataAdapter CreateAdapter(
 			IDbCommand command)
 		{
+			while (command is IDbCommandShellUnderlier) command = ((IDbCommandShellUnderlier) command).GetUnderlyingCommand();
 			SqlDataAdapter adapter = new SqlDataAdapter ((SqlCommand) command);
 			// It will auto update everything that hits it.
 			SqlCommandBuilder builder = new SqlCommandBuilder(adapter);

@@ -213,6 +213,11 @@ namespace BackEnd.Tests.Dal.Db
             }
             string[] seen = DbRecordingShell.Seen.Where(s => s.Contains("db_")).Select(s => s.Split(' ')[0]).ToArray();
             Assert.Equal(new[] { "insert", "update", "select", "select", "insert", "insert", "delete", "delete" }, seen);
+
+            // CommitDataSet hands a shell to the SQL Server factory's adapter too
+            var command = new SqlCommand("select 1");
+            var adapter = (SqlDataAdapter)new SqlDBConnectionFactory("Server=none").CreateAdapter(new DbRecordingShell(command));
+            Assert.Same(command, adapter.SelectCommand);
         }
 
         [Fact]
@@ -224,9 +229,10 @@ namespace BackEnd.Tests.Dal.Db
             Exception refused = Assert.Throws<Exception>(() => MariaDb.Stream().CallProc("db_items_in", parameters));
             Assert.Equal("Table variable execution only supported on SQL Server", refused.Message);
 
-            // A closed SQL Server connection: the call is built (table-valued parameter included) and sent, which needs an open connection.
-            DatabaseStream sqlServer = new DatabaseStream(new SqlDBConnectionFactory("Server=127.0.0.1;Database=none;User ID=x;Password=x;Encrypt=false"));
-            Assert.Throws<InvalidOperationException>(() => sqlServer.CallProc("db_items_in", parameters));
+            // A SQL Server factory that does not open its connections: the call is built (table-valued parameter included),
+            // opens the connection and gets as far as the server, here a closed local port.
+            DatabaseStream sqlServer = new DatabaseStream(new SqlDBConnectionFactory("Server=127.0.0.1,1;Database=none;User ID=x;Password=x;Encrypt=false;Connect Timeout=2;Connect Retry Count=0"));
+            Assert.Throws<SqlException>(() => sqlServer.CallProc("db_items_in", parameters));
         }
     }
 }

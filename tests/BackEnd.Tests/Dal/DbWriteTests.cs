@@ -6,8 +6,16 @@ using Xunit;
 
 namespace BackEnd.Tests.Dal.Db
 {
+    [TableMap("db_animal")]
+    public class DbPet
+    {
+        [Key(true), FieldMap("id", ReadOnly = true)] public int mId;
+        [FieldMap("name")] private string mName; // private to the class whose table it is
+        public string Name { set { mName = value; } }
+    }
+
     [TableMap("db_cat")]
-    public class DbCat : DbAnimal
+    public class DbCat : DbPet
     {
         [Key(true), FieldMap("id", ReadOnly = true)] public int mCatId;
         [FieldMap("lives")] public int mLives;
@@ -104,7 +112,7 @@ namespace BackEnd.Tests.Dal.Db
                 DatabaseStream.PostInsertCommands.Add(typeof(DbCat), "db_note_insert").AddParameter("lives");
                 DatabaseStream.PostInsertCommands.Add("db_animal", "exec db_note_insert").AddParameter("name");
 
-                MariaDb.Stream().InsertWithBaseClass(new DbCat { mName = "Tom", mLives = 9 });
+                MariaDb.Stream().InsertWithBaseClass(new DbCat { Name = "Tom", mLives = 9 });
                 Assert.Equal("9,Tom", string.Join(",", MariaDb.Stream().ExecuteScalar("select group_concat(v order by v) from db_note")));
             }
             finally

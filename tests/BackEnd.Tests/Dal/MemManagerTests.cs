@@ -59,6 +59,11 @@ namespace BackEnd.Tests.Dal
             Assert.Equal(2, late.Count);
             t.Add(new MemRow(8, "Hal", 80));
             Assert.Equal("Hal", ((MemRow)((IList)late)[2]).Name);
+            ((IList)late).Remove(cid); // a manager given its Source later calls InternalRemove too
+            Assert.Equal(new object[] { cid }, late.Removed.ToArray());
+            var filtered = new MemManager(t, new FilterExpression("Age", FilterOperator.GreaterThan, 50));
+            filtered.Source = t; // and keeps its filter
+            Assert.Equal(new[] { "Gus", "Hal" }, MemRow.Names(filtered));
         }
 
         [Fact]
@@ -96,6 +101,7 @@ namespace BackEnd.Tests.Dal
             Assert.False(r.HasErrors(ErrorSeverity.Low));
             Assert.Equal(new[] { "too old" }, r.GetErrors(ErrorSeverity.Medium));
             Assert.Equal(new[] { "bad name" }, r.GetErrors(ErrorSeverity.High));
+            Assert.Equal(new[] { "Name" }, r.GetErrorColumns(ErrorSeverity.High));
             ((IValidatable)r).Clear();
             Assert.False(r.HasErrros);
 

@@ -40,6 +40,9 @@ namespace BackEnd.Tests.Dal
             Assert.Equal(new[] { "Ann", "Bob", "Cid" }, MemRow.Names(pool).OrderBy(s => s));
             Assert.Equal(20, ((MemRow)pool.Find("Name", "Ann")).Age);
             Assert.False(pool.GetChanges().HasChanges);
+            ((MemRow)pool.Find("Name", "Bob")).Age = 21; // the re-added row is live, not the snapshot
+            Assert.Equal(new[] { "Age" }, pool.GetChangedFields((MemRow)pool.Find("Name", "Bob")));
+            pool.UndoChanges();
 
             ann = (MemRow)pool.Find("Name", "Ann");
             ann.Name = "Anna";
@@ -116,6 +119,8 @@ namespace BackEnd.Tests.Dal
             Assert.Equal(1, ds1.GetChangedItems(typeof(MemRow)).NewItems.Length); // the operands stay as they were
             Assert.Same(sum.GetChangedItems(typeof(MemRow)), sum.GetChangeInformation()[typeof(MemRow)]);
             Assert.Equal(4, (ds1 + ds1)["homes"].Items.Length);
+            Assert.Throws<System.ArgumentException>(() => ds1.Add("ROWS", typeof(string), "x")); // a refused name leaves no item behind
+            Assert.Equal(2, ds1.Count);
         }
     }
 }

@@ -110,6 +110,10 @@ namespace BackEnd.Tests.Dal
             Assert.Equal(-1, t.IndexOf(first));
             Assert.Same(second, t.Row(3));
             Assert.Equal(new[] { "Ann", "Bob", "Cid", "New" }, MemRow.Names(v));
+            var bare = new ObjectDataTable(false, (s, e) => e.Row = new MemRow(n++, "New", 1), null);
+            bare.AddNew();
+            bare.AddNew(); // with no listener bound
+            Assert.Single(bare);
         }
 
         [Fact]

@@ -143,6 +143,7 @@ namespace BackEnd.Tests.Dal
             using (mon["Load"].CreateHook()) { }
             mon["load"].Stop(); // not started: not counted
             Assert.Equal(1, mon["LOAD"].Count);
+            Assert.True(mon["LOAD"].Last < System.TimeSpan.FromSeconds(1)); // and the last timing stays the hook's
             Assert.Single(mon.GetAllCounters());
 
             Assert.Equal(new[] { 3.0, -2.0, 0.13 }, new[] { MathFunctions.Round(2.5), MathFunctions.Round(-2.5), MathFunctions.Round(0.125, 2) });
