@@ -11,6 +11,13 @@ namespace BackEnd.Tests.BelroMex
     {
         public class Pt { public int X { get; set; } public string Name { get; set; } }
 
+        // a reader that hands back what has arrived, as one over a network or pipe stream does
+        class ShortReads : StringReader
+        {
+            public ShortReads(string s) : base(s) { }
+            public override int Read(char[] buffer, int index, int count) => base.Read(buffer, index, System.Math.Min(count, 700));
+        }
+
         [Fact]
         public void JsonExtensionConvertsBothWays()
         {
@@ -58,6 +65,7 @@ namespace BackEnd.Tests.BelroMex
             Assert.Equal(Enumerable.Range(0, 400), read.Select(o => (int)o["i"]));
             Assert.Equal("{not} \"a\" brace xxx", (string)read[3]["s"]);
             Assert.Equal(2, (int)read[399]["o"]["n"][1]);
+            Assert.Equal(400, JsonlStreamReader.Default.JsonlRead(new ShortReads(text.ToString())).Count());
 
             // an escaped quote whose backslash ends the first buffer
             var edge = "{\"s\":\"" + new string('x', 10233) + "\\\"q\"}";

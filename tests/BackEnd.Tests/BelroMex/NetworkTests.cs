@@ -151,6 +151,15 @@ namespace BackEnd.Tests.BelroMex
             Assert.Equal(HttpStatusCode.NotFound, other.StatusCode);
             Assert.Equal("text/plain", other.Content.Headers.ContentType.MediaType);
             Assert.Equal("no page /other data", await other.Content.ReadAsStringAsync());
+
+            for (int i = 0; i < 60; i++) // Shutdown returns whatever the listening thread is doing
+            {
+                var used = new WebServer(FreePort()) { Handler = a => a.Write("x") };
+                for (int r = 0; r < 2; r++)
+                    await http.GetStringAsync(used.Address);
+                Task done = Task.Run(used.Shutdown);
+                Assert.Same(done, await Task.WhenAny(done, Task.Delay(10000)));
+            }
         }
     }
 }

@@ -14,12 +14,13 @@ namespace BelroMex.Json
             while (true)
             {
                 int len = sr.Read(buffer, 0, buffer.Length);
+                if (len == 0)
+                    yield break;
                 if (len < size)
                 {
                     var temp = new char[len];
                     Array.Copy(buffer, temp, len);
                     yield return temp;
-                    yield break;
                 }
                 else yield return buffer;
             }

@@ -89,8 +89,8 @@ namespace BelroMex.Network
         }
         public void Shutdown()
         {
-            this.mListener!.Stop();
             this.IsRunning = false;
+            this.mListener!.Stop();
             this.mThreadRequestHandler!.Join();
         }
         public string? Address { get; private set; }
