@@ -80,21 +80,20 @@ namespace LLMAccess
         {
             InvokeNotification?.Invoke(new ToolMethodInfoEvokeEvent(this, args));
 
-            object?[] values = new object?[Parameters.Length];
-            foreach (ToolParameterInfo tp in Parameters)
-            {
-                ParameterInfo pi = tp.Parameter;
-                JsonNode? node = args[pi.Name!];
-                if (node != null)
-                    values[tp.Index] = node.GetValue(pi.ParameterType);
-                else if (pi.HasDefaultValue)
-                    values[tp.Index] = pi.DefaultValue;
-                else if (pi.ParameterType.IsValueType)
-                    values[tp.Index] = Activator.CreateInstance(pi.ParameterType);
-            }
-
             try
             {
+                object?[] values = new object?[Parameters.Length];
+                foreach (ToolParameterInfo tp in Parameters)
+                {
+                    ParameterInfo pi = tp.Parameter;
+                    JsonNode? node = args[pi.Name!];
+                    if (node != null)
+                        values[tp.Index] = node.GetValue(pi.ParameterType);
+                    else if (pi.HasDefaultValue)
+                        values[tp.Index] = pi.DefaultValue;
+                    else if (pi.ParameterType.IsValueType)
+                        values[tp.Index] = Activator.CreateInstance(pi.ParameterType);
+                }
                 return Method.Invoke(Method.IsStatic ? null : Instance, values);
             }
             catch (TargetInvocationException tie) when (tie.InnerException != null)

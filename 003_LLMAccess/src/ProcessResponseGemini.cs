@@ -74,13 +74,14 @@ namespace LLMAccess {
                 obj.Add("name", functionName);
 
                 ToolMethodInfo? methodInfo = tools.GetTool(functionName);
-                if (methodInfo == null) {
+                IExternalToolDef? external = tools.GetExternalTool(functionName);
+                if (methodInfo == null && external == null) {
                     JsonObject result = new JsonObject();
                     result.Add("result", "the name '" + functionName + "' is not a valid function name.");
                     obj.Add("response", result);
                 } else {
                     try {
-                        object? returnValue = methodInfo.Invoke(args);
+                        object? returnValue = methodInfo != null ? methodInfo.Invoke(args) : external!.Invoke(args.ToJsonString());
                         if (returnValue == null) {
                             JsonObject result = new JsonObject();
                             result.Add("result", "function '" + functionName + "' executed successfully.");

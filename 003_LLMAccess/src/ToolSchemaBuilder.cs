@@ -106,6 +106,7 @@ namespace LLMAccess
         public JsonArray GetSchema() 
         {
             var localTools = mSchema; 
+            mExternalSchema = null; // an external tool may mark its schema as an error at any time
             BuildExternalSchema();
             if( localTools != "" && mExternalSchema != "") 
                 localTools = localTools + ","  + mExternalSchema; 

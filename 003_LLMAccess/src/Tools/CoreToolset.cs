@@ -112,7 +112,7 @@ namespace LLMAccess.Tools
 
 
         [LLMToolMethod("Calculator", "This performs an evaluation any math expression and return the results.  You should use this any time you need to do a mathematic operation as this is a better process than predictive text for accuracy in this area.")]
-        public static double Calc([LLMToolMethodParameter("This is the expression you want evaluated.  Use ^ for power (eg. x to the power of y is x^y) Other examples of expressions are 4-(8*9)/2 or 5/(7+4). This uses the C# syntax for expressions so you can do Math.ABS(-4)*4 for example.\" ")] string expression)
+        public static double Calc([LLMToolMethodParameter("This is the expression you want evaluated.  Use Math.Pow(x, y) for power (eg. x to the power of y is Math.Pow(x, y)) Other examples of expressions are 4-(8*9)/2 or 5/(7+4). This uses the C# syntax for expressions so you can do Math.Abs(-4)*4 for example.\" ")] string expression)
         {
             return CodeGen.Eval<double>(expression);
         }

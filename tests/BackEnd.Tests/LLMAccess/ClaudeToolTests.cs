@@ -64,6 +64,7 @@ namespace BackEnd.Tests.LLMAccess
             claude.StreamResponse = true;
             Assert.Equal("Touch returned: function 'Touch' executed successfully.", claude.SendMessage("call Touch {}"));
             Assert.Equal(2, calc.Calls);
+            Assert.Equal(4000, claude.RequestRateDetails[1][1].RequestLimit); // streamed replies keep their headers too
         }
 
         [Fact]
@@ -73,19 +74,20 @@ namespace BackEnd.Tests.LLMAccess
             claude.Tools.AddExternal(new ExternalToolDef("Echo", Schema("Echo"), payload => "echo " + payload));
             Assert.Equal("Echo returned: echo {\"text\":\"hi\"}", claude.SendMessage("call Echo {\"text\": \"hi\"}"));
 
-            ExternalToolDef broken = new ExternalToolDef("Broken", Schema("Broken"), payload => throw new Exception("no config"));
-            broken.MarkSchemaAsError("Broken is not set up.");
+            ExternalToolDef broken = null;
+            broken = new ExternalToolDef("Broken", Schema("Broken"), payload => { broken.MarkSchemaAsError("Broken is not set up."); throw new Exception("no config"); });
             claude.Tools.AddExternal(broken);
-            JsonObject brokenSchema = claude.Tools.GetSchema().OfType<JsonObject>().Single(s => (string)s["name"] == "Broken");
-            Assert.Equal("Broken is not set up.", (string)brokenSchema["description"]);
-            Assert.True(JsonSchemaValidation.Validate(brokenSchema).IsValid);
             Assert.Equal("Broken returned: no config", claude.SendMessage("call Broken {}"));
+            JsonObject brokenSchema = claude.GeneratePayload()["tools"].AsArray().OfType<JsonObject>().Single(s => (string)s["name"] == "Broken");
+            Assert.Equal("Broken is not set up.", (string)brokenSchema["description"]); // marked during the call, offered from then on
+            Assert.True(JsonSchemaValidation.Validate(brokenSchema).IsValid);
 
             claude.Tools.AddExternal(new ExternalToolDef("Alias", Schema("Ghost"), payload => "never"));
             Assert.Equal("Ghost returned: the name 'Ghost' is not a valid function name.", claude.SendMessage("call Ghost {}"));
 
             claude.Tools.Add(typeof(Calc), new Calc());
             Assert.Equal("Fail returned: failed: why", claude.SendMessage("call Fail {\"reason\": \"why\"}"));
+            Assert.StartsWith("Multiply returned: An element of type 'String' cannot", claude.SendMessage("call Multiply {\"a\": \"six\", \"b\": 7}")); // the conversion error, unwrapped
 
             claude.UserEmergencyInteruptRequest = true;
             Assert.Contains("USER IS ASKING THAT YOU STOP", claude.SendMessage("call Multiply {\"a\": 1, \"b\": 2}"));

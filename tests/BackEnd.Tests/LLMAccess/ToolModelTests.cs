@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using LLMAccess;
@@ -21,6 +22,11 @@ namespace BackEnd.Tests.LLMAccess
             string dice = claude.SendMessage("call RollDice {\"dieList\": \"[20]\"}");
             Assert.Equal(20, (int)JsonNode.Parse(dice.Substring("RollDice returned: ".Length))[0]["die_type"]);
             Assert.Matches(@"^GetCurrentDateAndTime returned: \S+-\d\d-\d{4} ", claude.SendMessage("call GetCurrentDateAndTime {}"));
+
+            // the model is told the C# forms that Calculator evaluates
+            string told = (string)claude.GeneratePayload()["tools"].AsArray().Single(t => (string)t["name"] == "Calculator")["input_schema"]["properties"]["expression"]["description"];
+            Assert.True(told.Contains("Math.Pow(x, y)") && told.Contains("Math.Abs(-4)*4") && !told.Contains('^'), told);
+            Assert.Equal("Calculator returned: 1024", claude.SendMessage("call Calculator {\"expression\": \"Math.Pow(2, 10)\"}"));
         }
 
         [Fact]

@@ -61,7 +61,7 @@ namespace WPFExtensionLibrary.General
       {
         stream.Write(payload, 0, payload.Length);
       }
-      return request.GetResponse();
+      return this.GetWebResponse(request);
     }
   }
 
