@@ -117,13 +117,12 @@ namespace Dradetix.DataAccessLayer
         /// <param name="canAdd"></param>
         /// <param name="canRemove"></param>
         protected ManagerBase(ICollection source, IFilterExpression expression, bool canAdd, bool canRemove)
+            : this()
         {
             mSource = source;
             mView = new ObjectDataView();
             mView.DataSource = (IBindingList)source;
             Expression = expression;
-            mAddHandler = new RowActionEventHandler(InternalAdd);
-            mRemoveHandler = new RowActionEventHandler(InternalRemove);
             CanAdd = canAdd;
             CanRemove = canRemove;
             SetList(mView);
