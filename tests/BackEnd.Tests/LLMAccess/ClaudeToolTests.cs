@@ -29,7 +29,7 @@ namespace BackEnd.Tests.LLMAccess
     [Collection("ServiceStandIn")]
     public class ClaudeToolTests
     {
-        static string Schema(string name) =>
+        internal static string Schema(string name) =>
             "{\"name\":\"" + name + "\",\"description\":\"A tool.\",\"input_schema\":{\"type\":\"object\",\"properties\":{}}}";
 
         static JsonObject[] ToolResults(ClaudeAPI claude) =>

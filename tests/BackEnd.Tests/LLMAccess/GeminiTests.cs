@@ -45,7 +45,7 @@ namespace BackEnd.Tests.LLMAccess
             Assert.Equal("42", (string)contents[2]["parts"][0]["functionResponse"]["response"]["result"]);
             Assert.Equal("Multiply", (string)gemini.GeneratePayload()["tools"][0]["function_declarations"][0]["name"]);
 
-            gemini.Tools.AddExternal(new ExternalToolDef("Echo", "{\"name\":\"Echo\",\"description\":\"Echoes.\",\"input_schema\":{\"type\":\"object\",\"properties\":{}}}", p => "echo " + p));
+            gemini.Tools.AddExternal(new ExternalToolDef("Echo", ClaudeToolTests.Schema("Echo"), p => "echo " + p));
             Assert.Equal("Echo returned: echo {\"text\":\"hi\"}", gemini.SendMessage("call Echo {\"text\": \"hi\"}"));
         }
 
