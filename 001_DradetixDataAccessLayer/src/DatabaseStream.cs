@@ -374,6 +374,8 @@ namespace Dradetix.DataAccessLayer
             {
                 ci.Map.ClearFieldIndex();
             }
+            if (mCheckNameList != null)
+                mCheckNameList.Clear();
         }
 
         //by default, inherited class fields will not be included
@@ -812,8 +814,9 @@ namespace Dradetix.DataAccessLayer
 
                 cmd.Transaction = transaction;
 
-                for (int i = 0; i < prepared.Count; i++)
-                    ExecuteByParameterValues(prepared[i], connection, cmd, types[i], false, data);
+                using (cmd)
+                    for (int i = 0; i < prepared.Count; i++)
+                        ExecuteByParameterValues(prepared[i], connection, cmd, types[i], false, data);
             }
             else
             {
@@ -937,7 +940,8 @@ namespace Dradetix.DataAccessLayer
 
                 cmd.Transaction = transaction;
 
-                ExecuteByParameterValues(sql.ToString(), connection, cmd, forceType, data);
+                using (cmd)
+                    ExecuteByParameterValues(sql.ToString(), connection, cmd, forceType, data);
             }
             else
                 ExecuteByParameterValues(sql.ToString(), forceType, data);
@@ -1083,8 +1087,9 @@ namespace Dradetix.DataAccessLayer
                     cmd = mCommandShellFactory.CreateShell(cmd);
                 cmd.Transaction = transaction;
 
-                for (int i = 0; i < prepared.Count; i++)
-                    ExecuteByParameterValues(prepared[i], connection, cmd, types[i], true, data);
+                using (cmd)
+                    for (int i = 0; i < prepared.Count; i++)
+                        ExecuteByParameterValues(prepared[i], connection, cmd, types[i], true, data);
             }
             else
             {
@@ -1108,12 +1113,14 @@ namespace Dradetix.DataAccessLayer
                 }
             }
 
-            using (IDbConnection connection = mConnectionFactory.CreateConnection())
+            // with a caller's transaction the post-insert commands run in it, on its connection
+            using (IDbConnection connection = transaction == null ? mConnectionFactory.CreateConnection() : null)
             {
-                using (IDbCommand cmd = this.CreateCommand2(connection))
+                using (IDbCommand cmd = this.CreateCommand2(connection ?? transaction.Connection))
                 {
-                    if ((connection.State & ConnectionState.Open) == 0)
-                        connection.Open();
+                    if ((cmd.Connection.State & ConnectionState.Open) == 0)
+                        cmd.Connection.Open();
+                    cmd.Transaction = transaction;
 
                     foreach (DatabaseStream.PostProcessingCommand ppc in ppcs)
                     {
@@ -1388,8 +1395,9 @@ namespace Dradetix.DataAccessLayer
                     cmd = mCommandShellFactory.CreateShell(cmd);
                 cmd.Transaction = transaction;
 
-                for (int i = 0; i < prepared.Count; i++)
-                    this.ExecuteByParameterKeysOnly(prepared[i], connection, cmd, types[i], data);
+                using (cmd)
+                    for (int i = 0; i < prepared.Count; i++)
+                        this.ExecuteByParameterKeysOnly(prepared[i], connection, cmd, types[i], data);
             }
             else
             {

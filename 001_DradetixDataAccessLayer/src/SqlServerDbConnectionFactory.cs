@@ -65,6 +65,9 @@ namespace Dradetix.DataAccessLayer
 				mCommand.CommandTimeout = (int)TimeSpan.FromMinutes (5).TotalSeconds;
 
 				mCommand.Transaction = mTransaction;
+
+				if (mAdapter != null)
+					mAdapter.SelectCommand = mCommand;
 			}	
 	
 			public IDataAdapter Adapter 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Dradetix.DataAccessLayer;
 using Microsoft.Data.SqlClient;
 using Xunit;
@@ -218,6 +219,15 @@ namespace BackEnd.Tests.Dal.Db
             var command = new SqlCommand("select 1");
             var adapter = (SqlDataAdapter)new SqlDBConnectionFactory("Server=none").CreateAdapter(new DbRecordingShell(command));
             Assert.Same(command, adapter.SelectCommand);
+
+            // SqlServerDbConnectionFactory's adapter runs the command that NewCommand made (its connection built here, never opened)
+            Type type = typeof(SqlServerDbConnectionFactory).GetNestedType("DatabaseConnection", BindingFlags.NonPublic);
+            IDatabaseConnection con = (IDatabaseConnection)Activator.CreateInstance(type);
+            type.GetField("mConnection").SetValue(con, new SqlConnection("Server=none"));
+            con.NewCommand();
+            type.GetField("mAdapter").SetValue(con, new SqlDataAdapter((SqlCommand)con.Command));
+            con.NewCommand();
+            Assert.Same(con.Command, ((SqlDataAdapter)con.Adapter).SelectCommand);
         }
 
         [Fact]

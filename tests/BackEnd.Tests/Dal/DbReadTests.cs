@@ -77,6 +77,10 @@ namespace BackEnd.Tests.Dal.Db
             Assert.Equal("a", item.mName);
             Assert.Equal(-1, item.mScore);
             Assert.Equal("", item.mNote);
+
+            // the next query's columns are checked afresh, not those of the first query
+            item = stream.Deserialize<DbItem>("select id, score, note from db_item").Single();
+            Assert.Equal((5, "n"), (item.mScore, item.mNote));
         }
 
         [Fact]

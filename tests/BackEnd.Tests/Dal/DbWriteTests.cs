@@ -114,6 +114,15 @@ namespace BackEnd.Tests.Dal.Db
 
                 MariaDb.Stream().InsertWithBaseClass(new DbCat { Name = "Tom", mLives = 9 });
                 Assert.Equal("9,Tom", string.Join(",", MariaDb.Stream().ExecuteScalar("select group_concat(v order by v) from db_note")));
+
+                using (IDbConnection connection = MariaDb.Factory.CreateConnection())
+                {
+                    connection.Open();
+                    using IDbTransaction tr = connection.BeginTransaction();
+                    MariaDb.Stream().InsertWithBaseClass(tr, new DbCat { Name = "Gone", mLives = 1 });
+                    tr.Rollback();
+                }
+                Assert.Equal(2L, DbTables.Scalar("select count(*) from db_note"));
             }
             finally
             {
@@ -163,6 +172,16 @@ namespace BackEnd.Tests.Dal.Db
             stream.UpdateByKeyWithBaseClass(dog);
             Assert.Equal("Max", DbTables.Scalar("select name from db_animal"));
             Assert.Equal("grr", DbTables.Scalar("select bark from db_dog"));
+
+            using (IDbConnection connection = MariaDb.Factory.CreateConnection())
+            {
+                connection.Open();
+                using IDbTransaction tr = connection.BeginTransaction();
+                dog.mName = "Lost";
+                stream.UpdateByKeyWithBaseClass(tr, dog);
+                tr.Rollback();
+            }
+            Assert.Equal("Max", DbTables.Scalar("select name from db_animal"));
 
             DbTables.Items("(1, 'a', 1, null, 5, null)");
             MariaDb.Run("drop procedure if exists db_rename",
