@@ -276,7 +276,7 @@ namespace Dradetix.DataAccessLayer
 				int key = 0;
 
 				for (int i = 0; i < mFields.Length; i++)
-					key += mFields [i].GetValue (component).GetHashCode ();
+					key += (mFields [i].GetValue (component) ?? 0).GetHashCode ();	// a null key adds 0
 
 				return key;
 			}
@@ -290,7 +290,7 @@ namespace Dradetix.DataAccessLayer
 			public bool IsEqual(object o1, object o2)
 			{
 				for (int i = 0; i < mFields.Length; i++)
-					if (!mFields[i].GetValue (o1).Equals (mFields[i].GetValue(o2)))
+					if (!Object.Equals (mFields[i].GetValue (o1), mFields[i].GetValue(o2)))
 						return false;
 
 				return true;

@@ -135,7 +135,7 @@ namespace Dradetix.DataAccessLayer
 		/// <returns></returns>
 		public object Clone()
 		{
-			return this.MemberwiseClone();
+			return new ObjectDataSet(this);
 		}
 
 		/// <summary>

@@ -43,7 +43,9 @@ namespace Dradetix.DataAccessLayer
         }
         public void Remove(string name)
         {
+            ObjectPool pool = (ObjectPool)Dictionary[name.ToLower()];
             Dictionary.Remove(name.ToLower());
+            if (pool != null && mPoolTypeLookup[pool.PoolType] == pool) mPoolTypeLookup.Remove(pool.PoolType);
         }
         public ITypePersistanceDefinitionCollection TypeMappings
         {

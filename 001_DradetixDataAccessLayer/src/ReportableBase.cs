@@ -123,10 +123,14 @@ namespace Dradetix.DataAccessLayer
 		/// <summary>
 		/// Create a copy of an object
 		/// </summary>
-		/// <returns>A copy of the object</returns>
+		/// <returns>A copy of the object, with its own error state</returns>
 		public virtual object Clone()
 		{
-			return this.MemberwiseClone ();
+			ReportableBase copy = (ReportableBase) this.MemberwiseClone ();
+			copy.mErrorColumns = (Hashtable) mErrorColumns.Clone ();
+			copy.mSeverityColumns = (Hashtable) mSeverityColumns.Clone ();
+			copy.mErrors = (Hashtable) mErrors.Clone ();
+			return copy;
 		}
 
 		#region IValidatable Implementation

@@ -13,6 +13,8 @@ namespace BackEnd.Tests.Dal
         public IChangeLogable ProxyObject { get { return mProxy ?? (mProxy = new ChangeLogableProxy(this)); } }
     }
 
+    public class MemNamed : KeyedObject { [Key] public string Name; }
+
     [Collection("MemIndexCache")] // ObjectPool.Find shares UniqueIndex.Cache
     public class MemPoolTests
     {
@@ -121,6 +123,41 @@ namespace BackEnd.Tests.Dal
             Assert.Equal(4, (ds1 + ds1)["homes"].Items.Length);
             Assert.Throws<System.ArgumentException>(() => ds1.Add("ROWS", typeof(string), "x")); // a refused name leaves no item behind
             Assert.Equal(2, ds1.Count);
+        }
+
+        [Fact]
+        public void ClonesAndRemovedPoolsKeepTheirOwnState()
+        {
+            var m = new ObjectPoolManager();
+            m.Add("rows", typeof(MemRow));
+            m.Remove("rows");
+            var again = new ObjectPool(false, typeof(MemRow));
+            m.Add("again", again);
+            Assert.Same(again, m[typeof(MemRow)]);
+
+            var ds = new ObjectDataSet();
+            ds.Add("Homes", new MemHome());
+            var copy = (ObjectDataSet)ds.Clone();
+            copy.Remove("homes");
+            copy.Add("Rows", typeof(MemRow), new ListChangedResults(null, null, null, null));
+            Assert.True(ds.Count == 1 && ds.HasTable("homes") && !ds.HasType(typeof(MemRow)));
+
+            var row = new MemRow(1, "Ann", 20);
+            row.LogError("bad name", "Name");
+            var twin = (MemRow)row.Clone();
+            twin.LogError("too young", "Age", ErrorSeverity.Low);
+            Assert.Equal(new[] { "Name" }, row.GetErrorColumns());
+            ((IValidatable)row).Clear();
+            Assert.Equal(2, twin.GetErrors().Length);
+        }
+
+        [Fact]
+        public void KeyedObjectsWithANullKeyHashAndCompare()
+        {
+            MemNamed unnamed = new MemNamed(), named = new MemNamed { Name = "n" };
+            Assert.True(unnamed.KeyEquals(new MemNamed()));
+            Assert.False(unnamed.KeyEquals(named) || named.KeyEquals(unnamed));
+            Assert.Equal(new MemNamed().KeyGetHashCode(), unnamed.KeyGetHashCode());
         }
     }
 }
