@@ -74,7 +74,7 @@ namespace Dradetix.DataAccessLayer
 					mDataSource.ListChanged += new System.ComponentModel.ListChangedEventHandler (OnListChanged);
 
 				// rebind on field change
-				if ( mIndexField != null )
+				if ( mIndexField != null && mDataSource != null )
 					SetPD ();
 			}
 

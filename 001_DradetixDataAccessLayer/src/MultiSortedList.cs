@@ -7,7 +7,7 @@ namespace Dradetix.DataAccessLayer
 	/// Summary description for MultiSortedList.
 	/// </summary>
 	[Serializable]
-	public class MultiSortedList : System.Collections.DictionaryBase, IEnumerable, ICollection
+	public class MultiSortedList : System.Collections.DictionaryBase, IEnumerable, ICollection, IDictionary
 	{
 		SortedList	mInnerDictionary;
 
@@ -63,6 +63,21 @@ namespace Dradetix.DataAccessLayer
 		public new int Count 
 		{
 			get {	return mInnerDictionary.Count;	}
+		}
+
+		public new void Clear()
+		{
+			mInnerDictionary.Clear();
+		}
+
+		public void Remove(object key)
+		{
+			mInnerDictionary.Remove(key);
+		}
+
+		public bool Contains(object key)
+		{
+			return mInnerDictionary.Contains(key);
 		}
 	
 

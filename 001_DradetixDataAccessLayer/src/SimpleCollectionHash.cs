@@ -46,6 +46,13 @@ namespace Dradetix.DataAccessLayer
 			base.RemoveItem (index);
 		}
 
+		protected override void SetItem( int index, TValue item )
+		{
+			mLookup.Remove( GetKeyForValue( Items[ index ] ) );
+			base.SetItem( index, item );
+			mLookup[ GetKeyForValue( item ) ] = item;
+		}
+
 
 
 	}

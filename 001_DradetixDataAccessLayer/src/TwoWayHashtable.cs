@@ -46,6 +46,11 @@ namespace Dradetix.DataAccessLayer
 
 		public void Set (object key, object val)
 		{
+			// a key or value set again drops its old pair, so each keeps a unique partner
+			if (mKeys.ContainsKey (key))
+				mValues.Remove (mKeys [key]);
+			if (mValues.ContainsKey (val))
+				mKeys.Remove (mValues [val]);
 			mKeys [key] = val;
 			mValues [val]  = key;
 		}
@@ -69,13 +74,15 @@ namespace Dradetix.DataAccessLayer
 		{
 			object val = GetValue (key);
 			mKeys.Remove (key);
-			mValues.Remove (val);
+			if (val != null)
+				mValues.Remove (val);
 		}
 
 		public void RemoveValue (object val)
 		{
 			object key = GetKey (val);
-			mKeys.Remove (key);
+			if (key != null)
+				mKeys.Remove (key);
 			mValues.Remove (val);
 		}
 

@@ -230,8 +230,7 @@ namespace Dradetix.DataAccessLayer
 
 							fieldDef.ReadOnly = mapping.ReadOnly;
 
-							if( overwriteExistingDefinition )
-								fieldDef.Ignored = false;
+							fieldDef.Ignored = false;
 						}
 					}
 				}
@@ -312,7 +311,8 @@ namespace Dradetix.DataAccessLayer
 		}
 		public bool IsDefined( string persistedTypeName )
 		{
-			return this.IsDefined( Type.GetType( persistedTypeName ) );
+			Type t = Type.GetType( persistedTypeName );
+			return t != null && this.IsDefined( t );
 		}
 
 		public void ToXml( string fileName )

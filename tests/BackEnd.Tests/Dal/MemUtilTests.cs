@@ -102,6 +102,49 @@ namespace BackEnd.Tests.Dal
         }
 
         [Fact]
+        public void CollectionsKeepLookupsOnReplaceRemoveAndClear()
+        {
+            var byId = new MemById();
+            foreach (MemRow r in MemRow.Three()) byId.Add(r);
+            byId[0] = new MemRow(9, "Ivy", 9);
+            Assert.Null(byId.Get(1));
+            Assert.Equal("Ivy", byId.Get(9).Name);
+
+            var ms = new MultiSortedList();
+            ms.Add("a", 1);
+            ms.Add("b", 2);
+            IDictionary asDictionary = ms;
+            Assert.True(asDictionary.Contains("a"));
+            asDictionary.Remove("a");
+            Assert.Equal(new object[] { "b" }, ms.Keys.Cast<object>());
+            ms.Clear();
+            Assert.Equal(0, ms.Count);
+
+            var two = new TwoWayHashtable();
+            two.RemoveKey("none");
+            two.RemoveValue("none");
+            two.Set("one", 1);
+            two.Set("one", 2);
+            two.Set("uno", 2);
+            Assert.False(two.ContainsValue(1) || two.ContainsKey("one"));
+            Assert.Equal("uno", two.GetKey(2));
+        }
+
+        [Fact]
+        public void DefinitionsAndIndexesTakeMissingInput()
+        {
+            var defs = new TypePersistanceDefinitionCollection();
+            Assert.False(defs.IsDefined("No.Such.Type"));
+            ITypePersistanceDefinition def = defs[typeof(MemRow)];
+            def.LoadDefaultValues(false);
+            Assert.False(def.Field(typeof(MemRow))["Name"].Ignored);
+
+            var index = new UniqueIndex("Name", MemRow.Table());
+            index.DataSource = null;
+            Assert.Null(index.DataSource);
+        }
+
+        [Fact]
         public void CustomPropertiesReachArraysAndIndexers()
         {
             var tagged = new MemTagged();
