@@ -251,10 +251,10 @@ namespace LLMAccess
                         contentType = "text/plain"; break;
                 }
             }
-            // The buffer is sized from content.Length, so the stream must support Length; a single
-            // Read call copies bytes into it from the stream's current position.
-            byte[] contentBytes = new byte[content.Length];
-            content.Read(contentBytes, 0, contentBytes.Length);
+            // The buffer is sized from what is left after the stream's current position, so the
+            // stream must support Length and Position; reads repeat until the buffer is full.
+            byte[] contentBytes = new byte[content.Length - content.Position];
+            content.ReadExactly(contentBytes, 0, contentBytes.Length);
             WebClient wc = CreateWebClient();
             wc.Headers.Add("content-type", contentType);
             // Invalid JSON makes Parse throw, while a reply that parses to something other than an

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.Json.Nodes;
 using LLMAccess;
 using Xunit;
@@ -37,6 +38,15 @@ namespace BackEnd.Tests.LLMAccess
             foreach (ClaudeFile file in listed.Where(f => mine.Contains(f.Id) && f.Id != (string)report["id"]))
                 file.Delete();
             Assert.Empty(claude.GetAllFiles().Select(f => f.Id).Intersect(mine));
+        }
+
+        [Fact]
+        public void UploadSendsTheStreamFromItsPosition()
+        {
+            ClaudeAPI claude = new ClaudeAPI();
+            JsonObject rest = claude.UploadFile("rest.txt", new MemoryStream(Encoding.ASCII.GetBytes("skip:rest")) { Position = 5 });
+            claude.DeleteFile((string)rest["id"]);
+            Assert.Equal(4, (int)rest["size_bytes"]);
         }
     }
 }
