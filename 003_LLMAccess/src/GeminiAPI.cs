@@ -277,8 +277,8 @@ namespace LLMAccess
 
             Console.WriteLine(result);
 
-            // When the reply has no parseable root or no candidate content, the loop runs again
-            // with the same payload.
+            // When the reply has no parseable root or no candidate content (an error object, or a
+            // blocked or empty candidate), the loop ends and the reply is returned as it came.
             JsonObject? jsonRoot = (JsonObject?)JsonNode.Parse(result);
             JsonObject? usageMetadataNode = null;
 
@@ -313,8 +313,11 @@ namespace LLMAccess
                   History.Add("user", rspProcessor.ReplyPayload);
 
                   payload = CreatePayload();
+                  continue;
                }
             }
+            OnInternalError?.Invoke("The reply holds no candidate content: " + result);
+            break;
          }
          // After a Return, the result is the processor's text for the final step.
          return result;

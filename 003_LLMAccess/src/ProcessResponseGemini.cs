@@ -27,7 +27,8 @@ namespace LLMAccess {
             Role = (string)content["role"] ?? "model";
 
             JsonArray? parts = null;
-            foreach (JsonObject? partObj in content["parts"] as JsonArray) {
+            // Content without a parts array (e.g. a safety or token-limit stop) gives no text.
+            foreach (JsonObject? partObj in content["parts"] as JsonArray ?? new JsonArray()) {
                 if (partObj != null) {
                     if (partObj.ContainsKey("text")) {
                         // Text parts are joined with no separator, so "Hi" and " there" give "Hi

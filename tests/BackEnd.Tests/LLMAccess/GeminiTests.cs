@@ -1,8 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using BackEnd.Tests.BelroMex;
 using LLMAccess;
 using LLMAccess.API;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace BackEnd.Tests.LLMAccess
@@ -69,6 +74,29 @@ namespace BackEnd.Tests.LLMAccess
 
             ProcessResponseGemini plain = new ProcessResponseGemini(gemini, JsonNode.Parse("{\"parts\":[{\"text\":\"ok\"}]}").AsObject(), gemini.Tools);
             Assert.Equal((ResponseAction.Return, "model", null), (plain.Action, plain.Role, plain.ReplyPayload));
+            ProcessResponseGemini noParts = new ProcessResponseGemini(gemini, JsonNode.Parse("{\"role\":\"model\"}").AsObject(), gemini.Tools);
+            Assert.Equal((ResponseAction.Return, ""), (noParts.Action, noParts.Text));
+        }
+
+        class GeminiAt : GeminiAPI
+        {
+            public string Url;
+            protected override string GetBaseAPIUrl() => Url;
+        }
+
+        [Fact]
+        public async Task ReplyWithoutCandidateContentEndsTheTurnAfterOneRequest()
+        {
+            const string blocked = "{\"promptFeedback\":{\"blockReason\":\"SAFETY\"}}";
+            int sent = 0;
+            await using WebApplication host = await LocalHost.Start(ctx => { Interlocked.Increment(ref sent); return ctx.Response.WriteAsync(blocked); });
+            string internalError = null;
+            GeminiAPI gemini = new GeminiAt { Url = host.Url("/"), OnInternalError = e => internalError = e };
+
+            Task<string> turn = Task.Run(() => gemini.SendMessage("hello"));
+            Assert.True(turn.Wait(10000));
+            Assert.Equal((1, blocked), (sent, turn.Result));
+            Assert.EndsWith(blocked, internalError);
         }
     }
 }
