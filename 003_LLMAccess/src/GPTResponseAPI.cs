@@ -128,8 +128,12 @@ namespace LLMAccess {
             WebClient client = Chat.CreateWebClient();
             var response = client.RequestJson(Chat.MethodToUrl(((GPT)Chat).GetCompletionPath()), payload);
 
-            if (response.Error != null)
+            if (response.Error != null) {
+                // An error comes back as its text, as in ClaudeResponseMgr, with no output items.
                 Chat.OnInternalError?.Invoke(response.ErrorText);
+                response.JPayload = new JsonObject { { "output", new JsonArray() }, { "content", response.Error.ToString() } };
+                return response;
+            }
 
             if (response.JPayload["usage"] is JsonObject usage)
                 ((GPT)Chat).LastUsageData = usage.DeepClone().AsObject();

@@ -231,9 +231,11 @@ namespace LLMAccess {
             var response = client.RequestJson(Chat.MethodToUrl(((GPT)Chat).GetCompletionPath()), payload);
 
             if (response.Error != null) {
-                // Errors are only reported through OnInternalError; processing of the response
-                // still continues.
+                // An error is reported through OnInternalError and, as in ClaudeResponseMgr, comes
+                // back as an assistant message whose content is the error text.
                 Chat.OnInternalError?.Invoke(response.ErrorText);
+                response.JPayload = new JsonObject { { "role", "assistant" }, { "content", response.Error.ToString() } };
+                return response;
             }
             // Usage has to be read here, because the replacement below drops every top-level field
             // of the reply.

@@ -72,6 +72,11 @@ namespace LLMAccess.API
             if (content.Count > 0)
             {
                 var lastItem = content[content.Count - 1]?["content"] as JsonArray;
+                // Plain string content, as the string overload of Add makes, takes it at its end
+                // too; a tool result keeps what the tool returned.
+                JsonNode? last = content[content.Count - 1];
+                if (last?["content"] is JsonValue plain && plain.TryGetValue(out string? text) && (string?)last["role"] != "tool")
+                    last["content"] = text + standingInstruction;
 
                 if (lastItem != null && lastItem.Count > 0)
                 {
@@ -89,6 +94,7 @@ namespace LLMAccess.API
         public LLMEntry Add(string role, string content)
         {
             JsonObject cObj = new JsonObject();
+            cObj.Add("role", role);
             cObj.Add("content", content);
             return Add(role, cObj);
         }

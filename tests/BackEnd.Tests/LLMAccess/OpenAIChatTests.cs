@@ -84,6 +84,21 @@ namespace BackEnd.Tests.LLMAccess
         }
 
         [Fact]
+        public void ErrorReplyComesBackAsTheErrorTextAndStringEntriesTakeRoleAndStandingInstruction()
+        {
+            string internalError = null;
+            GPT gpt = new GPT { Model = null, OnInternalError = e => internalError = e };
+            Assert.Contains("(400) Bad Request", gpt.SendMessage("hello"));
+            Assert.Contains("you must provide a model parameter", internalError);
+            Assert.Contains("(400) Bad Request", new GPTResponseAPI { Model = null }.SendMessage("hello"));
+
+            GPT plain = new GPT { StandingInstructions = " Be brief." };
+            plain.History.Add("user", "earlier");
+            Assert.Equal("{\"role\":\"user\",\"content\":\"earlier Be brief.\"}", plain.GeneratePayload()["messages"][0].ToJsonString());
+            Assert.Equal("You said: hi Be brief.", plain.SendMessage("hi"));
+        }
+
+        [Fact]
         public void GptOssSendsFlatContentAndNumCtx()
         {
             GptOssAPI oss = new GptOssAPI();
