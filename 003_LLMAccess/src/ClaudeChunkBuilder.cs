@@ -170,10 +170,12 @@ namespace LLMAccess
 
                     case "content_block_stop":
                         // The accumulated text goes into the field that matches the delta type; a
-                        // stop for a block that had no delta leaves the type empty and reaches the
-                        // default branch, which throws.
+                        // stop for a block that had no delta, such as redacted_thinking, keeps the
+                        // block as it started.
                         switch (currentDeltaType)
                         {
+                            case "":
+                                break;
                             case "text_delta":
                                 currentBlock!["text"] = partialString.ToString();
                                 if (partialSignature.Length > 0)
@@ -199,6 +201,11 @@ namespace LLMAccess
                             default:
                                 throw new Exception("Invalid delta type " + currentDeltaType);
                         }
+                        break;
+                    case "error":
+                        // An error event replaces the result, so no partial message is taken for
+                        // a whole one; the caller finds no message and reports the error.
+                        rslt = (JsonObject?)JsonNode.Parse(rc.Data) ?? rslt;
                         break;
                     // Other events, such as message_delta and message_stop, do not change the
                     // result.

@@ -67,19 +67,20 @@ namespace LLMAccess
             Console.WriteLine("Got here");
          }
 
-         // The reply is rebuilt as an assistant message. On error its content is the error text
-         // and OnInternalError is raised. Otherwise it is a deep copy of the reply's "content"
-         // array, because a node that already has a parent cannot be added to another.
+         // The reply is rebuilt as an assistant message. On error, or for a reply without
+         // content, its content is the error text (or the reply's text) and OnInternalError is
+         // raised. Otherwise it is a deep copy of the reply's "content" array, because a node
+         // that already has a parent cannot be added to another.
          if (resp?.ResponseHeaders != null)
             RateRequest?.Add(resp.ResponseHeaders);
 
          JsonObject respPayload = new JsonObject();
          respPayload.Add("role", "assistant");
 
-         if (resp?.Error != null)
+         if (resp?.Error != null || resp?.JPayload["content"] == null)
          {
-            Chat.OnInternalError?.Invoke(resp.ErrorText);
-            respPayload.Add("content", resp.Error.ToString());
+            Chat.OnInternalError?.Invoke(resp.Error != null ? resp.ErrorText : resp.Payload);
+            respPayload.Add("content", resp.Error?.ToString() ?? resp.Payload);
          }
          else
          {

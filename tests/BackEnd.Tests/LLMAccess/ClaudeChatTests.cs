@@ -6,8 +6,12 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using BackEnd.Tests.BelroMex;
 using LLMAccess;
 using LLMAccess.API;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace BackEnd.Tests.LLMAccess
@@ -75,6 +79,33 @@ namespace BackEnd.Tests.LLMAccess
             claude.StreamResponse = true;
             Assert.Contains("max_tokens: Input should be greater than or equal to 1", claude.SendMessage("again"));
             Assert.Equal(before, claude.History.Count);
+        }
+
+        class ClaudeAt : ClaudeAPI
+        {
+            public string Url;
+            protected override string GetBaseAPIUrl() => Url;
+        }
+
+        [Fact]
+        public async Task ReplyWithoutContentComesBackAsItsTextAndStreamsKeepBlocksWithoutDeltasAndErrors()
+        {
+            const string overloaded = "{\"type\":\"error\",\"error\":{\"type\":\"overloaded_error\"}}";
+            await using WebApplication host = await LocalHost.Start(ctx => ctx.Response.WriteAsync(overloaded));
+            string internalError = null;
+            ClaudeAPI claude = new ClaudeAt { Url = host.Url("/"), OnInternalError = e => internalError = e };
+            Assert.Equal((overloaded, overloaded), (claude.SendMessage("hello"), internalError));
+
+            ClaudeChunkBuilder builder = new ClaudeChunkBuilder();
+            foreach (string line in new[] { "event: message_start", "data: {\"message\":{\"content\":[]}}",
+                "event: content_block_start", "data: {\"content_block\":{\"type\":\"redacted_thinking\",\"data\":\"x\"}}", "event: content_block_stop", "data: {}",
+                "event: content_block_start", "data: {\"content_block\":{\"type\":\"text\",\"text\":\"\"}}",
+                "event: content_block_delta", "data: {\"delta\":{\"type\":\"text_delta\",\"text\":\"Hi\"}}", "event: content_block_stop", "data: {}" })
+                builder.Add(line);
+            Assert.Equal("[{\"type\":\"redacted_thinking\",\"data\":\"x\"},{\"type\":\"text\",\"text\":\"Hi\"}]", builder.CreatePayload()["message"]["content"].ToJsonString());
+            builder.Add("event: error");
+            builder.Add("data: " + overloaded);
+            Assert.Equal(overloaded, builder.CreatePayload().ToJsonString()); // a partial message is not taken for a whole one
         }
 
         [Fact]
