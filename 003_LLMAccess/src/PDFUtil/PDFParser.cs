@@ -48,15 +48,15 @@ namespace LLMAccess.PDFUtil
             object missing = System.Type.Missing;
             object saveOptions = WdSaveOptions.wdDoNotSaveChanges;
 
-            doc = app.Documents.Open(ref oPath, ref missing, ref readOnly, ref missing, ref missing, ref missing, ref missing,
-                ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing,
-                ref missing, ref missing);
-
-
             int numPages;
 
             try
             {
+                // Inside the try, so Word is quit and released when the file cannot be opened.
+                doc = app.Documents.Open(ref oPath, ref missing, ref readOnly, ref missing, ref missing, ref missing, ref missing,
+                    ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing,
+                    ref missing, ref missing);
+
                 numPages = doc.ComputeStatistics(Microsoft.Office.Interop.Word.WdStatistic.wdStatisticPages, false);
 
                 doc.SaveAs(Path.Combine(dir, "extract"), WdSaveFormat.wdFormatFilteredHTML, missing,
@@ -67,12 +67,12 @@ namespace LLMAccess.PDFUtil
             }
             finally
             {
-                doc.Close(WdSaveOptions.wdDoNotSaveChanges, missing, missing);
+                doc?.Close(WdSaveOptions.wdDoNotSaveChanges, missing, missing);
                 app.Quit(WdSaveOptions.wdDoNotSaveChanges, missing, missing);
 
                 if (Marshal.IsComObject(app))
                 {
-                    Marshal.ReleaseComObject(doc);
+                    if (doc != null) Marshal.ReleaseComObject(doc);
                     Marshal.ReleaseComObject(app);
                 }
                 doc = null;
