@@ -4,8 +4,8 @@
  * full history and the tool declarations. Streamed replies arrive as "data: " lines whose segments
  * are merged into one reply object. Each reply's content goes through ProcessResponseGemini; tool
  * requests add the model turn and the tool replies to History and the loop sends again until the
- * processor signals Return. AnnouncePayloadEx announces each step and briefly exposes its text to
- * GetIntrastepResponse.
+ * processor signals Return, or until a reply holds no candidate content. AnnouncePayloadEx
+ * announces each step and briefly exposes its text to GetIntrastepResponse.
  */
 using BelroMex.Json;
 using BelroMex.Network;
