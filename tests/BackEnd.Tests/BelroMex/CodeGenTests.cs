@@ -26,6 +26,9 @@ namespace BackEnd.Tests.BelroMex
         {
             Assert.Equal(-32.0, "4-(8*9)/2".Eval<double>());
             Assert.Equal(6, "using System.Linq;\r\nnew[] { 1, 2, 3 }.Sum()".Eval<int>());
+            Assert.Equal(new[] { 1, 2 }, "new System.Collections.Generic.List<int> { 1, 2 }".Eval<System.Collections.Generic.List<int>>());
+            Assert.Null("(int?)null".Eval<int?>());
+            Assert.Equal(Environment.SpecialFolder.Desktop, "Environment.SpecialFolder.Desktop".Eval<Environment.SpecialFolder>());
             var ex = Assert.Throws<Exception>(() => "4 +".Eval<int>());
             Assert.Contains("error", ex.Message);
         }
@@ -46,6 +49,7 @@ namespace BackEnd.Tests.BelroMex
             Assert.Equal("copying" + Environment.NewLine, log);
             Assert.Equal(log, output.ToString());
             Assert.Equal("abc", "'a' + 'bc'".EvalJS<string>());
+            Assert.Equal(3, "1 + 2".EvalJS<int>());
             File.Delete(src);
             File.Delete(dst);
         }

@@ -49,6 +49,11 @@ namespace BackEnd.Tests.BelroMex
 
             var top = JsonSchemaValidation.Validate(JsonNode.Parse("{\"name\":\"x\",\"input_schema\":{}}").AsObject());
             Assert.Contains(top.Errors, e => e.Message == "You must have a description property.");
+
+            // a type that is no string, an input_schema that is no object: errors, not exceptions
+            var number = JsonSchemaValidation.Validate(Tool("\"city\":{\"type\":5,\"description\":\"the city\"}"));
+            Assert.Equal("type property must be defined and must be a string", Assert.Single(number.Errors).Message);
+            Assert.False(JsonSchemaValidation.Validate(JsonNode.Parse("{\"name\":\"x\",\"description\":\"d\",\"input_schema\":[]}").AsObject()).IsValid);
         }
 
         [Fact]

@@ -47,6 +47,19 @@ namespace BackEnd.Tests.BelroMex
 
             Assert.Equal("count 3", await a.Content.ReadAsStringAsync());
             Assert.Equal("hello Ann ü", Encoding.UTF8.GetString(await b.Content.ReadAsByteArrayAsync()));
+
+            // chunked, no content length
+            var c = await http.SendAsync(new HttpRequestMessage(HttpMethod.Post, app.Url("/payload")) { Content = new StringContent("[4,5]"), Headers = { TransferEncodingChunked = true } });
+            var d = await http.SendAsync(new HttpRequestMessage(HttpMethod.Post, app.Url("/body")) { Content = new StringContent("{\"name\":\"Cy\"}"), Headers = { TransferEncodingChunked = true } });
+            Assert.Equal("count 2", await c.Content.ReadAsStringAsync());
+            Assert.Equal("hello Cy ü", Encoding.UTF8.GetString(await d.Content.ReadAsByteArrayAsync()));
+
+            // the body ends before its declared length
+            var shortBody = new DefaultHttpContext();
+            shortBody.Request.ContentLength = 20;
+            shortBody.Request.Body = new System.IO.MemoryStream(Encoding.UTF8.GetBytes("{\"name\":"));
+            var read = Task.Run(() => shortBody.GetBodyAsJson());
+            Assert.Same(read, await Task.WhenAny(read, Task.Delay(5000)));
         }
 
         static async Task<Microsoft.AspNetCore.Builder.WebApplication> Service()
@@ -65,8 +78,9 @@ namespace BackEnd.Tests.BelroMex
                 else if (path == "/missing")
                 {
                     ctx.Response.StatusCode = 404;
-                    ctx.Response.ContentLength = 25;
-                    await ctx.Response.WriteAsync("{\"error\":\"no such thing\"}");
+                    var body = "{\"error\":\"no such thing\",\"pad\":\"" + new string('x', 100000) + "\"}"; // more than one read
+                    ctx.Response.ContentLength = body.Length;
+                    await ctx.Response.WriteAsync(body);
                 }
                 else if (path == "/csv")
                     await ctx.Response.WriteAsync("name,qty\r\n\"Smith, J\",2\r\n\"say \"\"hi\"\"\",3\r\n");
@@ -160,6 +174,24 @@ namespace BackEnd.Tests.BelroMex
                 Task done = Task.Run(used.Shutdown);
                 Assert.Same(done, await Task.WhenAny(done, Task.Delay(10000)));
             }
+        }
+
+        [Fact]
+        public async Task WebServerAnswersUnknownPagesFailingHandlersAndChunkedBodies()
+        {
+            var server = new WebServer(FreePort());
+            server.RegisterPageHandler("/fail", a => throw new System.InvalidOperationException("broken"));
+            server.RegisterPageHandler("/echo", a => a.Write(a.GetAllContentText()));
+            using var http = new HttpClient { Timeout = System.TimeSpan.FromSeconds(10) };
+
+            var missing = await http.GetAsync(server.Address + "nothing");
+            var failed = await http.GetAsync(server.Address + "fail");
+            var echo = await http.SendAsync(new HttpRequestMessage(HttpMethod.Post, server.Address + "echo") { Content = new StringContent("data"), Headers = { TransferEncodingChunked = true } });
+            server.Shutdown();
+
+            Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+            Assert.Equal("data", await echo.Content.ReadAsStringAsync());
         }
     }
 }

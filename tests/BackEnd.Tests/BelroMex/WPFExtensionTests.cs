@@ -25,7 +25,7 @@ namespace BackEnd.Tests.BelroMex
         [Fact]
         public void ToExcelWritesTheMarkedProperties()
         {
-            var xlsx = ExcelExport.ToExcel(new[] { new Sale { Item = "pen", Price = 2.5 }, new Sale { Item = "ink", Price = 10 } });
+            var xlsx = ExcelExport.ToExcel(new[] { new Sale { Item = "pen, \"red\"\nblue", Price = 2.5 }, new Sale { Item = "ink", Price = 10 } });
             var file = Path.GetTempFileName() + ".xlsx";
             File.WriteAllBytes(file, xlsx);
 
@@ -38,7 +38,7 @@ namespace BackEnd.Tests.BelroMex
             p.WaitForExit();
             File.Delete(file);
 
-            Assert.Equal("[['Item', 'Price'], ['pen', 2.5], ['ink', 10]] 0.00", text);
+            Assert.Equal("[['Item', 'Price'], ['pen, \"red\"\\nblue', 2.5], ['ink', 10]] 0.00", text);
         }
 
         [Serializable]
@@ -74,6 +74,9 @@ namespace BackEnd.Tests.BelroMex
             public void On(string s) => Seen.Add(s);
         }
 
+        static readonly List<string> StaticSeen = new List<string>();
+        static void OnStatic(string s) => StaticSeen.Add(s);
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         static void SubscribeTemporary(WeakReferanceDelegate<string> d, List<string> seen) => d.Subscribe(new Subscriber { Seen = seen }.On);
 
@@ -84,16 +87,19 @@ namespace BackEnd.Tests.BelroMex
             var kept = new Subscriber { Seen = new List<string>() };
             var gone = new List<string>();
             d.Subscribe(kept.On);
+            d.Subscribe(OnStatic);
             SubscribeTemporary(d, gone);
             d.Invoke("1");
             GC.Collect();
             GC.WaitForPendingFinalizers();
             d.Invoke("2");
             d.Unsubscribe(kept.On);
+            d.Unsubscribe(OnStatic);
             d.Invoke("3");
 
             Assert.Equal(new[] { "1", "2" }, kept.Seen);
             Assert.Equal(new[] { "1" }, gone);
+            Assert.Equal(new[] { "1", "2" }, StaticSeen);
         }
 
         [Fact]
@@ -124,7 +130,6 @@ namespace BackEnd.Tests.BelroMex
             using (var reader = new StreamReader(client.GetWebResponse(app.Url("/echo"), "payload").GetResponseStream()))
                 Assert.Equal("POST payload grüße", reader.ReadToEnd());
             Assert.Equal("DELETE  grüße", client.ExecuteDelete(c => c.DownloadString(app.Url("/echo"))).Result);
-            client.OverrideMethod = null;
             Assert.Equal("GET  grüße", WPFExtensionLibrary.General.WebClientExtension.DownloadString(client, app.Url("/echo")));
             Assert.Equal("GET  grüße", client.Execute429(c => c.DownloadString(app.Url("/busy")), 10).Result);
             Assert.Equal(2, calls);
@@ -135,8 +140,8 @@ namespace BackEnd.Tests.BelroMex
             Assert.StartsWith("fetching: ", ex.Message);
             Assert.Contains("gone away", ex.Message);
 
-            var fields = new NameValueCollection { { "a", "one" }, { "b", "two" } };
-            Assert.Equal("data.txt:file body:one:two", client.UploadFileEx(app.Url("/upload"), Encoding.UTF8.GetBytes("file body"), "data.txt", fields));
+            var fields = new NameValueCollection { { "a", "one" }, { "b", "{two}" } };
+            Assert.Equal("data.txt:file body:one:{two}", client.UploadFileEx(app.Url("/upload"), Encoding.UTF8.GetBytes("file body"), "data.txt", fields));
         }
     }
 }

@@ -96,7 +96,7 @@ namespace BelroMex.General
             sw.WriteLine("using System;");
             sw.WriteLine(usings);
             sw.WriteLine("public class ABC {");
-            sw.WriteLine("public static " + typeof(T).FullName + " Eval() { return " + body + "; } ");
+            sw.WriteLine("public static " + SourceName(typeof(T)) + " Eval() { return " + body + "; } ");
             sw.WriteLine("}");
 
             var cr = Compile(sw.ToString());
@@ -109,6 +109,18 @@ namespace BelroMex.General
             else
                 throw new Exception(cr.ErrorMessage);
 
+        }
+
+        // the type as C# source writes it: nested types joined by '.', generic arguments in <>, arrays in []
+        private static string SourceName(Type type, Type[]? args = null)
+        {
+            if (type.IsArray)
+                return SourceName(type.GetElementType()!) + "[" + new string(',', type.GetArrayRank() - 1) + "]";
+            args ??= type.GetGenericArguments();
+            var name = type.Name.Split('`');
+            var own = name.Length > 1 ? int.Parse(name[1]) : 0;
+            var prefix = type.IsNested ? SourceName(type.DeclaringType!, args[..^own]) + "." : (type.Namespace == null ? "" : type.Namespace + ".");
+            return prefix + name[0] + (own == 0 ? "" : "<" + string.Join(",", args[^own..].Select(a => SourceName(a))) + ">");
         }
 
         private class Streamer
@@ -160,7 +172,9 @@ namespace BelroMex.General
 
 
 
-            var ret = (T?)engine.Evaluate(expression).ToObject();
+            var value = engine.Evaluate(expression).ToObject();
+            // a JavaScript number comes back as a double: convert it to the type asked for
+            var ret = value is IConvertible && value is not T ? (T?)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)) : (T?)value;
             log = so.GetConsoleStatements();
             return ret;
 

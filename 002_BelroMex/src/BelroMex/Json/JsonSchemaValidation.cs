@@ -23,7 +23,7 @@ namespace BelroMex.Json
 
             if (IsValid)
             {
-                var prop = (JsonObject?)this.Schema["input_schema"] ?? new JsonObject();
+                var prop = this.Schema["input_schema"] as JsonObject ?? new JsonObject();
                 ValidateChildObject("$/input_schema", prop);
             }
         }
@@ -54,8 +54,8 @@ namespace BelroMex.Json
         {
             var type = "";
 
-            if (child.ContainsKey("type"))
-                type = (string?)child["type"] ?? "";
+            if (child["type"] is JsonValue value && value.TryGetValue<string>(out var text))
+                type = text;
 
             if (path.EndsWith("input_schema"))
                 type = "object";

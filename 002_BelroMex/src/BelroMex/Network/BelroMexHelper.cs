@@ -14,7 +14,7 @@ namespace BelroMex.Network
     {
       var request = context.Request;
 
-      long expected = request.ContentLength.GetValueOrDefault();
+      long expected = request.ContentLength ?? long.MaxValue; // chunked, no length given: read to the end
       string content;
       using (var body = new MemoryStream())
       {

@@ -19,11 +19,22 @@ namespace BelroMex.Network
     {
         public static async Task<JsonObject> GetBodyAsJson(this HttpContext src)
         {
+            if (src.Request.ContentLength == null) // chunked, no length given: read to the end
+            {
+                using var body = new MemoryStream();
+                await src.Request.Body.CopyToAsync(body);
+                return body.ToArray().ToJson();
+            }
             var contentLength = (int)src.Request.ContentLength!;
             var buffer = new byte[contentLength];
             int pos = 0;
             while (pos < contentLength)
-                pos += await src.Request.Body.ReadAsync(buffer, pos, buffer.Length - pos);
+            {
+                var read = await src.Request.Body.ReadAsync(buffer, pos, buffer.Length - pos);
+                if (read == 0)
+                    break;
+                pos += read;
+            }
 
             return buffer.ToJson();
         }
@@ -55,7 +66,7 @@ namespace BelroMex.Network
                     if (ex.Response?.ContentLength > 0)
                     {
                         var buffer = new byte[ex.Response.ContentLength];
-                        ex.Response.GetResponseStream().Read(buffer, 0, buffer.Length);
+                        ex.Response.GetResponseStream().ReadAtLeast(buffer, buffer.Length, false);
                         str = Encoding.UTF8.GetString(buffer);
                         msg += str;
                     }
@@ -127,7 +138,7 @@ namespace BelroMex.Network
                         if (ex.Response?.ContentLength > 0)
                         {
                             var buffer = new byte[ex.Response.ContentLength];
-                            ex.Response.GetResponseStream().Read(buffer, 0, buffer.Length);
+                            ex.Response.GetResponseStream().ReadAtLeast(buffer, buffer.Length, false);
                             str = Encoding.UTF8.GetString(buffer);
                             Console.WriteLine("*** RequestJson Error (add'l info): {0}", str);
                         }

@@ -77,12 +77,26 @@ namespace BelroMex.Network
 
                 Task.Run(() => DoProcessRequest(args));
             }
+            else
+            {
+                ctx.Response.StatusCode = 404;
+                ctx.Response.Close();
+            }
         }
         private void DoProcessRequest(HttpRequestArgs args)
         {
             args.ResponseContentType = this.DefaultResponseContentType;
-            args.RegisteredHandler?.Invoke(args);
-            this.Handler?.Invoke(args);
+            try
+            {
+                args.RegisteredHandler?.Invoke(args);
+                this.Handler?.Invoke(args);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Http Request Error: {0}", ex);
+                args.Status = 500;
+                args.StatusDescription = "Internal Server Error";
+            }
 
             args.SendHeaders();
             args.Context.Response.OutputStream.Close();
@@ -122,6 +136,12 @@ namespace BelroMex.Network
             if (this.mAllContent == null)
             {
                 var contentLength = (int)Request.ContentLength64;
+                if (contentLength < 0) // chunked, no length given: read to the end
+                {
+                    var body = new System.IO.MemoryStream();
+                    this.Request.InputStream.CopyTo(body);
+                    return this.mAllContent = body.ToArray();
+                }
                 this.mAllContent = new byte[contentLength];
                 var pos = 0;
                 while (pos < contentLength)

@@ -28,7 +28,7 @@ namespace BelroMex.SqlServerServiceBroker
 
           using (SqlDataReader reader = command.ExecuteReader())
             while (reader.Read())
-              answer = reader.GetString(0);
+              answer = reader.IsDBNull(0) ? null : reader.GetString(0);
         }
 
       return answer;

@@ -46,6 +46,8 @@ namespace BelroMex.SqlServerServiceBroker
         catch (Exception e)
         {
           Console.WriteLine(e);
+          ErrorEvent?.Invoke(e);
+          Thread.Sleep(1000); // a server that is down or a failing procedure would be called again at once, in a tight spin
         }
       }
     }

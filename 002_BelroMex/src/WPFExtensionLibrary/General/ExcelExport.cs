@@ -52,16 +52,23 @@ namespace WPFExtensionLibrary.General
         headers.Add(i.Header);
         formats.Add(i.Format);
       }
-      writer.WriteLine(String.Join(",", headers));
+      writer.WriteLine(String.Join(",", headers.Select(Quote)));
 
       object[] values = new object[mEntries.Count];
       foreach (var i in data)
       {
         for (int j = 0; j < mEntries.Count; j++)
           values[j] = mEntries[j].GetValue(i);
-        writer.WriteLine(String.Join(",", values));
+        writer.WriteLine(String.Join(",", values.Select(Quote)));
       }
       return ToExcel(writer.ToString(), formats.ToArray()); ;
+    }
+
+    // as Python's csv.reader reads a field: in double quotes, a quote within doubled
+    static string Quote(object value)
+    {
+      var text = Convert.ToString(value) ?? "";
+      return text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\"";
     }
 
     void StartEnvironment()

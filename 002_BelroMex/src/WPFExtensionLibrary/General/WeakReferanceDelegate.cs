@@ -24,19 +24,20 @@ namespace WPFExtensionLibrary.General
           mWeakReference = null;
       }
 
-      public bool IsValid => mCallback != null && mWeakReference != null && mWeakReference.IsAlive;
+      // a static method has no target to be collected
+      public bool IsValid => mCallback != null && (mCallback.IsStatic || mWeakReference != null && mWeakReference.IsAlive);
       public void Invoke(TArgs args)
       {
 
         if (IsValid)
         {
-          var target = mWeakReference.Target;
+          var target = mWeakReference?.Target;
           mCallback.Invoke(target, new object[] { args });
         }
       }
       public bool IsTheSame(CallbackInfo other)
       {
-        return mCallback == other.mCallback && mWeakReference.Target == other.mWeakReference.Target;
+        return mCallback == other.mCallback && mWeakReference?.Target == other.mWeakReference?.Target;
       }
     }
 

@@ -55,8 +55,8 @@ namespace WPFExtensionLibrary.General
 
     public WebResponse GetWebResponse(Uri address, byte[] payload)
     {
-      this.OverrideMethod = "POST";
       var request = this.GetWebRequest(address);
+      request.Method = "POST";
       using (var stream = request.GetRequestStream())
       {
         stream.Write(payload, 0, payload.Length);
@@ -70,8 +70,16 @@ namespace WPFExtensionLibrary.General
     public static ExecuteResult ExecuteDelete(this System.Net.WebClient src, Func<WebClient, string> callback)
     {
       var clientex = src as WebClientEx;
+      var method = clientex?.OverrideMethod;
       if (clientex != null) clientex.OverrideMethod = "DELETE";
-      return src.Execute(callback);
+      try
+      {
+        return src.Execute(callback);
+      }
+      finally
+      {
+        if (clientex != null) clientex.OverrideMethod = method;
+      }
     }
 
     public static ExecuteResult Execute(this System.Net.WebClient src, Func<WebClient, string> callback)
@@ -114,7 +122,7 @@ namespace WPFExtensionLibrary.General
 
     public static void WriteString(this MemoryStream stream, string text = "", params object[] data)
     {
-      byte[] buf = Encoding.UTF8.GetBytes(string.Format(text, data));
+      byte[] buf = Encoding.UTF8.GetBytes(data.Length == 0 ? text : string.Format(text, data));
       stream.Write(buf, 0, buf.Length);
     }
     public static void WriteLineString(this MemoryStream stream, string text = "", params object[] data)
