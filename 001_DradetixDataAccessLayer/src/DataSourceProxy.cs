@@ -100,7 +100,7 @@ namespace Dradetix.DataAccessLayer
 		{
 			get
 			{
-				return mListChanged != null && mListChanged.GetInvocationList().Length > 2;
+				return mListChanged != null && mListChanged.GetInvocationList().Length > 0;
 			}
 		}
 

@@ -259,11 +259,11 @@ namespace Dradetix.DataAccessLayer
 						processed.Add(iclArray[i], null);
 						if (iclArray[i].Token < 0)
 						{
-							added.Add(iclArray[i]);
+							added.Add(list[i]);
 						}
 						else if (iclArray[i].WasModified(mOriginal[iclArray[i].Token], fieldMappings))
 						{
-							changed.Add(iclArray[i]);
+							changed.Add(list[i]);
 							changedOriginal.Add(mOriginal[iclArray[i].Token]);
 							marked[iclArray[i].Token]= true;
 						}

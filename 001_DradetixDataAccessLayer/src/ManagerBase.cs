@@ -189,6 +189,7 @@ namespace Dradetix.DataAccessLayer
                 mCanAdd = value;
                 if (mCanAdd)
                 {
+                    this.mView.AddHandler -= mAddHandler;
                     this.mView.AddHandler += mAddHandler;
                 }
                 else
@@ -215,6 +216,7 @@ namespace Dradetix.DataAccessLayer
                 mCanRemove = value;
                 if (mCanRemove)
                 {
+                    this.mView.RemoveHandler -= this.mRemoveHandler;
                     this.mView.RemoveHandler += this.mRemoveHandler;
                 }
                 else
@@ -253,8 +255,9 @@ namespace Dradetix.DataAccessLayer
         public virtual void Sort(string fieldName)
         {
             RemoveSort();
-            string[] strSortField = fieldName.Split(',');
-            for (int x = 0; x < strSortField.Length; x++)
+            string[] strSortField = fieldName.Split(',', StringSplitOptions.TrimEntries);
+            // the view puts each field applied before the fields applied earlier, so the last field goes first
+            for (int x = strSortField.Length - 1; x >= 0; x--)
             {
                 ListSortDirection sortDirection = ListSortDirection.Ascending;
                 if (strSortField[x].ToLower().LastIndexOf(" desc") >= 0)

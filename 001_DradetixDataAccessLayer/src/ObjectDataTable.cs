@@ -70,6 +70,7 @@ namespace Dradetix.DataAccessLayer
             if (mReviewedObjects.ContainsKey(fullName)) return;
             mReviewedObjects.Add(fullName, null);
             UnravelType(item, prefix, predecessors, null);
+            mReviewedObjects.Remove(fullName);
         }
 
         private PropertyDescriptorCollection CreateDescriptorsForPublicFields(Type itemType)
@@ -169,6 +170,7 @@ namespace Dradetix.DataAccessLayer
             if (mReviewedObjects.ContainsKey(fullName)) return;
             mReviewedObjects.Add(fullName, null);
             UnravelType(item.GetType(), prefix, predecessors, item);
+            mReviewedObjects.Remove(fullName);
             if (item is ICustomizableProperties)
             {
                 CustomPropertyCollection aCollection = new CustomPropertyCollection();
@@ -209,8 +211,9 @@ namespace Dradetix.DataAccessLayer
         public virtual void Sort(string fieldName)
         {
             RemoveSort();
-            string[] fields = fieldName.Split(new char[] { ',' });
-            for (int i = 0; i < fields.Length; i++)
+            string[] fields = fieldName.Split(new char[] { ',' }, StringSplitOptions.TrimEntries);
+            // the last field is sorted first: each sort is stable, so the fields sorted before order the equal rows
+            for (int i = fields.Length - 1; i >= 0; i--)
             {
                 ListSortDirection direction = ListSortDirection.Ascending;
                 if (fields[i].ToLower().LastIndexOf(" desc") >= 0)
@@ -474,9 +477,10 @@ namespace Dradetix.DataAccessLayer
         public void ApplySort(PropertyDescriptor property, ListSortDirection direction)
         {
             mSortHolder = new SortHolder(property, direction);
-            InnerList.Sort(mSortHolder);
-            if (direction == ListSortDirection.Descending) InnerList.Reverse();
+            // OrderBy is stable: rows with equal values keep their order
+            InnerList.SetRange(0, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(InnerList.ToArray(), row => row, mSortHolder)));
             ResetObjectLookup();
+            if (ListChanged != null) ListChanged(this, new ListChangedEventArgs(ListChangedType.Reset, 0));
         }
         public bool IsSortedBy(PropertyDescriptor property, ref ListSortDirection direction)
         {
@@ -518,7 +522,7 @@ namespace Dradetix.DataAccessLayer
             }
         }
 
-        private class SortHolder : IComparer
+        private class SortHolder : IComparer, System.Collections.Generic.IComparer<object>
         {
             public PropertyDescriptor Descriptor;
             public ListSortDirection Direction;
@@ -531,7 +535,8 @@ namespace Dradetix.DataAccessLayer
             public int Compare(object o1, object o2)
             {
                 IComparable value1 = (IComparable)Descriptor.GetValue(o1);
-                return value1.CompareTo(Descriptor.GetValue(o2));
+                int result = value1 == null ? (Descriptor.GetValue(o2) == null ? 0 : -1) : value1.CompareTo(Descriptor.GetValue(o2));
+                return Direction == ListSortDirection.Descending ? -result : result;
             }
         }
 

@@ -138,8 +138,9 @@ namespace Dradetix.DataAccessLayer
 				mDefinedSort= sortFields;
 				RemoveSort();
 				
-				string[] split= sortFields.Split(',');
-				for (int i= 0; i < split.Length; i++)
+				string[] split= sortFields.Split(',', StringSplitOptions.TrimEntries);
+				// ApplySort puts each field before the fields applied earlier, so the last field goes first
+				for (int i= split.Length-1; i >= 0; i--)
 				{
 					ListSortDirection dir= ListSortDirection.Ascending;
 					if (split[i].ToLower().LastIndexOf(" desc") >= 0)
@@ -698,7 +699,7 @@ namespace Dradetix.DataAccessLayer
 				{
 					SortListEntry sle= (SortListEntry) mPropertyList[i];
 					IComparable comparer= (IComparable)sle.Descriptor.GetValue(o1);
-					holder= comparer.CompareTo(sle.Descriptor.GetValue(o2));
+					holder= comparer == null ? (sle.Descriptor.GetValue(o2) == null ? 0 : -1) : comparer.CompareTo(sle.Descriptor.GetValue(o2));
 					if (sle.Direction == ListSortDirection.Descending)
 						holder *= -1;
 					if (holder != 0)
@@ -712,7 +713,7 @@ namespace Dradetix.DataAccessLayer
 			{
 				public void Add(PropertyDescriptor descriptor, ListSortDirection direction)
 				{
-					InnerList.Add(new SortListEntry(descriptor, direction));
+					InnerList.Insert(0, new SortListEntry(descriptor, direction));
 				}
 
 				public SortListEntry this[int index]

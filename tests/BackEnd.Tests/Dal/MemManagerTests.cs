@@ -12,6 +12,7 @@ namespace BackEnd.Tests.Dal
         public ArrayList Removed = new ArrayList();
         public MemManager() { }
         public MemManager(ICollection source, IFilterExpression filter) : base(source, filter) { }
+        public bool Listening { get { return IsAnybodyListening; } }
         protected override object InternalAdd() { return new MemRow(7, "Gus", 70); }
         protected override void InternalRemove(object target) { Removed.Add(target); }
     }
@@ -64,6 +65,21 @@ namespace BackEnd.Tests.Dal
             var filtered = new MemManager(t, new FilterExpression("Age", FilterOperator.GreaterThan, 50));
             filtered.Source = t; // and keeps its filter
             Assert.Equal(new[] { "Gus", "Hal" }, MemRow.Names(filtered));
+        }
+
+        [Fact]
+        public void ManagerSortsBySeveralFieldsAndAddsOnce()
+        {
+            var t = MemRow.Table();
+            t.Add(new MemRow(4, "Abe", 30));
+            var m = new MemManager(t, null);
+            m.ListChanged += (s, e) => { };
+            Assert.True(m.Listening);
+            m.Sort("Age desc, Name");
+            Assert.Equal(new[] { "Abe", "Bob", "Ann", "Cid" }, MemRow.Names(m));
+            m.CanAdd = true; // already true
+            m.AddNew();
+            Assert.Equal(5, t.Count);
         }
 
         [Fact]

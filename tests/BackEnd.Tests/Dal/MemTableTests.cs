@@ -8,6 +8,7 @@ using Xunit;
 namespace BackEnd.Tests.Dal
 {
     public class MemHome { public string City { get; set; } }
+    public class MemPair { public MemHome Home { get; set; } = new MemHome(); public MemHome Work { get; set; } = new MemHome(); }
 
     // A caller's entity: keyed, change-logged, with a sub-object, a self reference,
     // passthrough values and one custom property.
@@ -74,6 +75,34 @@ namespace BackEnd.Tests.Dal
             Assert.Equal("c5", c[0, "City"]);
             c[0, "City"] = "Rome";
             Assert.Equal("Rome", eve.Home.City);
+        }
+
+        [Fact]
+        public void SortsBySeveralFieldsNullsAndTheLatestColumn()
+        {
+            var t = MemRow.Table();
+            t.Add(new MemRow(4, "Abe", 30));
+            t.Add(new MemRow(5, null, 20));
+            var v = new ObjectDataView { DataSource = t };
+            v.DefineSort = "Age desc, Name";
+            Assert.Equal(new[] { "Abe", "Bob", null, "Ann", "Cid" }, MemRow.Names(v));
+            v.ApplySort(((ITypedList)v).GetItemProperties(null)["Name"], ListSortDirection.Ascending); // a grid's column click
+            Assert.Equal(new[] { null, "Abe", "Ann", "Bob", "Cid" }, MemRow.Names(v));
+
+            var events = new List<ListChangedType>();
+            t.ListChanged += (s, e) => events.Add(e.ListChangedType);
+            t.Sort("Age desc, Name");
+            Assert.Equal(new[] { "Abe", "Bob", null, "Ann", "Cid" }, MemRow.Names(t));
+            Assert.Equal("Age", t.SortProperty.Name);
+            Assert.Equal(ListChangedType.Reset, events.Last()); // bound lists redraw
+        }
+
+        [Fact]
+        public void SubObjectsOfOneClassAllShow()
+        {
+            var t = new ObjectDataTable(true);
+            t.DefineType(typeof(MemPair));
+            Assert.Equal(new[] { "Home.City", "Work.City" }, t.GetPropertyNames());
         }
 
         [Fact]
