@@ -91,7 +91,8 @@ namespace BackEnd.Tests.Dal
             a.V = 5;
             list.Remove(b);
             ListChangedResults r1 = state.GetDifference(list);
-            Assert.Equal(new object[] { a.ProxyObject }, r1.ModifiedItems);
+            Assert.Equal(new object[] { a }, r1.ModifiedItems); // the items themselves, not their proxies
+            Assert.Equal(typeof(MemSealed), r1.GetStoredType());
             Assert.Equal(1, ((MemSealed)r1.UnmodifiedItem[0]).V);
             Assert.Equal(2, ((MemSealed)r1.DeletedItems[0]).V);
             Assert.Same(r1, r1 + null);
