@@ -5,6 +5,7 @@ namespace Dradetix.DataAccessLayer
     using System.Collections;
     using System.Reflection;
     using System.Diagnostics;
+    using System.Linq;
 
     [Serializable]
     public class ObjectDataTable : CollectionBase, ITypedList, IBindingList, IObjectDataTable
@@ -478,7 +479,7 @@ namespace Dradetix.DataAccessLayer
         {
             mSortHolder = new SortHolder(property, direction);
             // OrderBy is stable: rows with equal values keep their order
-            InnerList.SetRange(0, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(InnerList.ToArray(), row => row, mSortHolder)));
+            InnerList.SetRange(0, InnerList.ToArray().OrderBy(row => row, mSortHolder).ToArray());
             ResetObjectLookup();
             if (ListChanged != null) ListChanged(this, new ListChangedEventArgs(ListChangedType.Reset, 0));
         }
