@@ -25,8 +25,8 @@ namespace BelroMex.Network
             this.Address = string.Format("http://{0}:{1}/", host, port);
             this.mListener.Prefixes.Add(this.Address);
             this.mListener.Start();
-            (mThreadRequestHandler as Thread)!.IsBackground = true;
-            (mThreadRequestHandler as Thread)!.Start();
+            this.mThreadRequestHandler.IsBackground = true;
+            this.mThreadRequestHandler.Start();
         }
         private void ExecuteListen(object? obj)
         {

@@ -61,7 +61,7 @@ namespace WPFExtensionLibrary.General
           values[j] = mEntries[j].GetValue(i);
         writer.WriteLine(String.Join(",", values.Select(Quote)));
       }
-      return ToExcel(writer.ToString(), formats.ToArray()); ;
+      return ToExcel(writer.ToString(), formats.ToArray());
     }
 
     // as Python's csv.reader reads a field: in double quotes, a quote within doubled

@@ -25,7 +25,7 @@ namespace WPFExtensionLibrary.General
     }
     protected override WebResponse GetWebResponse(WebRequest request)
     {
-      var response = base.GetWebResponse(request as WebRequest);
+      var response = base.GetWebResponse(request);
 
       Stream dataStream2 = response.GetResponseStream();
       if (dataStream2.CanTimeout)
