@@ -50,10 +50,7 @@ namespace BelroMex.General
             using var pdb = new MemoryStream();
             var eResults = compilation.Emit(dll, pdb);
 
-            var result = new CodeGenResult(eResults, dll);
-
-
-            return result;
+            return new CodeGenResult(eResults, dll);
         }
 
         private static IEnumerable<string> ByLine(string text)
@@ -103,8 +100,7 @@ namespace BelroMex.General
 
             if (cr.IsSuccess)
             {
-                var ret = (T?)cr.GeneratedAssembly.GetType("ABC").GetMethod("Eval").Invoke(null, null);
-                return ret;
+                return (T?)cr.GeneratedAssembly.GetType("ABC").GetMethod("Eval").Invoke(null, null);
             }
             else
                 throw new Exception(cr.ErrorMessage);
@@ -157,8 +153,7 @@ namespace BelroMex.General
         }
         public static T? EvalJS<T>(this string expression, TextWriter output = null)
         {
-            string log = null;
-            return expression.EvalJS<T>(out log, output ?? TextWriter.Null);
+            return expression.EvalJS<T>(out _, output ?? TextWriter.Null);
         }
         public static T? EvalJS<T>(this string expression, out string log, TextWriter output = null)
         {

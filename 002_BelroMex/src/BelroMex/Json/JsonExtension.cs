@@ -19,8 +19,7 @@ namespace BelroMex.Json
         }
         public static void AddInstance(this JsonArray json, object instance)
         {
-            var node = JsonNode.Parse(JsonSerializer.Serialize(instance));
-            json.Add(node);
+            json.Add(JsonNode.Parse(JsonSerializer.Serialize(instance)));
         }
         public static T? ToObject<T>(this JsonNode src) where T : class
         {

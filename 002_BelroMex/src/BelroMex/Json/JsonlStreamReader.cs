@@ -78,9 +78,7 @@ namespace BelroMex.Json
                         sb.Append(ch);
                         if (cnt == 0)
                         {
-                            var txt = sb.ToString();
-                            var ret = JsonNode.Parse(txt) as JsonObject ?? new JsonObject();
-                            yield return ret;
+                            yield return JsonNode.Parse(sb.ToString()) as JsonObject ?? new JsonObject();
 
                             sb.Clear();
                         }

@@ -61,14 +61,12 @@ namespace BelroMex.Network
                 }
                 catch (WebException ex)
                 {
-                    var str = "";
                     var msg = ex.Message + "\r\n";
                     if (ex.Response?.ContentLength > 0)
                     {
                         var buffer = new byte[ex.Response.ContentLength];
                         ex.Response.GetResponseStream().ReadAtLeast(buffer, buffer.Length, false);
-                        str = Encoding.UTF8.GetString(buffer);
-                        msg += str;
+                        msg += Encoding.UTF8.GetString(buffer);
                     }
                     if ((ex.GetHttpStatus() == 529 || ex.GetHttpStatus() == 429) && retryCount > 0)
                     {
@@ -96,8 +94,7 @@ namespace BelroMex.Network
             using (var reader = new StreamReader(response))
             {
                 var line = reader.ReadLine();
-                var cnt = 4;
-                while (line != null || cnt < 2)
+                while (line != null)
                 {
                     yield return line;
                     line = reader.ReadLine();

@@ -161,8 +161,7 @@ namespace BelroMex.Network
         }
         public void Write(string text)
         {
-            var buffer = System.Text.Encoding.UTF8.GetBytes(text);
-            Write(buffer);
+            Write(System.Text.Encoding.UTF8.GetBytes(text));
         }
         public void WriteLine(string text)
         {

@@ -11,8 +11,7 @@ namespace WPFExtensionLibrary.General
       {
         var l_Formatter = new BinaryFormatter();
         l_Formatter.Serialize(memoryStream, src);
-        var arr = memoryStream.ToArray();
-        return arr;
+        return memoryStream.ToArray();
       }
     }
     public static T Deserialize<T>(this byte[] src) where T : class

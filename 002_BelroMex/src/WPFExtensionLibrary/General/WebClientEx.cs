@@ -215,8 +215,7 @@ namespace WPFExtensionLibrary.General
           Console.WriteLine("Error: " + message + Exception.Message + $" waiting {delay}ms");
           Thread.Sleep(delay);
         }
-        var msg = message + Exception.Message + "\r\n" + Result;
-        throw new Exception(msg, Exception);
+        throw new Exception(message + Exception.Message + "\r\n" + Result, Exception);
       }
     }
     public string Result { get; set; }
