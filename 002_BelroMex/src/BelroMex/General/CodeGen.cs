@@ -19,17 +19,17 @@ namespace BelroMex.General
         {
             string assemblyName = $"Ass_{ Guid.NewGuid()}";
 
-            var syntaxTreees = new[]
+            var syntaxTrees = new[]
             {
                 CSharpSyntaxTree.ParseText(code)
             };
 
             var references = new List<PortableExecutableReference>();
-            foreach (var ass in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 try
                 {
-                    references.Add(MetadataReference.CreateFromStream(ass.GetFiles().FirstOrDefault()));
+                    references.Add(MetadataReference.CreateFromStream(assembly.GetFiles().FirstOrDefault()));
                 }
                 catch { }
             }
@@ -38,7 +38,7 @@ namespace BelroMex.General
 
             var compilation = CSharpCompilation.Create(
             assemblyName,
-            syntaxTrees: syntaxTreees,
+            syntaxTrees: syntaxTrees,
             references: references.ToArray(),
             options: new CSharpCompilationOptions(
                 OutputKind.DynamicallyLinkedLibrary,
@@ -48,9 +48,9 @@ namespace BelroMex.General
 
             using var dll = new MemoryStream();
             using var pdb = new MemoryStream();
-            var eResults = compilation.Emit(dll, pdb);
+            var emitResult = compilation.Emit(dll, pdb);
 
-            return new CodeGenResult(eResults, dll);
+            return new CodeGenResult(emitResult, dll);
         }
 
         private static IEnumerable<string> ByLine(string text)
@@ -92,18 +92,18 @@ namespace BelroMex.General
             var sw = new StringWriter();
             sw.WriteLine("using System;");
             sw.WriteLine(usings);
-            sw.WriteLine("public class ABC {");
+            sw.WriteLine("public class Evaluator {");
             sw.WriteLine("public static " + SourceName(typeof(T)) + " Eval() { return " + body + "; } ");
             sw.WriteLine("}");
 
-            var cr = Compile(sw.ToString());
+            var compiled = Compile(sw.ToString());
 
-            if (cr.IsSuccess)
+            if (compiled.IsSuccess)
             {
-                return (T?)cr.GeneratedAssembly.GetType("ABC").GetMethod("Eval").Invoke(null, null);
+                return (T?)compiled.GeneratedAssembly.GetType("Evaluator").GetMethod("Eval").Invoke(null, null);
             }
             else
-                throw new Exception(cr.ErrorMessage);
+                throw new Exception(compiled.ErrorMessage);
 
         }
 
@@ -161,8 +161,8 @@ namespace BelroMex.General
             if (output == null)
                 output = Console.Out;
 
-            var so = new SimpleConsole(output);
-            engine.SetValue("console", so);
+            var console = new SimpleConsole(output);
+            engine.SetValue("console", console);
             engine.SetValue("Streamer", new Streamer());
 
 
@@ -170,7 +170,7 @@ namespace BelroMex.General
             var value = engine.Evaluate(expression).ToObject();
             // a JavaScript number comes back as a double: convert it to the type asked for
             var ret = value is IConvertible && value is not T ? (T?)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)) : (T?)value;
-            log = so.GetConsoleStatements();
+            log = console.GetConsoleStatements();
             return ret;
 
         }

@@ -23,8 +23,8 @@ namespace BelroMex.Json
 
             if (IsValid)
             {
-                var prop = this.Schema["input_schema"] as JsonObject ?? new JsonObject();
-                ValidateChildObject("$/input_schema", prop);
+                var inputSchema = this.Schema["input_schema"] as JsonObject ?? new JsonObject();
+                ValidateChildObject("$/input_schema", inputSchema);
             }
         }
 

@@ -35,7 +35,7 @@ namespace BelroMex.Json
         }
         public IEnumerable<JsonObject> JsonlRead(TextReader stream)
         {
-            var cnt = 0;
+            var depth = 0;
             var isQuoteMode = false;
             var sb = new StringBuilder();
             var escaped = false;
@@ -48,12 +48,12 @@ namespace BelroMex.Json
                     {
                         // the escaped character of a backslash that ended the previous buffer
                         escaped = false;
-                        if (cnt > 0)
+                        if (depth > 0)
                             sb.Append(ch);
                     }
                     else if(ch=='\\' )
                     {
-                        if (cnt > 0)
+                        if (depth > 0)
                         {
                             sb.Append(ch);
                             if (idx + 1 < buffer.Length)
@@ -69,21 +69,21 @@ namespace BelroMex.Json
                     }
                     else if (ch == '{' && isQuoteMode == false)
                     {
-                        cnt++;
+                        depth++;
                         sb.Append(ch);
                     }
                     else if (ch == '}' && isQuoteMode == false)
                     {
-                        cnt--;
+                        depth--;
                         sb.Append(ch);
-                        if (cnt == 0)
+                        if (depth == 0)
                         {
                             yield return JsonNode.Parse(sb.ToString()) as JsonObject ?? new JsonObject();
 
                             sb.Clear();
                         }
                     }
-                    else if (cnt > 0)
+                    else if (depth > 0)
                         sb.Append(ch);
                 }
             }

@@ -41,22 +41,22 @@ namespace BelroMex.Network
         public static DataTable GetCSV(this WebClient src, string url, bool includesHeader = true)
         {
             var text = src.DownloadString(url);
-            var xls = new CSVImporter(includesHeader);
+            var importer = new CSVImporter(includesHeader);
             using var sr = new StringReader(text);
 
-            return xls.ConvertToDataTable(sr);
+            return importer.ConvertToDataTable(sr);
         }
         private static readonly WebHeaderCollection EMPTY_HEADERS = new WebHeaderCollection();
 
         public static IEnumerable<string> ReadChunkedData(this WPFExtensionLibrary.General.WebClientEx src, string url, JsonObject payload, int retryCount = 5, int pauseTime = 2000)
         {
-            string[]? rdr = null;
+            string[]? lines = null;
 
             while (true)
             {
                 try
                 {
-                    rdr = ReadChunkedDataInternal(src, url, payload)
+                    lines = ReadChunkedDataInternal(src, url, payload)
                         .ToArray();
                 }
                 catch (WebException ex)
@@ -85,7 +85,7 @@ namespace BelroMex.Network
                 break;
             }
 
-            return rdr;
+            return lines;
         }
         private static IEnumerable<string> ReadChunkedDataInternal(WPFExtensionLibrary.General.WebClientEx src, string url, JsonObject payload)
         {

@@ -30,9 +30,9 @@ namespace WPFExtensionLibrary.General
 
     public static byte[] ToExcel<T>(IEnumerable<T> source)
     {
-      var the = new ExcelExport();
-      the.Add(typeof(T));
-      return the.ToExcel((System.Collections.IEnumerable)source);
+      var export = new ExcelExport();
+      export.Add(typeof(T));
+      return export.ToExcel((System.Collections.IEnumerable)source);
     }
 
     public void Add<T>(Func<T, object> f, string header, string format = "") where T : class
@@ -47,18 +47,18 @@ namespace WPFExtensionLibrary.General
       var formats = new List<string>();
       var headers = new List<string>();
 
-      foreach (var i in mEntries)
+      foreach (var entry in mEntries)
       {
-        headers.Add(i.Header);
-        formats.Add(i.Format);
+        headers.Add(entry.Header);
+        formats.Add(entry.Format);
       }
       writer.WriteLine(String.Join(",", headers.Select(Quote)));
 
       object[] values = new object[mEntries.Count];
-      foreach (var i in data)
+      foreach (var item in data)
       {
         for (int j = 0; j < mEntries.Count; j++)
-          values[j] = mEntries[j].GetValue(i);
+          values[j] = mEntries[j].GetValue(item);
         writer.WriteLine(String.Join(",", values.Select(Quote)));
       }
       return ToExcel(writer.ToString(), formats.ToArray());

@@ -9,8 +9,8 @@ namespace WPFExtensionLibrary.General
     {
       using (var memoryStream = new MemoryStream())
       {
-        var l_Formatter = new BinaryFormatter();
-        l_Formatter.Serialize(memoryStream, src);
+        var formatter = new BinaryFormatter();
+        formatter.Serialize(memoryStream, src);
         return memoryStream.ToArray();
       }
     }
@@ -18,8 +18,8 @@ namespace WPFExtensionLibrary.General
     {
       using (var ms = new MemoryStream(src))
       {
-        BinaryFormatter binForm = new BinaryFormatter();
-        return binForm.Deserialize(ms) as T;
+        BinaryFormatter formatter = new BinaryFormatter();
+        return formatter.Deserialize(ms) as T;
       }
     }
   }

@@ -27,10 +27,10 @@ namespace WPFExtensionLibrary.General
     {
       var response = base.GetWebResponse(request);
 
-      Stream dataStream2 = response.GetResponseStream();
-      if (dataStream2.CanTimeout)
+      Stream responseStream = response.GetResponseStream();
+      if (responseStream.CanTimeout)
       {
-        dataStream2.ReadTimeout = Timeout;
+        responseStream.ReadTimeout = Timeout;
       }
       return response;
     }
