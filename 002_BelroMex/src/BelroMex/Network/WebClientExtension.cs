@@ -68,7 +68,7 @@ namespace BelroMex.Network
                         ex.Response.GetResponseStream().ReadAtLeast(buffer, buffer.Length, false);
                         msg += Encoding.UTF8.GetString(buffer);
                     }
-                    if ((ex.GetHttpStatus() == 529 || ex.GetHttpStatus() == 429) && retryCount > 0)
+                    if ((ex.GetHttpStatus() == 529 || ex.GetHttpStatus() == (int)HttpStatusCode.TooManyRequests) && retryCount > 0)
                     {
                         retryCount--;
                         Console.WriteLine("**** GOT AN OVERLOAD MESSAGE Waiting {0:N0} seconds", pauseTime / 1000);
@@ -117,13 +117,13 @@ namespace BelroMex.Network
                     else
                         str = src.UploadString(url, payload.ToString());
 
-                    return new ResponseJson(200, "ok", str, src.ResponseHeaders ?? EMPTY_HEADERS);
+                    return new ResponseJson((int)HttpStatusCode.OK, "ok", str, src.ResponseHeaders ?? EMPTY_HEADERS);
                 }
                 catch (WebException ex)
                 {
                     Console.WriteLine("*** RequestJson Error: {0}", ex.ToString());
                     var str = "";
-                    if ((ex.GetHttpStatus() == 529 || ex.GetHttpStatus() == 429) && retryCount > 0)
+                    if ((ex.GetHttpStatus() == 529 || ex.GetHttpStatus() == (int)HttpStatusCode.TooManyRequests) && retryCount > 0)
                     {
                         retryCount--;
                         Thread.Sleep(pauseTime);

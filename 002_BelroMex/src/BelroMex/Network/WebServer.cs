@@ -79,7 +79,7 @@ namespace BelroMex.Network
             }
             else
             {
-                ctx.Response.StatusCode = 404;
+                ctx.Response.StatusCode = (int)HttpStatusCode.NotFound;
                 ctx.Response.Close();
             }
         }
@@ -94,7 +94,7 @@ namespace BelroMex.Network
             catch (Exception ex)
             {
                 Console.WriteLine("Http Request Error: {0}", ex);
-                args.Status = 500;
+                args.Status = (int)HttpStatusCode.InternalServerError;
                 args.StatusDescription = "Internal Server Error";
             }
 
@@ -127,7 +127,7 @@ namespace BelroMex.Network
         public string[] QueryParamNames { get; private set; } = new string[] { };
         public HttpListenerContext Context { get; private set; }
         public HttpListenerRequest Request { get; private set; }
-        public int Status { get; set; } = 200;
+        public int Status { get; set; } = (int)HttpStatusCode.OK;
         public string StatusDescription { get; set; } = "OK";
 
         private byte[]? mAllContent = null;
