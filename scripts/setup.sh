@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Installs and starts what the jobs need on a Debian machine (run as root). Safe to run twice.
+# Installs and starts what the tests and examples need on a Debian machine (run as root). Safe to run twice.
 set -e
 PKGS="mariadb-server"
 # 002_BelroMex: embedded Python (Debian's libpython) with openpyxl for the Excel export
