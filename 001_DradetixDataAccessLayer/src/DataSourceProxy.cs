@@ -58,7 +58,7 @@ namespace Dradetix.DataAccessLayer
 			mTypeListSource = (ITypedList)list;
 
 			// allow the list to be null, thus, disabling all functionality
-			if (proxyList as IList != null)
+			if (proxyList != null)
 				mBindingListSource = (IBindingList)list;
 			else
 			{

@@ -444,7 +444,7 @@ namespace Dradetix.DataAccessLayer
                 switch (executionType)
                 {
                     case CommandExecutionType.NonQuery:
-                        result = (object)cmd.ExecuteNonQuery();
+                        result = cmd.ExecuteNonQuery();
                         break;
 
                     case CommandExecutionType.Scalar:

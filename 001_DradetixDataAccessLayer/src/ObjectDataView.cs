@@ -221,7 +221,7 @@ namespace Dradetix.DataAccessLayer
 			InnerList.Clear();
 			mItems.Clear();
 
-			IList tmpList= (IList)mSource;
+			IList tmpList= mSource;
 			for (int i= 0; i < tmpList.Count; i++)
 			{
 				if (mFilter == null)
@@ -257,7 +257,7 @@ namespace Dradetix.DataAccessLayer
 
 		private void OnListChanged(object sender, ListChangedEventArgs e)
 		{
-			IList tmpList= (IList)mSource;
+			IList tmpList= mSource;
 			object obj= null;
 			if (e.NewIndex >= tmpList.Count && e.ListChangedType != ListChangedType.Reset)
 				return;
@@ -697,7 +697,7 @@ namespace Dradetix.DataAccessLayer
 				int holder= 0;
 				for (int i= 0; i < mPropertyList.Count; i++)
 				{
-					SortListEntry sle= (SortListEntry) mPropertyList[i];
+					SortListEntry sle= mPropertyList[i];
 					IComparable comparer= (IComparable)sle.Descriptor.GetValue(o1);
 					holder= comparer == null ? (sle.Descriptor.GetValue(o2) == null ? 0 : -1) : comparer.CompareTo(sle.Descriptor.GetValue(o2));
 					if (sle.Direction == ListSortDirection.Descending)

@@ -33,7 +33,7 @@ namespace DalExample
             Console.WriteLine("updated:   " + stream.Deserialize<Contact>("select * from example_contact where id = " + ann.mId)[0]);
 
             stream.DeleteByKeyWithBaseClass(ann);
-            Console.WriteLine("remaining: " + string.Join(", ", (object[])stream.Deserialize(typeof(Contact))));
+            Console.WriteLine("remaining: " + string.Join(", ", stream.Deserialize(typeof(Contact))));
         }
     }
 }
