@@ -576,8 +576,7 @@ namespace Dradetix.DataAccessLayer
         /// <returns>A data wrapper that exposes convenient access accessor to the resultant data</returns>
         public IDatabaseStreamResultWrapper DeserializeFromMultiReturnSetEx(string sql, params Type[] dataTypes)
         {
-            DatabaseStreamResultWrapper results = new DatabaseStreamResultWrapper(this.DeserializeFromMultiReturnSet(sql, dataTypes));
-            return results;
+            return new DatabaseStreamResultWrapper(this.DeserializeFromMultiReturnSet(sql, dataTypes));
 
         }
 
@@ -1513,8 +1512,7 @@ namespace Dradetix.DataAccessLayer
             try
             {
                 TypeMap.Map identityMap = null;
-                Type storeType = dataType;
-                TypeMap map = GetCache(storeType).Map;
+                TypeMap map = GetCache(dataType).Map;
                 cmd.Parameters.Clear();
 
                 for (int objectIndex = 0; objectIndex < data.Length; objectIndex++)
@@ -2632,8 +2630,7 @@ namespace Dradetix.DataAccessLayer
         {
             foreach (ITypePersistanceDefinition i in definitions)
             {
-                CachedInformation info = new CachedInformation(new TypeMap(i));
-                mCache[i.PersistedType] = info;
+                mCache[i.PersistedType] = new CachedInformation(new TypeMap(i));
             }
         }
 

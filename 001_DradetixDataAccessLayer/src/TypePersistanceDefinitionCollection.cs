@@ -243,8 +243,7 @@ namespace Dradetix.DataAccessLayer
 
 			public IFieldPersistedDefinitionCollection[] Fields()
 			{
-				IFieldPersistedDefinitionCollection[] results = mLookup.ToArray();
-				return results;
+				return mLookup.ToArray();
 			}
 
 			public IFieldPersistedDefinition[] GetAllFields()

@@ -48,8 +48,7 @@ namespace DatabaseStreamCollections
 
 		public virtual TKey GetKey(TItem item)
 		{
-			TKey	result = KeyForItem(item);
-			return result;
+			return KeyForItem(item);
 		}
 	
 

@@ -47,8 +47,7 @@ namespace DatabaseStreamCollections
 
 		public virtual TGroupKey GetGroupKey(TItem item)
 		{
-			TGroupKey result = GroupForItem (item);
-			return result;
+			return GroupForItem (item);
 		}
 	
 	}
