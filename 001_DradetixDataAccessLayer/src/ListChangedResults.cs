@@ -163,7 +163,7 @@ namespace Dradetix.DataAccessLayer
 	{
 		private object mTarget;
 		private System.Reflection.MethodInfo  mMemberwiseClone;
-		private int mToken = -1;
+		private int mToken = DEFINITIONS.NOT_INITIALIZED;
 
 		/// <summary>
 		/// Create a new change logable proxy 

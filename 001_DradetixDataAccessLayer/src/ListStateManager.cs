@@ -171,7 +171,7 @@ namespace Dradetix.DataAccessLayer
 
 		public void Clear(IChangeLogable item)
 		{
-			if (item.Token == -1)
+			if (item.Token == DEFINITIONS.NOT_INITIALIZED)
 				return;
 			mOriginal[item.Token]= null;
 		}
@@ -195,7 +195,7 @@ namespace Dradetix.DataAccessLayer
 		{
 			string[] value= EMPTY_RESULT;
 			MemberwiseTypeComparer mc= GetMemberTypeComparer(item.GetType());
-			if (item.Token == -1)
+			if (item.Token == DEFINITIONS.NOT_INITIALIZED)
 				value= mc.GetFields();
 			else
 				value= mc.GetChangedFields(item, mOriginal[item.Token]);
@@ -204,7 +204,7 @@ namespace Dradetix.DataAccessLayer
 
 		public object GetOriginal(IChangeLogable item)
 		{
-			if (item.Token == -1)
+			if (item.Token == DEFINITIONS.NOT_INITIALIZED)
 				return null;
 			else
 				return mOriginal[item.Token];
@@ -212,7 +212,7 @@ namespace Dradetix.DataAccessLayer
 
 		public void AcceptChanges(IChangeLogable item)
 		{
-			if (item.Token == -1)
+			if (item.Token == DEFINITIONS.NOT_INITIALIZED)
 			{
 				item.Token= mOriginal.Count;
 				mOriginal.Add(item);

@@ -73,7 +73,7 @@ namespace Dradetix.DataAccessLayer
 	[Serializable]
 	public abstract class ReportableBase : KeyedObject, IChangeLogable, ICloneable, IValidatable, IDataErrorInfo, IEditStateInformable, IEditableObject
 	{
-		private int mToken = -1;
+		private int mToken = DEFINITIONS.NOT_INITIALIZED;
 		private string mErrorText = "";
 		private Hashtable mErrorColumns = new Hashtable();
 		private bool mAutoRemove = false;

@@ -197,7 +197,7 @@ namespace Dradetix.DataAccessLayer
 			{
 				mFieldIndex = new int [Count];
 				for (int i=0; i<this.Count; i++)
-					mFieldIndex [i] = -1;
+					mFieldIndex [i] = DEFINITIONS.NOT_INITIALIZED;
 			}
 			return mFieldIndex [mapIndex];
 		}
@@ -213,7 +213,7 @@ namespace Dradetix.DataAccessLayer
 			{
 				mFieldIndex = new int [Count];
 				for (int i=0; i<this.Count; i++)
-					mFieldIndex [i] = -1;
+					mFieldIndex [i] = DEFINITIONS.NOT_INITIALIZED;
 			}
 			mFieldIndex [mapIndex] = fieldIndex;
 		}
