@@ -108,7 +108,7 @@ namespace Dradetix.DataAccessLayer
 					return ((KeyedObject)obj).KeyGetHashCode ();
 				
 				if (obj is IKeyedObject)
-					return KeyedObject.KetGetHashCode ((IKeyedObject)obj);
+					return KeyedObject.KeyGetHashCode ((IKeyedObject)obj);
 				
 				return obj.GetHashCode ();
 			}
@@ -157,7 +157,7 @@ namespace Dradetix.DataAccessLayer
 		/// <returns>A unique hashcode for the value type</returns>
 		public int KeyGetHashCode()
 		{
-			return KetGetHashCode (this);
+			return KeyGetHashCode (this);
 		}
 
 		/// <summary>
@@ -201,7 +201,7 @@ namespace Dradetix.DataAccessLayer
 		/// </summary>
 		/// <param name="keyedObject">The object to get the hash code for</param>
 		/// <returns>The key based hashcode</returns>
-		private static int KetGetHashCode(IKeyedObject keyedObject)
+		private static int KeyGetHashCode(IKeyedObject keyedObject)
 		{
 			// Resolve the types
 			KeyTypeResolver keyType = GetResolver (keyedObject.GetType ());
