@@ -233,11 +233,11 @@ namespace Dradetix.DataAccessLayer
             command.CommandText = sql;
             command.CommandTimeout = this.mCommandTimeOut;
 
-            IDataAdapter deadapter = mConnectionFactory.CreateAdapter(command);
+            IDataAdapter adapter = mConnectionFactory.CreateAdapter(command);
 
             try
             {
-                deadapter.Update(dataset);
+                adapter.Update(dataset);
                 if (mProfilingActive)
                 {
                     mProfileInfoCollection.Add(profile);
@@ -737,12 +737,12 @@ namespace Dradetix.DataAccessLayer
                 typeIndex++;
 
                 //use semi-colon debug here in case we are executing a query pre-pended with set ansi_warnings
-                string str1 = string.Empty;
+                string ansiWarningsPrefix = string.Empty;
 
                 if (this.mDisableAnsiWarnings)
-                    str1 = "set ansi_warnings off; ";
+                    ansiWarningsPrefix = "set ansi_warnings off; ";
 
-                StringBuilder sql = new StringBuilder(str1 + "update " + tableName + " SET ");
+                StringBuilder sql = new StringBuilder(ansiWarningsPrefix + "update " + tableName + " SET ");
 
                 if (map.IsProcCall)
                 {
@@ -1032,11 +1032,11 @@ namespace Dradetix.DataAccessLayer
                 typeIndex++;
 
                 //use semi-colon debug here in case we are executing a query pre-pended with set ansi_warnings
-                string str1 = string.Empty;
+                string ansiWarningsPrefix = string.Empty;
                 if (this.mDisableAnsiWarnings)
-                    str1 = "set ansi_warnings off; ";
+                    ansiWarningsPrefix = "set ansi_warnings off; ";
 
-                StringBuilder sql = new StringBuilder(str1 + "insert " + tableName + "(");
+                StringBuilder sql = new StringBuilder(ansiWarningsPrefix + "insert " + tableName + "(");
                 StringBuilder sqlvalues = new StringBuilder(" values(");
 
                 bool first = false;
@@ -2628,24 +2628,24 @@ namespace Dradetix.DataAccessLayer
 
         public void LoadTypeDefinitions(ITypePersistanceDefinitionCollection definitions)
         {
-            foreach (ITypePersistanceDefinition i in definitions)
+            foreach (ITypePersistanceDefinition definition in definitions)
             {
-                mCache[i.PersistedType] = new CachedInformation(new TypeMap(i));
+                mCache[definition.PersistedType] = new CachedInformation(new TypeMap(definition));
             }
         }
 
         public void LoadTypeDefinitions(string fileName)
         {
-            TypePersistanceDefinitionCollection toC = new TypePersistanceDefinitionCollection();
-            toC.FromXml(fileName);
-            LoadTypeDefinitions(toC);
+            TypePersistanceDefinitionCollection definitions = new TypePersistanceDefinitionCollection();
+            definitions.FromXml(fileName);
+            LoadTypeDefinitions(definitions);
         }
 
         public void LoadTypeDefinitions(Stream definitionStream)
         {
-            TypePersistanceDefinitionCollection toC = new TypePersistanceDefinitionCollection();
-            toC.FromXml(definitionStream);
-            LoadTypeDefinitions(toC);
+            TypePersistanceDefinitionCollection definitions = new TypePersistanceDefinitionCollection();
+            definitions.FromXml(definitionStream);
+            LoadTypeDefinitions(definitions);
         }
 
         private class StorageHandlerManager : IEnumerable, IStorageHandlerManager
