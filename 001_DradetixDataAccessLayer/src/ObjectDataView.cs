@@ -694,19 +694,19 @@ namespace Dradetix.DataAccessLayer
 
 			public int Compare(object o1, object o2)
 			{
-				int holder= 0;
+				int result= 0;
 				for (int i= 0; i < mPropertyList.Count; i++)
 				{
 					SortListEntry sle= mPropertyList[i];
-					IComparable comparer= (IComparable)sle.Descriptor.GetValue(o1);
-					holder= comparer == null ? (sle.Descriptor.GetValue(o2) == null ? 0 : -1) : comparer.CompareTo(sle.Descriptor.GetValue(o2));
+					IComparable value1= (IComparable)sle.Descriptor.GetValue(o1);
+					result= value1 == null ? (sle.Descriptor.GetValue(o2) == null ? 0 : -1) : value1.CompareTo(sle.Descriptor.GetValue(o2));
 					if (sle.Direction == ListSortDirection.Descending)
-						holder *= -1;
-					if (holder != 0)
+						result *= -1;
+					if (result != 0)
 						break;
 				}
 
-				return holder;
+				return result;
 			}
 
 			class SortList: CollectionBase
