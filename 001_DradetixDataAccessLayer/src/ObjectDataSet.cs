@@ -262,9 +262,9 @@ namespace Dradetix.DataAccessLayer
 		/// <returns></returns>
 		public ListChangedResults GetChangedItems (Type type)
 		{
-			IObjectDataItem lcr = this[type];
-			if ((lcr == null) || (lcr.Items.Length != 1)) return null;
-			else return (ListChangedResults) lcr.Items[0];
+			IObjectDataItem item = this[type];
+			if ((item == null) || (item.Items.Length != 1)) return null;
+			else return (ListChangedResults) item.Items[0];
 		}
 
 		/// <summary>
