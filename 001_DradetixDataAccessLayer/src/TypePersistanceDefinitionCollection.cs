@@ -316,13 +316,13 @@ namespace Dradetix.DataAccessLayer
 
 		public void ToXml( string fileName )
 		{
-			FileStream tout = File.Create(fileName );
-			try{ ToXml( tout ); }finally{ tout.Close(); }
+			FileStream output = File.Create(fileName );
+			try{ ToXml( output ); }finally{ output.Close(); }
 		}
 		public void FromXml( string fileName )
 		{
-			FileStream tin = File.OpenRead( fileName );
-			try{ FromXml( tin );}finally{ tin.Close(); }
+			FileStream input = File.OpenRead( fileName );
+			try{ FromXml( input );}finally{ input.Close(); }
 		}
 
 		public void ToXml( Stream output )
