@@ -826,7 +826,7 @@ namespace Dradetix.DataAccessLayer
 
                     using (IDbTransaction trans = connection.BeginTransaction())
                     {
-                        using (IDbCommand cmd = CreateCommand2(connection))
+                        using (IDbCommand cmd = CreateCommandWithDefaultTimeout(connection))
                         {
                             cmd.Transaction = trans;
 
@@ -842,7 +842,7 @@ namespace Dradetix.DataAccessLayer
             OnDataStored(data, DataStoreOperationType.Update);
         }
 
-        private IDbCommand CreateCommand2(IDbConnection connection)
+        private IDbCommand CreateCommandWithDefaultTimeout(IDbConnection connection)
         {
             IDbCommand cmd = connection.CreateCommand();
             if (mCommandShellFactory != null)
@@ -959,7 +959,7 @@ namespace Dradetix.DataAccessLayer
             {
                 if (connection is SqlConnection)
                 {
-                    using (IDbCommand command = CreateCommand2(connection))
+                    using (IDbCommand command = CreateCommandWithDefaultTimeout(connection))
                     {
                         command.CommandText = proc;
                         command.CommandType = CommandType.StoredProcedure;
@@ -1099,7 +1099,7 @@ namespace Dradetix.DataAccessLayer
 
                     using (IDbTransaction trans = connection.BeginTransaction())
                     {
-                        using (IDbCommand cmd = CreateCommand2(connection))
+                        using (IDbCommand cmd = CreateCommandWithDefaultTimeout(connection))
                         {
                             cmd.Transaction = trans;
 
@@ -1115,7 +1115,7 @@ namespace Dradetix.DataAccessLayer
             // with a caller's transaction the post-insert commands run in it, on its connection
             using (IDbConnection connection = transaction == null ? mConnectionFactory.CreateConnection() : null)
             {
-                using (IDbCommand cmd = this.CreateCommand2(connection ?? transaction.Connection))
+                using (IDbCommand cmd = this.CreateCommandWithDefaultTimeout(connection ?? transaction.Connection))
                 {
                     if ((cmd.Connection.State & ConnectionState.Open) == 0)
                         cmd.Connection.Open();
@@ -1407,7 +1407,7 @@ namespace Dradetix.DataAccessLayer
 
                     using (IDbTransaction trans = connection.BeginTransaction())
                     {
-                        using (IDbCommand cmd = CreateCommand2(connection))
+                        using (IDbCommand cmd = CreateCommandWithDefaultTimeout(connection))
                         {
                             cmd.Transaction = trans;
 
@@ -1460,7 +1460,7 @@ namespace Dradetix.DataAccessLayer
 
             using (IDbConnection connection = mConnectionFactory.CreateConnection())
             {
-                using (IDbCommand cmd = CreateCommand2(connection))
+                using (IDbCommand cmd = CreateCommandWithDefaultTimeout(connection))
                 {
                     if ((connection.State & ConnectionState.Open) == 0)
                         connection.Open();
