@@ -131,9 +131,7 @@ namespace LLMAccess {
             // A new manager is made for each message, so response details never carry over between
             // calls.
             GPTResponseManager responseManager = new GPTResponseManager(this, Logger);
-            string? rslt = responseManager.SendMessage(mi);
-
-            return rslt;
+            return responseManager.SendMessage(mi);
         }
 
 

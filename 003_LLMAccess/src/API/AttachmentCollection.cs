@@ -85,10 +85,7 @@ namespace LLMAccess.API
 
             name = name.Replace("jpg", "jpeg");
 
-            var attach = new Attachment($"{name}.{ext2}",Convert.FromBase64String(imgParts[1]));
-            
-
-            return attach;
+            return new Attachment($"{name}.{ext2}",Convert.FromBase64String(imgParts[1]));
 
         }
 

@@ -16,8 +16,7 @@ namespace LLMAccess.PDFUtil
         {
             return await System.Threading.Tasks.Task.Run(() =>
             {
-                PDFParser pp = new PDFParser(fileName);
-                return pp;
+                return new PDFParser(fileName);
             });
         }
 

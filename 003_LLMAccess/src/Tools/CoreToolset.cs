@@ -439,10 +439,7 @@ Links in Page:
 
 Please return the data as a json array of object that have a 'url' property and a 'description' property (without the single quote) that give back the related url's relative to the inbound request.";
 
-            string ret = api.SendMessage(msg);
-
-
-            return ret;
+            return api.SendMessage(msg);
         }
     
 

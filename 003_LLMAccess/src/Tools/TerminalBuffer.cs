@@ -127,8 +127,7 @@ namespace LLMAccess.Tools
             {
                 foreach (StyledRun run in line.Runs)
                 {
-                    string enc = WebUtility.HtmlEncode(run.Text);
-                    string piece = enc;
+                    string piece = WebUtility.HtmlEncode(run.Text);
                     if (run.Style.Bold && !run.Style.Faint) piece = "**" + piece + "**";
                     if (run.Style.Italic) piece = "_" + piece + "_";
                     if (run.Style.Underline) piece = "<u>" + piece + "</u>";
