@@ -190,7 +190,7 @@ namespace LLMAccess
             // request is made.
             WebClient wc = CreateWebClient();
             ((WebClientEx)wc).OverrideMethod = "DELETE";
-            string result = wc.DownloadString(MethodToUrl("v1/files/" + id));
+            wc.DownloadString(MethodToUrl("v1/files/" + id));
         }
 
         /// <summary>

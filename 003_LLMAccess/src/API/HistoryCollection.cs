@@ -50,7 +50,6 @@ namespace LLMAccess.API
             for (int i = 0; i < this.Count; i++)
             {
                 LLMEntry entry = this[i];
-                string addendum = ((entry.Role == "user") && (i >= Count - 2) ? ("\r\n\r\n" + standingInstruction + "\r\n") : "");
 
                 if (entry.Content is JsonObject)
                     messages.Add(((JsonObject)entry.Content.DeepClone()));

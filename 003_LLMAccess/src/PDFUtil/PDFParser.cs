@@ -45,7 +45,6 @@ namespace LLMAccess.PDFUtil
             object oPath = this.FileName;
             object readOnly = true;
             object missing = System.Type.Missing;
-            object saveOptions = WdSaveOptions.wdDoNotSaveChanges;
 
             int numPages;
 
