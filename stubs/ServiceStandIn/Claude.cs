@@ -66,7 +66,7 @@ static class Claude
             lock (files)
             {
                 int start = after == "" ? 0 : files.FindIndex(f => Str(f["id"]) == after) is int i and >= 0 ? i + 1 : files.Count;
-                var items = files.Skip(start).Take(limit).Select(f => (JsonNode)f.DeepClone()).ToArray();
+                var items = files.Skip(start).Take(limit).Select(f => f.DeepClone()).ToArray();
                 page = new JsonObject { ["data"] = new JsonArray(items), ["has_more"] = start + items.Length < files.Count,
                     ["first_id"] = items.FirstOrDefault()?["id"]?.DeepClone(), ["last_id"] = items.LastOrDefault()?["id"]?.DeepClone() };
             }

@@ -49,7 +49,7 @@ namespace LLMAccess.Tools
 
         #region Interop
         private const uint HANDLE_FLAG_INHERIT = 0x00000001;
-        private const int PROC_THREAD_ATTRIBUTE_PSEUDOCONSOLE = unchecked((int)0x00020016);
+        private const int PROC_THREAD_ATTRIBUTE_PSEUDOCONSOLE = 0x00020016;
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool CreatePipe(out IntPtr hReadPipe, out IntPtr hWritePipe, ref SECURITY_ATTRIBUTES lpPipeAttributes, int nSize);
