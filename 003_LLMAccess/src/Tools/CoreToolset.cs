@@ -205,9 +205,9 @@ namespace LLMAccess.Tools
         {
             lock (mCancelLookup)
             {
-                if (mCancelLookup.TryGetValue(id, out ManualResetEvent? x))
+                if (mCancelLookup.TryGetValue(id, out ManualResetEvent? mre))
                 {
-                    x.Set();
+                    mre.Set();
                 }
 
                 mCancelLookup.Remove(id);
@@ -357,10 +357,10 @@ namespace LLMAccess.Tools
                     SearchResultMetaData rmd = new SearchResultMetaData(searchText, id);
                     mSearchCache.Cache(id, rmd); 
 
-                    JsonArray? jRet = jObj["items"] as JsonArray;
-                    if (jRet != null)
+                    JsonArray? jItems = jObj["items"] as JsonArray;
+                    if (jItems != null)
                     {
-                        foreach (JsonObject? jItem in jRet)
+                        foreach (JsonObject? jItem in jItems)
                         {
                             if (jItem != null)
                             {
@@ -453,22 +453,22 @@ Please return the data as a json array of object that have a 'url' property and 
         public static string GetUSStockQuote([LLMToolMethodParameter("A comma seperated list of tickers to return quotes for.")] string tickerList)
         {
                                                    
-            string[] ids = tickerList.Split(',');
-            List<string> ids2 = new List<string>();
+            string[] tickers = tickerList.Split(',');
+            List<string> secIds = new List<string>();
 
             WebClient wc = new WebClient();
-            foreach (string s in ids)
+            foreach (string ticker in tickers)
             {
-                BelroMex.Network.ResponseJson jUrl = wc.RequestJson(LLMAccess.API.ChatAPIBase.ServiceUrl("https://services.bingapis.com/contentservices-finance.csautosuggest/api/v1/Query?market=en-US&count=10&query=" + s));
-                System.Text.Json.Nodes.JsonObject jData = (JsonNode.Parse((string)jUrl.JPayload["data"]["stocks"][0]) as JsonObject)!;
+                BelroMex.Network.ResponseJson suggestResponse = wc.RequestJson(LLMAccess.API.ChatAPIBase.ServiceUrl("https://services.bingapis.com/contentservices-finance.csautosuggest/api/v1/Query?market=en-US&count=10&query=" + ticker));
+                System.Text.Json.Nodes.JsonObject jData = (JsonNode.Parse((string)suggestResponse.JPayload["data"]["stocks"][0]) as JsonObject)!;
 
-                ids2.Add((string)jData["SecId"]);
+                secIds.Add((string)jData["SecId"]);
             }
 
-            string id2combined = string.Join(',', ids2.ToArray());
+            string secIdList = string.Join(',', secIds.ToArray());
 
 
-            BelroMex.Network.ResponseJson msnQuoteResponse =  wc.RequestJson(LLMAccess.API.ChatAPIBase.ServiceUrl("https://assets.msn.com/service/Finance/Quotes?apikey=YOUR_MSN_API_KEY&activityId=34d9a601-8bf0-419a-ad7a-2b1f23fc3501&ocid=finance-utils-peregrine&cm=en-us&it=app&wrapodata=false&ids=" + id2combined));
+            BelroMex.Network.ResponseJson msnQuoteResponse =  wc.RequestJson(LLMAccess.API.ChatAPIBase.ServiceUrl("https://assets.msn.com/service/Finance/Quotes?apikey=YOUR_MSN_API_KEY&activityId=34d9a601-8bf0-419a-ad7a-2b1f23fc3501&ocid=finance-utils-peregrine&cm=en-us&it=app&wrapodata=false&ids=" + secIdList));
             return msnQuoteResponse.Payload;
         }
     }
