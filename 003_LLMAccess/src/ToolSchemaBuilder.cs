@@ -26,8 +26,8 @@ namespace LLMAccess
             JsonObject result = new JsonObject(); 
             var pt = Parameter.ParameterType; 
 
-            var rtn = Nullable.GetUnderlyingType(pt);
-            if (rtn != null) pt = rtn;
+            var underlyingType = Nullable.GetUnderlyingType(pt);
+            if (underlyingType != null) pt = underlyingType;
 
             var type = "object";
             switch( pt.Name.ToLower() ) 

@@ -53,10 +53,10 @@ namespace LLMAccess.API
         {
             string ext = "";
 
-            int dot = source.LastIndexOf("/");
+            int slash = source.LastIndexOf("/");
 
-            if(dot >= 0)
-                ext = source.Substring(dot+1);
+            if(slash >= 0)
+                ext = source.Substring(slash+1);
 
             return ext;
         }

@@ -340,7 +340,7 @@ namespace LLMAccess.API
         {
             System.Text.Json.Nodes.JsonValue? jvalue;
 
-            string tempText = "";
+            string responseText = "";
 
             if (entry.Role.ToLower() != "user")
             {
@@ -349,12 +349,12 @@ namespace LLMAccess.API
                     jvalue = (((JsonObject)entry.Content)["content"] as JsonValue);
                     if (jvalue != null)
                     {
-                        tempText = (string?)jvalue ?? "";
+                        responseText = (string?)jvalue ?? "";
                     }
                 }
             }
 
-            return tempText;
+            return responseText;
         }
     }
 

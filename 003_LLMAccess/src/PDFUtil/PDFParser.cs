@@ -86,8 +86,8 @@ namespace LLMAccess.PDFUtil
                 foreach (string file in System.IO.Directory.GetFiles(Path.Combine(dir, "extract_files")))
                 {
                     MemoryStream ms = new MemoryStream(System.IO.File.ReadAllBytes(file));
-                    System.Drawing.Image removed = System.Drawing.Image.FromStream(ms);
-                    Images.Add(new PDFImage(System.IO.Path.GetFileName(file), removed));
+                    System.Drawing.Image image = System.Drawing.Image.FromStream(ms);
+                    Images.Add(new PDFImage(System.IO.Path.GetFileName(file), image));
                 }
             }
 
@@ -131,8 +131,8 @@ namespace LLMAccess.PDFUtil
                         Cell c = t.Cell(i, j);
                         string s = c.Range.Text;
                         s = s.TrimEnd(new char[] { '\r', '\u0007', '\u0007' });
-                        string t2 = (i == 1) ? "th" : "td";
-                        tableHTML.AppendFormat("<{0}>{1}</{0}>", t2, s);
+                        string cellTag = (i == 1) ? "th" : "td";
+                        tableHTML.AppendFormat("<{0}>{1}</{0}>", cellTag, s);
                     }
                     tableHTML.Append("</tr>");
                 }
