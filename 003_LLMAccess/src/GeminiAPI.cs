@@ -131,17 +131,17 @@ namespace LLMAccess
       {
          JsonObject ret = new JsonObject();
          JsonArray contents = new JsonArray();
-         JsonArray parts1 = new JsonArray();
+         JsonArray instructionParts = new JsonArray();
          JsonObject si = new JsonObject();
-         si.Add("parts", parts1);
-         JsonObject text1 = new JsonObject();
+         si.Add("parts", instructionParts);
+         JsonObject instructionText = new JsonObject();
          // When a handler is set, dynamic content is appended to the standing instructions on a
          // new line, and it is fetched again every time a payload is built.
          string systxt = StandingInstructions;
          if (DynamicContentHandler != null)
             systxt += "\r\n" + DynamicContentHandler();
-         text1.Add("text", systxt);
-         parts1.Add(text1);
+         instructionText.Add("text", systxt);
+         instructionParts.Add(instructionText);
          ret.Add("system_instruction", si);
          ret.Add("generationConfig", CreateConfigEntry());
 

@@ -146,9 +146,9 @@ namespace LLMAccess {
             JsonObject img_container = new JsonObject();
             img_container.Add("type", "image_url");
 
-            JsonObject o = new JsonObject();
-            img_container.Add("image_url", o);
-            o.Add("url", attachment.GetEncodedStatement());
+            JsonObject imageUrl = new JsonObject();
+            img_container.Add("image_url", imageUrl);
+            imageUrl.Add("url", attachment.GetEncodedStatement());
 
             return img_container;
         }
@@ -275,11 +275,11 @@ namespace LLMAccess {
             }
             // Array-form content is flattened to the text of its first element (the message text) and any
             // further elements are dropped; string content is left as it is.
-            foreach (JsonObject content in messages) {
-                JsonArray? o = content?["content"] as JsonArray;
-                if (o is not null) {
-                    content.Remove("content");
-                    content.Add("content", o[0]["text"]!.ToString());
+            foreach (JsonObject message in messages) {
+                JsonArray? contentParts = message?["content"] as JsonArray;
+                if (contentParts is not null) {
+                    message.Remove("content");
+                    message.Add("content", contentParts[0]["text"]!.ToString());
                 }
             }
 
