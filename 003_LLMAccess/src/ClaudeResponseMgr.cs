@@ -14,6 +14,7 @@ using BelroMex.Network;
 
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Text.Json.Nodes;
 
 
@@ -53,9 +54,9 @@ namespace LLMAccess
                claudeChunkBuilder.Add(next);
             JsonObject raw = claudeChunkBuilder.CreatePayload();
             if (raw["message"] != null)
-               resp = new ResponseJson(200, "ok", raw["message"].ToString(), client.ResponseHeaders, null);
+               resp = new ResponseJson((int)HttpStatusCode.OK, "ok", raw["message"].ToString(), client.ResponseHeaders, null);
             else
-               resp = new ResponseJson(200, "ok", raw.ToString(), client.ResponseHeaders, null);
+               resp = new ResponseJson((int)HttpStatusCode.OK, "ok", raw.ToString(), client.ResponseHeaders, null);
          }
          else
          {
