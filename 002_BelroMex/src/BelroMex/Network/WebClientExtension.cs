@@ -19,24 +19,7 @@ namespace BelroMex.Network
     {
         public static async Task<JsonObject> GetBodyAsJson(this HttpContext src)
         {
-            if (src.Request.ContentLength == null) // chunked, no length given: read to the end
-            {
-                using var body = new MemoryStream();
-                await src.Request.Body.CopyToAsync(body);
-                return body.ToArray().ToJson();
-            }
-            var contentLength = (int)src.Request.ContentLength!;
-            var buffer = new byte[contentLength];
-            int pos = 0;
-            while (pos < contentLength)
-            {
-                var read = await src.Request.Body.ReadAsync(buffer, pos, buffer.Length - pos);
-                if (read == 0)
-                    break;
-                pos += read;
-            }
-
-            return buffer.ToJson();
+            return await src.GetJsonRequestPayload<JsonObject>();
         }
         public static DataTable GetCSV(this WebClient src, string url, bool includesHeader = true)
         {
