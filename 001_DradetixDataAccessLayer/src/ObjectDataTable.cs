@@ -535,8 +535,7 @@ namespace Dradetix.DataAccessLayer
             }
             public int Compare(object o1, object o2)
             {
-                IComparable value1 = (IComparable)Descriptor.GetValue(o1);
-                int result = value1 == null ? (Descriptor.GetValue(o2) == null ? 0 : -1) : value1.CompareTo(Descriptor.GetValue(o2));
+                int result = Util.CompareNullsFirst(Descriptor.GetValue(o1), Descriptor.GetValue(o2));
                 return Direction == ListSortDirection.Descending ? -result : result;
             }
         }

@@ -698,8 +698,7 @@ namespace Dradetix.DataAccessLayer
 				for (int i= 0; i < mPropertyList.Count; i++)
 				{
 					SortListEntry sle= mPropertyList[i];
-					IComparable value1= (IComparable)sle.Descriptor.GetValue(o1);
-					result= value1 == null ? (sle.Descriptor.GetValue(o2) == null ? 0 : -1) : value1.CompareTo(sle.Descriptor.GetValue(o2));
+					result= Util.CompareNullsFirst(sle.Descriptor.GetValue(o1), sle.Descriptor.GetValue(o2));
 					if (sle.Direction == ListSortDirection.Descending)
 						result *= -1;
 					if (result != 0)

@@ -17,6 +17,12 @@ namespace Dradetix.DataAccessLayer
 			return s.Replace("'", "''");
 		}
 
+		// the sort order of two column values: null before any value
+		internal static int CompareNullsFirst(object value1, object value2)
+		{
+			return value1 == null ? (value2 == null ? 0 : -1) : ((IComparable)value1).CompareTo(value2);
+		}
+
 	
 	}
 }
